@@ -85,7 +85,7 @@ namespace BraroLin
             }
         }
 
-        async Task<CabinetFetch> FetchCabinetPathsAsync(Func<HttpRequestMessage> build, Uri source,
+        async Task<CabinetFetch> FetchCabinetRoutedAsync(Func<HttpRequestMessage> build, Uri source,
             string what, int tunnelTimeoutMs)
         {
             if (!source.Host.Equals(CabinetRemoteHost, StringComparison.OrdinalIgnoreCase))
@@ -112,7 +112,7 @@ namespace BraroLin
             }
             if (idempotent)
             {
-                var direct = await RaceCabinetMirrorsAsync(build, source, what, tunnelTimeoutMs);
+                var direct = await RaceCabinetMirrorsGatedAsync(build, source, what, tunnelTimeoutMs);
                 if (direct != null) return direct;
             }
             Exception first = null;

@@ -291,18 +291,5 @@ namespace BraroLin
                 deferral.Complete();
             }
         }
-
-        /// <summary>
-        /// Copies one named header when present; headers the request collection refuses are
-        /// silently left out.
-        /// </summary>
-        private static void CopyHeader(CoreWebView2HttpRequestHeaders source, HttpRequestMessage target, string name)
-        {
-            string value;
-            if (source.TryGetHeader(name, out value))
-            {
-                target.Headers.TryAddWithoutValidation(name, value);
-            }
-        }
     }
 }

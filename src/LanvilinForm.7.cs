@@ -107,7 +107,7 @@ namespace BraroLin
                             for (var i = 0; i < rest.Length; i++)
                             {
                                 var mirror = rest[i];
-                                attempts[i + 1] = FetchCabinetMirrorLater(() => CabinetMirrorRequest(build(), source, mirror, hosts), mirror);
+                                attempts[i + 1] = FetchCabinetMirrorStaggered(() => CabinetMirrorRequest(build(), source, mirror, hosts), mirror);
                             }
                         // Emptying rest stops this launch block from running on later iterations.
                         rest = new string[0];
@@ -123,7 +123,7 @@ namespace BraroLin
         /// the duration of its own fetch. The gate is released in finally even when the fetch
         /// throws.
         /// </summary>
-        private async Task<CabinetFetch> FetchCabinetMirrorLater(Func<HttpRequestMessage> build, string mirror)
+        private async Task<CabinetFetch> FetchCabinetMirrorStaggered(Func<HttpRequestMessage> build, string mirror)
         {
             await Task.Delay(CabinetMirrorStagger).ConfigureAwait(false);
             await CabinetAsyncGate.WaitAsync().ConfigureAwait(false);
@@ -162,7 +162,7 @@ namespace BraroLin
         /// callers. The release sits in finally, so a race that throws "all mirrors failed" still
         /// frees the gate.
         /// </summary>
-        private async Task<CabinetFetch> FetchCabinetPathsAsync(Func<HttpRequestMessage> build, Uri source, string what, int tunnelTimeoutMs)
+        private async Task<CabinetFetch> RaceCabinetMirrorsGatedAsync(Func<HttpRequestMessage> build, Uri source, string what, int tunnelTimeoutMs)
         {
             await CabinetAsyncGate.WaitAsync();
             try
