@@ -202,6 +202,8 @@ namespace BraroLin
         {
             // The flag is cleared in finally so a throwing start never leaves it set.
             coreStartInProgress = true;
+            // Kept for the watchdog, which starts the same payload again after a core failure.
+            lastCorePayload = payload;
             try { return StartMihomoWithGeoRepair(payload, intent); }
             finally { coreStartInProgress = false; }
         }

@@ -300,10 +300,7 @@ namespace BraroLin
         // Наш адаптер — их перечень нужен диагностике, но за чужой VPN он выдаётся не должен.
         private static bool IsOurAdapter(NetworkInterface adapter)
         {
-            string name = adapter.Name ?? "";
-            return name.Equals(TunDeviceName, StringComparison.OrdinalIgnoreCase)
-                || name.IndexOf("Lanvilin", StringComparison.OrdinalIgnoreCase) >= 0
-                || (adapter.Description ?? "").IndexOf("Lanvilin", StringComparison.OrdinalIgnoreCase) >= 0;
+            return LooksLikeOurTunAdapter(adapter.Name, adapter.Description);
         }
 
         private static bool HasMark(string text, string[] marks)

@@ -115,7 +115,7 @@ namespace BraroLin {
         string tunStackThisStart;
         bool modeSwitchKeepProxy;
         bool modeSwitchBlockHeld;
-        bool splitTunnelDisabledForSession;
+        static bool splitTunnelDisabledForSession;
         bool updateRecoveryTaskPending;
         readonly ManualResetEvent startupGuardsReleased = new ManualResetEvent(false);
         int tunStartTimeouts;
