@@ -5,6 +5,17 @@ using System.Linq;
 namespace BraroLin {
     // правила автоселектора без UI, потоков и сети
     internal static class AutoSvcRules {
+        // How long a service keeps its per-step byte samples; Slow reads them, so its window
+        // (yt_slow_window_s, at most 60 s) fits inside.
+        internal const long RateHistoryMs = 60000;
+
+        // Average bytes per second over the last RateHistoryMs; a step that went quiet decays as
+        // its samples age out. 600,000 bytes in the window give 10,000.
+        internal static long IntervalRate(IList<long[]> samples, long now) {
+            if (samples == null) return 0;
+            return samples.Where(s => s[0] > now - RateHistoryMs && s[0] <= now).Sum(s => s[1]) * 1000 / RateHistoryMs;
+        }
+
         // ключ плеча сервиса
         internal static string Key(string svc, string leg) {
             // Plain concatenation, so a service or leg name that itself holds "|" can make two
