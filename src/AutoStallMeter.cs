@@ -96,7 +96,7 @@ namespace BraroLin
                         LogRx(c.Id, c.Leaf, now, c.Down);
                         // A fresh connection that already received bytes marks a successful dial,
                         // which later cancels the dial-error signal for this leaf.
-                        if (first >= resetMs) lastDialOkMs[c.Leaf] = now;
+                        if (first >= resetMs && c.Down > 0) lastDialOkMs[c.Leaf] = now;
                     }
                     continue;
                 }

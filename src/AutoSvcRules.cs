@@ -18,14 +18,14 @@ namespace BraroLin {
 
         // ключ плеча сервиса
         internal static string Key(string svc, string leg) {
-            // Plain concatenation, so a service or leg name that itself holds "|" can make two
+            // The service's length goes first, so a name that itself holds "|" cannot make two
             // different pairs give the same key.
-            return svc + "|" + leg;
+            return svc.Length + ":" + svc + "|" + leg;
         }
 
-        // ключ бана транспорта сервиса
+        // ключ бана транспорта сервиса (kind is one of the fixed words slow, dislike, trial)
         internal static string HoldKey(string svc, string kind, string leg) {
-            return svc + "|" + kind + "|" + leg;
+            return Key(svc, kind + "|" + leg);
         }
 
         // ставит бан по лестнице и возвращает метку
