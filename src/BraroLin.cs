@@ -153,6 +153,10 @@ namespace BraroLin {
     sealed class UpdateCheckAttempt {
         public string Route = "";
         public Func<string> Fetch;
+        // When set and false at its turn, the attempt is skipped.
+        public Func<bool> Condition;
+        // When set, the failure text logged for this route instead of the exception's result.
+        public Func<Exception, string> Failure;
     }
 
     sealed class UpdateHttpException : IOException {
@@ -172,6 +176,11 @@ namespace BraroLin {
         internal const int CheckBudgetMs = 62000;
         internal const string WebViewRuntimeUrl = Origin + "/dl/MicrosoftEdgeWebView2RuntimeInstallerX64.exe";
         internal const string WebViewLegacyUrl = Origin + "/dl/MicrosoftEdgeWebView2_109.0.1518.140_x64.exe";
+
+        // The update mirrors the launcher also uses: this mirror's origin.
+        internal static string[] LauncherMirrors() {
+            return new[] { Origin };
+        }
         static readonly Regex InstallerName = new Regex(@"^lanvilin_win_[0-9]+(\.[0-9]+)*\.exe\z", RegexOptions.CultureInvariant);
         static readonly string[] FixedNames = {
             "lanvilin_win_latest.json",
@@ -248,13 +257,15 @@ namespace BraroLin {
             // Attempts run in order and the first candidate that passes verify wins. Only the
             // first network error and the first verify error are kept.
             foreach (UpdateCheckAttempt attempt in attempts) {
+                if (attempt.Condition != null && !attempt.Condition()) continue;
                 var sw = Stopwatch.StartNew();
                 string candidate;
                 try {
                     candidate = attempt.Fetch();
                 } catch (Exception e) {
                     string result = ResultOf(e);
-                    log(Line("update_check", attempt.Route, result, sw.ElapsedMilliseconds));
+                    log(Line("update_check", attempt.Route, result, sw.ElapsedMilliseconds)
+                        + (attempt.Failure != null ? " error=" + attempt.Failure(e) : ""));
                     // Only timeouts are recorded in timedOut, and only when the caller passes a
                     // collection.
                     if (result == "timeout" && timedOut != null) timedOut.Add(attempt.Route);

@@ -214,7 +214,7 @@ namespace BraroLin
                             "launcher.log.txt");
                         AddReportFile(
                             archive,
-                            RenderingRecovery.Path(),
+                            RenderingRecovery.PreferencePath,
                             "rendering-recovery.json");
                         string lastClean = Path.Combine(
                             AppDomain.CurrentDomain.BaseDirectory,

@@ -17,6 +17,10 @@ namespace BraroLin {
         private const uint LabelSecurityInformation = 0x00000010;
         private const int SeKernelObject = 6;  // SE_KERNEL_OBJECT
         internal static bool StartInTray;
+        /// <summary>Set when this copy was restarted into the tray (the restart-in-tray marker).</summary>
+        internal static bool IsBackgroundRestart;
+        /// <summary>When set, the first backend start asks for elevation; the form clears it.</summary>
+        internal static bool PromptAdminOnLaunch;
         private const string QuitEventName = @"Local\ZenneMex.Quit";
         private static Mutex singleInstanceMutex;
         private static EventWaitHandle showWindowEvent;
@@ -177,7 +181,7 @@ namespace BraroLin {
             // A pending restart-in-tray marker is consumed only on normal launches. Release-mode
             // runs leave it in place for the real restart.
             if (!releaseGuards && !releaseOrphanedGuards && !releaseOrphanedProxy && ConsumeRestartInTray())
-                StartInTray = true;
+                StartInTray = IsBackgroundRestart = true;
 
             // The release modes return before the single-instance claim. They run alongside a live
             // copy, and the orphaned variants receive the mutex name to check whether an owner
