@@ -252,32 +252,32 @@ namespace BraroLin
             try
             {
                 webView.CoreWebView2.AddWebResourceRequestedFilter(
-                    "https://cabinet.vpn-service.example/cabinet/auth/logout",
+                    "https://" + CabinetRemoteHost + "/cabinet/auth/logout",
                     CoreWebView2WebResourceContext.All,
                     CoreWebView2WebResourceRequestSourceKinds.All);
                 webView.CoreWebView2.AddWebResourceRequestedFilter(
-                    "https://cabinet.vpn-service.example/*",
+                    "https://" + CabinetRemoteHost + "/*",
                     CoreWebView2WebResourceContext.Document,
                     CoreWebView2WebResourceRequestSourceKinds.All);
                 webView.CoreWebView2.AddWebResourceRequestedFilter(
-                    "https://cabinet.vpn-service.example/*",
+                    "https://" + CabinetRemoteHost + "/*",
                     CoreWebView2WebResourceContext.XmlHttpRequest,
                     CoreWebView2WebResourceRequestSourceKinds.All);
                 webView.CoreWebView2.AddWebResourceRequestedFilter(
-                    "https://cabinet.vpn-service.example/*",
+                    "https://" + CabinetRemoteHost + "/*",
                     CoreWebView2WebResourceContext.Fetch,
                     CoreWebView2WebResourceRequestSourceKinds.All);
             }
             catch (NotImplementedException)
             {
                 webView.CoreWebView2.AddWebResourceRequestedFilter(
-                    "https://cabinet.vpn-service.example/cabinet/auth/logout", CoreWebView2WebResourceContext.All);
+                    "https://" + CabinetRemoteHost + "/cabinet/auth/logout", CoreWebView2WebResourceContext.All);
                 webView.CoreWebView2.AddWebResourceRequestedFilter(
-                    "https://cabinet.vpn-service.example/*", CoreWebView2WebResourceContext.Document);
+                    "https://" + CabinetRemoteHost + "/*", CoreWebView2WebResourceContext.Document);
                 webView.CoreWebView2.AddWebResourceRequestedFilter(
-                    "https://cabinet.vpn-service.example/*", CoreWebView2WebResourceContext.XmlHttpRequest);
+                    "https://" + CabinetRemoteHost + "/*", CoreWebView2WebResourceContext.XmlHttpRequest);
                 webView.CoreWebView2.AddWebResourceRequestedFilter(
-                    "https://cabinet.vpn-service.example/*", CoreWebView2WebResourceContext.Fetch);
+                    "https://" + CabinetRemoteHost + "/*", CoreWebView2WebResourceContext.Fetch);
                 cabinetOldFilterApi = true;
                 HostLog("[webview2] old runtime: resource filter without source kinds");
             }

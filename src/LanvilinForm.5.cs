@@ -67,7 +67,7 @@ namespace BraroLin
             sb.AppendLine("  Порты ядра (mixed/socks/наружу): " + ProxyPort + "/" + SocksPort + "/" + DirectProxyPort + (ProxyPort == DefaultProxyPort ? "" : " — запасные, обычные запрещены Windows"));
             sb.AppendLine("  Порты, зарезервированные Windows (TCP):");
             sb.Append(DescribeExcludedPortRanges());
-            sb.AppendLine("  Определение адреса системой (cabinet.lanvilindata.example): " + TunDiagnostics.DescribeSystemLookup(CabinetRemoteHost, 5000));
+            sb.AppendLine("  Определение адреса системой (" + CabinetRemoteHost + "): " + TunDiagnostics.DescribeSystemLookup(CabinetRemoteHost, 5000));
             sb.AppendLine();
             sb.AppendLine("Состояние ядра:");
             try

@@ -254,11 +254,11 @@ namespace BraroLin
                     // The overload with request source kinds throws NotImplementedException on
                     // runtimes without it. The older overload is then used, which covers only the
                     // default sources.
-                    core.AddWebResourceRequestedFilter("https://cabinet.example/*", CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
+                    core.AddWebResourceRequestedFilter("https://" + CabinetRemoteHost + "/*", CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
                 }
                 catch (NotImplementedException)
                 {
-                    core.AddWebResourceRequestedFilter("https://cabinet.example/*", CoreWebView2WebResourceContext.All);
+                    core.AddWebResourceRequestedFilter("https://" + CabinetRemoteHost + "/*", CoreWebView2WebResourceContext.All);
                 }
                 cabinetAllResourcesFilterOn = core;
             }

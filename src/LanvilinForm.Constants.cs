@@ -78,7 +78,7 @@ namespace BraroLin
 
         // ---- Core (mihomo) ----
 
-        private const string CoreFileName = "LanvilinCore.exe";
+        private const string CoreFileName = "lanvilincore.exe";
         private const string LegacyCoreFileName = "mihomo.exe";
         private const string LegacyCoreProcessName = "mihomo";
         private const string CoreLogFileName = "core.log";
