@@ -797,7 +797,7 @@ namespace BraroLin
             try { SetForegroundWindow(Handle); } catch { }
             // A WebView failure held back while the window was hidden is reported once the window
             // is in view.
-            if (pendingWebViewFailure != null) ResumeDeferredWebViewFailure();
+            if (pendingWebViewFailure != null) HandlePendingWebViewFailure();
         }
 
         private TrayPanelForm EnsureTrayPanel()

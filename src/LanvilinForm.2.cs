@@ -74,7 +74,7 @@ namespace BraroLin {
             // Recovery callbacks can arrive off the UI thread. BeginInvoke queues them to the
             // form's thread without blocking the caller.
             Action<Action> dispatchOnUiThread = delegate(Action action) { BeginInvoke(action); };
-            Func<WebViewBrowserRecovery.Session, Task> recreateFailedBrowser = RecreateMainWebViewAsync;
+            Func<WebViewBrowserRecovery.Session, Task> recreateFailedBrowser = RecoverWebViewAfterBrowserCrashAsync;
             Action prepareLoadingRecovery = delegate {
                 uiReady = false;
                 StopRenderingStartupWatch();
@@ -210,13 +210,12 @@ namespace BraroLin {
             } else {
                 this.Shown += delegate { BringToFrontAfterRestart(); };
             }
-            // CoreWebView2 must be initialised before ConfigureWebView touches its settings.
+            // The WebView starts first, with its own failure recovery, then the backend steps.
             this.Load += async delegate(object sender, EventArgs eventArgs) {
                 if (!Program.IsBackgroundRestart) {
-                    ShowStatusMessage("Синхронизируем VPN…");
+                    ShowStartupStatus("Синхронизируем VPN…");
                 }
-                await webView.EnsureCoreWebView2Async();
-                ConfigureWebView();
+                await StartWebViewWithRecoveryAsync();
 
                 // A background restart skips this quick one-second probe and the early navigation
                 // it enables.

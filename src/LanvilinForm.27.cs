@@ -27,7 +27,7 @@ namespace BraroLin {
                 if (attempt <= 3) {
                     WriteWebViewRetryCount(attempt);
                     int closed = await System.Threading.Tasks.Task
-                        .Run<int>(BreakOwnedWebViewProfileHold);
+                        .Run<int>(CloseProfileWebViewProcesses);
                     HostLog("[webview2] profile folder busy: closed " + closed
                         + " old process(es), retry " + attempt + "/" + 3);
                     // The pause gives the closed processes time to release the profile folder
@@ -127,7 +127,7 @@ namespace BraroLin {
                     // The download goes direct, bypassing any system proxy, which at startup may
                     // still point at this client's own stopped listener.
                     client.Proxy = null;
-                    client.DownloadProgressChanged += OnWebViewRuntimeDownloadProgress;
+                    client.DownloadProgressChanged += OnWebViewDownloadProgress;
                     await client.DownloadFileTaskAsync(new Uri(
                         legacy ? WebViewLegacyMirrorUrl
                                : WebViewRuntimeMirrorUrl), target);
@@ -243,7 +243,7 @@ namespace BraroLin {
                 ClearOrphanedLocalProxy();
                 try { FlushDnsCacheAfterCore(false); } catch {}
             }
-            Thread guardRecovery = new Thread(RunStartupGuardRecovery) { IsBackground = true, Name = "startup guard recovery" };
+            Thread guardRecovery = new Thread(ReleaseStartupGuards) { IsBackground = true, Name = "startup guard recovery" };
             guardRecovery.Start();
             // An unreachable controller means no live tunnel owns the routes, so leftovers from an
             // unclean exit can be removed without disrupting a running session.
@@ -252,8 +252,8 @@ namespace BraroLin {
                 try { RestoreOutsideTunnelNativePath(); } catch {}
                 try { ClearTunnelProgramRoutes("startup after an unclean exit"); } catch {}
             }
-            ThreadPool.QueueUserWorkItem(StartupBackgroundWork);
-            ThreadPool.QueueUserWorkItem(StartupBackgroundCheck);
+            ThreadPool.QueueUserWorkItem(RunEnsureLaunchTask);
+            ThreadPool.QueueUserWorkItem(RunGuardWatcher);
             ShowKillSwitchReleasedByGuardNotice();
             // Waiting for runtime files first avoids treating a runtime that is still being put in
             // place as a startup failure.
@@ -273,7 +273,7 @@ namespace BraroLin {
                 return;
             }
             LogWebViewStartupCause(startupFailure);
-            if (await TryRestartForWebViewRetryAsync()) {
+            if (await RetryWebViewStartupInFreshProcessAsync()) {
                 return;
             }
             // When started hidden in the tray, no dialog is raised now; the failure is handled

@@ -205,7 +205,7 @@ namespace BraroLin
                 browserRecovery.Bind(recovery, webView.CoreWebView2);
                 SyncWebViewRasterization();
                 webView.CoreWebView2.NavigationCompleted += onNavigationCompleted
-                    = OnWebViewNavigationCompleted;
+                    = OnNavigationCompletedSyncRasterization;
             }
             catch (Exception ex) { failure = ex; }
             // The wrapped exception reaches the caller; the retry count and reset marker are only

@@ -180,7 +180,7 @@ namespace BraroLin
                     // process details are reported only when it exists.
                     if (webView != null && webView.CoreWebView2 != null)
                     {
-                        pack.AppendLine("Браузер: " + webView.CoreWebView2.BrowserVersionString);
+                        pack.AppendLine("Браузер: " + webView.CoreWebView2.Environment.BrowserVersionString);
                         pack.AppendLine("Память без ускорения: " +
                             webView.CoreWebView2.Environment.GetProcessInfos().Count);
                     }
@@ -607,7 +607,7 @@ namespace BraroLin
             }
             // A failure is shown only when the window is visible. Otherwise it waits in
             // pendingWebViewFailure until the window opens.
-            if (Visible) ResumeDeferredWebViewFailure();
+            if (Visible) HandlePendingWebViewFailure();
         }
 
         /// <summary>
