@@ -5,16 +5,27 @@ using System.Linq;
 namespace BraroLin {
     // правила автоселектора без UI, потоков и сети
     internal static class AutoSvcRules {
-        // ключ плеча сервиса
-        internal static string Key(string svc, string leg) {
-            // Plain concatenation, so a service or leg name that itself holds "|" can make two
-            // different pairs give the same key.
-            return svc + "|" + leg;
+        // How long a service keeps its per-step byte samples; Slow reads them, so its window
+        // (yt_slow_window_s, at most 60 s) fits inside.
+        internal const long RateHistoryMs = 60000;
+
+        // Average bytes per second over the last RateHistoryMs; a step that went quiet decays as
+        // its samples age out. 600,000 bytes in the window give 10,000.
+        internal static long IntervalRate(IList<long[]> samples, long now) {
+            if (samples == null) return 0;
+            return samples.Where(s => s[0] > now - RateHistoryMs && s[0] <= now).Sum(s => s[1]) * 1000 / RateHistoryMs;
         }
 
-        // ключ бана транспорта сервиса
+        // ключ плеча сервиса
+        internal static string Key(string svc, string leg) {
+            // The service's length goes first, so a name that itself holds "|" cannot make two
+            // different pairs give the same key.
+            return svc.Length + ":" + svc + "|" + leg;
+        }
+
+        // ключ бана транспорта сервиса (kind is one of the fixed words slow, dislike, trial)
         internal static string HoldKey(string svc, string kind, string leg) {
-            return svc + "|" + kind + "|" + leg;
+            return Key(svc, kind + "|" + leg);
         }
 
         // ставит бан по лестнице и возвращает метку
