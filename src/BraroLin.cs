@@ -172,7 +172,7 @@ namespace BraroLin {
         internal const int CheckBudgetMs = 62000;
         internal const string WebViewRuntimeUrl = Origin + "/dl/MicrosoftEdgeWebView2RuntimeInstallerX64.exe";
         internal const string WebViewLegacyUrl = Origin + "/dl/MicrosoftEdgeWebView2_109.0.1518.140_x64.exe";
-        static readonly Regex InstallerName = new Regex(@"^lanvilin_win_[0-9]+(\.[0-9]+)*\.exe\z", RegexOptions.CultureInvariant);
+        internal static readonly Regex InstallerName = new Regex(@"^lanvilin_win_[0-9]+(\.[0-9]+)*\.exe\z", RegexOptions.CultureInvariant);
         static readonly string[] FixedNames = {
             "lanvilin_win_latest.json",
             "lanvilin_win7_latest.json",

@@ -67,6 +67,7 @@ namespace BraroLin {
             }) {
                 Timeout = TimeSpan.FromSeconds(60)
             };
+            directChannel = new DirectChannel(cabinetHttpClient, CurrentHostsFile);
 
             webView = CreateMainWebView();
             this.Controls.Add(webView);
