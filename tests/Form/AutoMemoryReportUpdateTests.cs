@@ -8,9 +8,9 @@ namespace BraroLin.Tests
     public class AutoMemoryReportUpdateTests
     {
         [Theory]
-        [InlineData(false, "direct lanvilin lanvilin mirror")]
-        [InlineData(true, "direct tunnel lanvilin lanvilin mirror")]
-        public void UpdateCheckTriesDirectThenTheTunnelThenTheNamedMirrors(bool tunnelUp, string expected)
+        [InlineData(false, "direct github mirror mirror")]
+        [InlineData(true, "direct tunnel github mirror mirror")]
+        public void UpdateCheckTriesItsOwnHostThenTheMirrorsBehindTheReleaseHost(bool tunnelUp, string expected)
         {
             IEnumerable<UpdateCheckAttempt> routes = LanvilinForm.UpdateAsset.RoutesFor(
                 "https://downloads.vendor.example/dl/lanvilin_win_latest.json", 20000, tunnelUp,
