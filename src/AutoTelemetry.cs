@@ -15,7 +15,7 @@ namespace BraroLin
         internal const int MaxEvents = 200;
 
         private sealed class NodeTally { public string Ep = ""; public int Ok, Fail, AliveFail, Curtain, AllFast, RttN, SpeedN; public long RttSum; public double SpeedSum; public Dictionary<string, int> Tags = new Dictionary<string, int>(StringComparer.Ordinal); }
-        private sealed class BurstTally { public int N, Good, Sent, Got; public double RttSum, JitterSum; }
+        private sealed class BurstTally { public string Svc = "", Step = ""; public int N, Good, Sent, Got; public double RttSum, JitterSum; }
 
         private readonly object gate = new object();
         private Dictionary<string, NodeTally> nodes = new Dictionary<string, NodeTally>(StringComparer.Ordinal);
@@ -82,7 +82,7 @@ namespace BraroLin
             {
                 string key = AutoSvcRules.Key(svc, step);
                 BurstTally t;
-                if (!bursts.TryGetValue(key, out t)) bursts[key] = t = new BurstTally();
+                if (!bursts.TryGetValue(key, out t)) bursts[key] = t = new BurstTally { Svc = svc, Step = step };
                 t.N++;
                 if (good) t.Good++;
                 t.Sent += burst.Sent;
@@ -122,7 +122,7 @@ namespace BraroLin
                     speeds.Add(new Dictionary<string, object> { { "node", kv.Key }, { "ep", t.Ep }, { "n", t.SpeedN }, { "mbps", Math.Round(t.SpeedSum / t.SpeedN, 2) } });
             }
             var svcProbes = b.Select(kv => (object)new Dictionary<string, object> {
-                { "key", kv.Key }, { "n", kv.Value.N }, { "good", kv.Value.Good }, { "sent", kv.Value.Sent }, { "got", kv.Value.Got },
+                { "svc", kv.Value.Svc }, { "step", kv.Value.Step }, { "n", kv.Value.N }, { "good", kv.Value.Good }, { "sent", kv.Value.Sent }, { "got", kv.Value.Got },
                 { "rttMs", Math.Round(kv.Value.RttSum / kv.Value.N, 1) }, { "jitterMs", Math.Round(kv.Value.JitterSum / kv.Value.N, 1) } }).ToList();
             return new Dictionary<string, object> {
                 { "cur", cur }, { "whitelist", whitelist }, { "svcCur", svcCur ?? new Dictionary<string, object>() },

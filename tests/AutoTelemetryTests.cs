@@ -40,6 +40,7 @@ namespace BraroLin.Tests
             Assert.Equal(1, ((Dictionary<string, int>)probe["tags"])["timeout"]);
             Assert.Equal(40.0, List(beat, "speeds").Single()["mbps"]);
             var burst = List(beat, "svcProbes").Single();
+            Assert.Equal("leg-u", burst["step"]);
             Assert.Equal(1, burst["good"]);
             Assert.Equal(18, burst["got"]);
             Assert.Equal(50.0, burst["rttMs"]);
