@@ -181,7 +181,7 @@ namespace BraroLin {
         internal static string[] LauncherMirrors() {
             return new[] { Origin };
         }
-        static readonly Regex InstallerName = new Regex(@"^lanvilin_win_[0-9]+(\.[0-9]+)*\.exe\z", RegexOptions.CultureInvariant);
+        internal static readonly Regex InstallerName = new Regex(@"^lanvilin_win_[0-9]+(\.[0-9]+)*\.exe\z", RegexOptions.CultureInvariant);
         static readonly string[] FixedNames = {
             "lanvilin_win_latest.json",
             "lanvilin_win7_latest.json",
