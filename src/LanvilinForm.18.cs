@@ -25,7 +25,7 @@ namespace BraroLin
         {
             EnsureVpnTrafficSampler();
             var samples = new List<object>();
-            long now = UnixNowMs();
+            long now = AutoNow();
             lock (VpnTrafficGate)
             {
                 foreach (var sample in VpnTrafficHistory)

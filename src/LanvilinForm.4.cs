@@ -647,6 +647,7 @@ namespace BraroLin
                 RemoveKillSwitchRules();
                 RestoreKillSwitchAllowRules();
                 RemoveTorrentGuardRules();
+                RemoveDnsGuardRule();
             }
             catch (Exception ex)
             {
