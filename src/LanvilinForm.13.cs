@@ -52,7 +52,7 @@ namespace BraroLin
             return "admin=" + IsAdministrator() + " uac=" + uac + " sessionUser=" + sessionUser;
         }
 
-        private static void EnsureLanvilinUrl(string url)
+        internal static void EnsureLanvilinUrl(string url)
         {
             Uri uri;
             if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || !string.IsNullOrEmpty(uri.UserInfo))

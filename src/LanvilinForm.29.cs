@@ -112,8 +112,13 @@ namespace BraroLin
             }
             if (idempotent)
             {
-                var direct = await RaceCabinetMirrorsGatedAsync(build, source, what, tunnelTimeoutMs);
-                if (direct != null) return direct;
+                // The race throws when every mirror failed; the core paths below still get their turn.
+                try
+                {
+                    var direct = await RaceCabinetMirrorsGatedAsync(build, source, what, tunnelTimeoutMs);
+                    if (direct != null) return direct;
+                }
+                catch (Exception raceFailure) { HostLog("[cabinet] " + DeepErrorMessage(raceFailure)); }
             }
             Exception first = null;
             try { return await FetchCabinetPathsAsync(build, source, what, tunnelTimeoutMs); }

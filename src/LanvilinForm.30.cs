@@ -29,8 +29,9 @@ namespace BraroLin
         /// </summary>
         private async Task<CabinetFetch> FetchCabinetAsync(Func<HttpRequestMessage> build, Uri source, string what, int tunnelTimeoutMs)
         {
-            // Started before any mirror, so the core paths are never delayed by the mirror setup.
-            var main = FetchCabinetPathsAsync(build, source, what, tunnelTimeoutMs);
+            // Started before the mirrors below, so the routed fetch (the remembered mirror, the
+            // mirror race, then the core paths) is never delayed by their setup.
+            var main = FetchCabinetRoutedAsync(build, source, what, tunnelTimeoutMs);
             // A core that answered within the last two minutes gets the whole wait; otherwise it gets a three second head start before the mirrors join in.
             if (DateTime.UtcNow.Ticks - Interlocked.Read(ref cabinetMainAnsweredTicks) < TimeSpan.FromMinutes(2.0).Ticks)
             {

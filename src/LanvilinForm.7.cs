@@ -29,15 +29,8 @@ namespace BraroLin
         /// </summary>
         private async Task<CabinetFetch> RaceCabinetMirrorsAsync(Func<HttpRequestMessage> build, Uri source, string what, int tunnelTimeoutMs)
         {
-            var dead = RegistryOverride(CabinetDeadOverride);
-            var seen = new HashSet<string>();
-            var candidates = new List<string>();
-            foreach (var mirror in CabinetMirrors)
-                if (seen.Add(mirror) && !(dead != null && dead.Equals(mirror, StringComparison.OrdinalIgnoreCase)))
-                    candidates.Add(mirror);
-            foreach (var mirror in RegistryOverrideMirrors(CabinetGoodOverride))
-                if (seen.Add(mirror) && !(dead != null && dead.Equals(mirror, StringComparison.OrdinalIgnoreCase)))
-                    candidates.Add(mirror);
+            var candidates = CabinetMirrorCandidates(CabinetMirrors, RegistryOverrideMirrors(CabinetGoodOverride),
+                RegistryOverride(CabinetDeadOverride));
 
             // Reached when every mirror is a duplicate or the dead one. Failing here means
             // candidates[0] below always exists.
@@ -86,7 +79,7 @@ namespace BraroLin
                     // faults from surfacing as unobserved task exceptions. Null slots (never
                     // started or already cleared) are skipped.
                     ObserveCabinetTask(Task.WhenAll(attempts.Where((task, i) => i != index && task != null).ToArray()));
-                    return fetch;
+                    return FilledCabinetFetch(fetch);
                 }
                 catch (Exception error)
                 {
@@ -119,23 +112,15 @@ namespace BraroLin
         }
 
         /// <summary>
-        /// A fallback attempt waits the stagger delay first, then holds CabinetAsyncGate only for
-        /// the duration of its own fetch. The gate is released in finally even when the fetch
-        /// throws.
+        /// A fallback attempt waits the stagger delay first. It runs inside the race, which already
+        /// holds CabinetAsyncGate, so it does not wait for the gate itself (that wait could never
+        /// end).
         /// </summary>
         private async Task<CabinetFetch> FetchCabinetMirrorStaggered(Func<HttpRequestMessage> build, string mirror)
         {
             await Task.Delay(CabinetMirrorStagger).ConfigureAwait(false);
-            await CabinetAsyncGate.WaitAsync().ConfigureAwait(false);
-            try
-            {
-                var response = await FetchCabinetMirror(build, mirror, null).ConfigureAwait(false);
-                return new CabinetFetch { Mirror = mirror, Response = response };
-            }
-            finally
-            {
-                CabinetAsyncGate.Release();
-            }
+            var response = await FetchCabinetMirror(build, mirror, null).ConfigureAwait(false);
+            return new CabinetFetch { Mirror = mirror, Response = response };
         }
 
         /// <summary>

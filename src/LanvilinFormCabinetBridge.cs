@@ -41,7 +41,7 @@ namespace BraroLin
             if (args.ResourceContext == CoreWebView2WebResourceContext.Document)
             {
                 if (IsRemoteCabinetDesktopBootstrap(uri))
-                    await ServeRemoteCabinetDesktopBootstrap(uri, args);
+                    await ServeDeferred(args, uri, () => ServeRemoteCabinetDesktopBootstrap(uri, args));
                 return;
             }
 
@@ -51,7 +51,15 @@ namespace BraroLin
                 || CabinetMirrorActive()
                 || (IsCabinetApiReadRequest(uri, args.ResourceContext, args.Request.Method)
                     && CabinetDirectListenerUp()))
-                await ServeCabinetResourceDirect(uri, args);
+            {
+                // Fetch and XHR calls keep their method, headers and body on the routed paths;
+                // other resources are plain reads of the current mirror.
+                if (args.ResourceContext == CoreWebView2WebResourceContext.Fetch
+                    || args.ResourceContext == CoreWebView2WebResourceContext.XmlHttpRequest)
+                    await CabinetWebViewResourceRequestedAsync(uri, args);
+                else
+                    await ServeDeferred(args, uri, () => ServeCabinetResourceDirect(uri, args));
+            }
         }
     }
 }
