@@ -67,7 +67,7 @@ namespace BraroLin
             sb.AppendLine("  Порты ядра (mixed/socks/наружу): " + ProxyPort + "/" + SocksPort + "/" + DirectProxyPort + (ProxyPort == DefaultProxyPort ? "" : " — запасные, обычные запрещены Windows"));
             sb.AppendLine("  Порты, зарезервированные Windows (TCP):");
             sb.Append(DescribeExcludedPortRanges());
-            sb.AppendLine("  Определение адреса системой (cabinet.lanvilindata.example): " + TunDiagnostics.DescribeSystemLookup(CabinetRemoteHost, 5000));
+            sb.AppendLine("  Определение адреса системой (" + CabinetRemoteHost + "): " + TunDiagnostics.DescribeSystemLookup(CabinetRemoteHost, 5000));
             sb.AppendLine();
             sb.AppendLine("Состояние ядра:");
             try
@@ -300,10 +300,7 @@ namespace BraroLin
         // Наш адаптер — их перечень нужен диагностике, но за чужой VPN он выдаётся не должен.
         private static bool IsOurAdapter(NetworkInterface adapter)
         {
-            string name = adapter.Name ?? "";
-            return name.Equals(TunDeviceName, StringComparison.OrdinalIgnoreCase)
-                || name.IndexOf("Lanvilin", StringComparison.OrdinalIgnoreCase) >= 0
-                || (adapter.Description ?? "").IndexOf("Lanvilin", StringComparison.OrdinalIgnoreCase) >= 0;
+            return LooksLikeOurTunAdapter(adapter.Name, adapter.Description);
         }
 
         private static bool HasMark(string text, string[] marks)
