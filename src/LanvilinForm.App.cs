@@ -134,8 +134,11 @@ namespace BraroLin {
           CdnKeys keys;
           // Sealing happens per attempt and yields fresh keys, which are the only ones able to
           // open this attempt's response.
+          // Without the relay's key nothing can be sealed; that is a channel failure before sending.
+          string serverKey;
+          if (!CdnServerKeys.TryGetValue(keyId, out serverKey)) throw new CdnFailure("no relay key " + keyId, false);
           string outer = CdnEnvelope.ToBase64Url(CdnEnvelope.Seal(
-            CdnEnvelope.FromBase64Url(CdnServerKeys[keyId]), (byte)keyId, plain, out keys, null, null));
+            CdnEnvelope.FromBase64Url(serverKey), (byte)keyId, plain, out keys, null, null));
           bool sent = false;
           try {
             byte[] response;

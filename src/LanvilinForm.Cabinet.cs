@@ -389,7 +389,7 @@ namespace BraroLin
         /// </summary>
         private HttpClient CabinetCircuitDirect()
         {
-            return CabinetDirectListenerUp() ? CreateProxiedHttpClient(HttpTimeout, DirectProxyPort) : cabinetHttpClient;
+            return CabinetDirectListenerUp() ? CreateProxiedHttpClient((int)HttpTimeout.TotalMilliseconds, DirectProxyPort) : cabinetHttpClient;
         }
 
         /// <summary>
@@ -406,10 +406,10 @@ namespace BraroLin
         /// take over (the cabinet host with the listener up); otherwise it gets the plain timeout,
         /// as the core paths' own tunnel try does.
         /// </summary>
-        private int CabinetTunnelFirstSendTimeout(Uri source, int tunnelTimeoutMs)
+        private TimeSpan CabinetTunnelFirstSendTimeout(Uri source, int tunnelTimeoutMs)
         {
-            return source.Host.Equals(CabinetRemoteHost, StringComparison.OrdinalIgnoreCase) && CabinetDirectListenerUp()
-                ? tunnelTimeoutMs : CabinetPlainTimeoutMs;
+            return TimeSpan.FromMilliseconds(source.Host.Equals(CabinetRemoteHost, StringComparison.OrdinalIgnoreCase)
+                && CabinetDirectListenerUp() ? tunnelTimeoutMs : CabinetPlainTimeoutMs);
         }
 
         /// <summary>
@@ -441,12 +441,12 @@ namespace BraroLin
         /// <summary>
         /// Sends the built request to mirror (moved there when it is not aimed at it yet) over the
         /// tunnel client, or the direct one when there is no tunnel, and reads the whole answer
-        /// within timeoutMs. The connection goes to the first address the request carries, or,
+        /// within timeout. The connection goes to the first address the request carries, or,
         /// with a DNS-over-HTTPS resolver, to the first address it gives for the mirror's name.
         /// Clients other than the shared cabinet client were made for this call and are disposed.
         /// </summary>
         private async Task<HttpResponse> FetchCabinetMirror(Func<HttpRequestMessage> build, string mirror,
-            HttpClient tunnel, HttpClient direct, int timeoutMs, DohResolver doh)
+            HttpClient tunnel, HttpClient direct, TimeSpan timeout, DohResolver doh)
         {
             HttpClient client = tunnel ?? direct ?? cabinetHttpClient;
             try
@@ -459,7 +459,7 @@ namespace BraroLin
                 if ((addresses == null || addresses.Length == 0) && doh != null && !IPAddress.TryParse(name, out literal))
                     addresses = await Task.Run(() => doh.Resolve(name)).ConfigureAwait(false);
                 if (addresses != null && addresses.Length > 0) PinCabinetRequest(request, addresses[0]);
-                using (var cancel = new CancellationTokenSource(timeoutMs))
+                using (var cancel = new CancellationTokenSource(timeout))
                 {
                     HttpResponseMessage response = await client.SendAsync(request, cancel.Token).ConfigureAwait(false);
                     try
