@@ -132,11 +132,11 @@ namespace BraroLin {
           // answer in this same loop take effect on the next endpoint.
           lock (cdnGate) keyId = cdnKid;
           CdnKeys keys;
-          // Sealing happens per attempt and yields fresh keys, which are the only ones able to
-          // open this attempt's response.
           // Without the relay's key nothing can be sealed; that is a channel failure before sending.
           string serverKey;
           if (!CdnServerKeys.TryGetValue(keyId, out serverKey)) throw new CdnFailure("no relay key " + keyId, false);
+          // Sealing happens per attempt and yields fresh keys, which are the only ones able to
+          // open this attempt's response.
           string outer = CdnEnvelope.ToBase64Url(CdnEnvelope.Seal(
             CdnEnvelope.FromBase64Url(serverKey), (byte)keyId, plain, out keys, null, null));
           bool sent = false;
