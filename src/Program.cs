@@ -218,8 +218,9 @@ namespace BraroLin {
             // them.
             ConfigureNetwork();
             // The explicit AppUserModelID groups this process's taskbar button and notifications
-            // under one ID, separate from the executable path.
-            SetCurrentProcessExplicitAppUserModelID("ZenneMex");
+            // under one ID, separate from the executable path. Without shell32 (not Windows) the
+            // process keeps the default grouping.
+            try { SetCurrentProcessExplicitAppUserModelID("ZenneMex"); } catch (DllNotFoundException) { }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             LanvilinForm form = new LanvilinForm();
