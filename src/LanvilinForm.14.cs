@@ -309,7 +309,7 @@ namespace BraroLin
             return fromFile > 0 ? (fromFile + " (из профиля, ядро не ответило)") : "неизвестно";
         }
 
-        private string PatchMihomoProfile(string profile, bool useTun, bool routeOnly)
+        internal string PatchMihomoProfile(string profile, bool useTun, bool routeOnly)
         {
             if (string.IsNullOrWhiteSpace(profile)) return profile;
             // The line ending found in the input is restored on every return so the saved file

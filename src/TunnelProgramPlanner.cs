@@ -14,8 +14,8 @@ namespace BraroLin
         // A limit on how many addresses are pulled into the tunnel.
         internal const Int32 Capacity = 4096;
 
-        private const String LocalRulesStart = "# LANVILIN-LOCAL-RULES-START";
-        private const String LocalRulesEnd = "# LANVILIN-LOCAL-RULES-END";
+        internal const String LocalRulesStart = "# LANVILIN-LOCAL-RULES-START";
+        internal const String LocalRulesEnd = "# LANVILIN-LOCAL-RULES-END";
 
         private readonly HashSet<String> names = new HashSet<String>(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<String> paths = new HashSet<String>(StringComparer.OrdinalIgnoreCase);
