@@ -432,11 +432,11 @@ namespace BraroLin
             return (colon < 0 ? line.TrimEnd(':') : line.Substring(0, colon)).Trim();
         }
 
-        // DNS for the names the rules send DIRECT: with a TUN that keeps wide routes, those names
-        // get real addresses (fake-ip-filter) from the network's own DNS (nameserver-policy to the
-        // direct-nameserver). In route-only mode, where what no rule claims goes DIRECT, it is the
-        // other way round: only the names the rules send to the tunnel get fake addresses
-        // (fake-ip-filter-mode: whitelist), everything else is answered with real ones.
+        // DNS for the names the rules send DIRECT: the core resolves them through the network's
+        // own DNS (nameserver-policy to the direct-nameserver), so they get the answers they would
+        // get without the VPN. In route-only mode, where what no rule claims goes DIRECT, only the
+        // names the rules send to the tunnel get fake addresses (fake-ip-filter-mode: whitelist);
+        // every other name is answered with its real address and can stay off the tunnel.
         internal static string ApplyDirectDnsBypass(string profile, bool routeOnly)
         {
             int header, body, end;
@@ -448,17 +448,6 @@ namespace BraroLin
             {
                 profile = SetSectionKey(profile, "dns", "fake-ip-filter-mode", "whitelist", null);
                 profile = SetSectionKey(profile, "dns", "fake-ip-filter", null, Quoted(tunnel));
-            }
-            else if (direct.Count > 0)
-            {
-                List<string> mode = SectionKeyItems(profile, "dns", "fake-ip-filter-mode");
-                // A profile that already whitelists keeps its own list.
-                if (mode == null || mode.Count == 0 || !mode[0].Equals("whitelist", StringComparison.OrdinalIgnoreCase))
-                {
-                    List<string> filter = SectionKeyItems(profile, "dns", "fake-ip-filter") ?? new List<string>();
-                    foreach (string entry in direct) if (!filter.Contains(entry)) filter.Add(entry);
-                    profile = SetSectionKey(profile, "dns", "fake-ip-filter", null, Quoted(filter));
-                }
             }
             List<string> servers = SectionKeyItems(profile, "dns", "direct-nameserver");
             if (servers != null && direct.Count > 0) profile = AppendDirectNameserverPolicy(profile, direct, servers);
@@ -507,9 +496,9 @@ namespace BraroLin
             return SetSectionKey(profile, "tun", "route-address", null, items);
         }
 
-        // Every name the rules decide on, as fake-ip-filter entries ("x" for DOMAIN, "+.x" for
-        // DOMAIN-SUFFIX, "geosite:x"), by the first rule that names it: DIRECT ones to direct, the
-        // rest (REJECT aside) to tunnel, including the names inside AND/OR rules.
+        // Every name the rules decide on, as fake-ip-filter and nameserver-policy write it ("x" for
+        // DOMAIN, "+.x" for DOMAIN-SUFFIX, "geosite:x"), by the first rule that names it: DIRECT
+        // ones to direct, the rest (REJECT aside) to tunnel, with the names inside AND/OR rules.
         private static void CollectRuleDomains(string profile, List<string> tunnel, List<string> direct)
         {
             int header, body, end;
