@@ -52,7 +52,7 @@ namespace BraroLin
             return "admin=" + IsAdministrator() + " uac=" + uac + " sessionUser=" + sessionUser;
         }
 
-        private static void EnsureLanvilinUrl(string url)
+        internal static void EnsureLanvilinUrl(string url)
         {
             Uri uri;
             if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || !string.IsNullOrEmpty(uri.UserInfo))
@@ -202,6 +202,8 @@ namespace BraroLin
         {
             // The flag is cleared in finally so a throwing start never leaves it set.
             coreStartInProgress = true;
+            // Kept for the watchdog, which starts the same payload again after a core failure.
+            lastCorePayload = payload;
             try { return StartMihomoWithGeoRepair(payload, intent); }
             finally { coreStartInProgress = false; }
         }
