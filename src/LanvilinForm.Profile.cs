@@ -434,31 +434,22 @@ namespace BraroLin
 
         // DNS for the names the rules send DIRECT: the core resolves them through the network's
         // own DNS (nameserver-policy to the direct-nameserver), so they get the answers they would
-        // get without the VPN. In route-only mode, where what no rule claims goes DIRECT, only the
-        // names the rules send to the tunnel get fake addresses (fake-ip-filter-mode: whitelist);
-        // every other name is answered with its real address and can stay off the tunnel.
+        // get without the VPN; every other name keeps the profile's nameservers. Full TUN and
+        // route-only with wide routes are treated alike.
         internal static string ApplyDirectDnsBypass(string profile, bool routeOnly)
         {
             int header, body, end;
             if (!FindSection(profile, "dns", out header, out body, out end)) throw new InvalidOperationException("the profile has no dns section");
-            var tunnel = new List<string>();
-            var direct = new List<string>();
-            CollectRuleDomains(profile, tunnel, direct);
-            if (routeOnly)
-            {
-                profile = SetSectionKey(profile, "dns", "fake-ip-filter-mode", "whitelist", null);
-                profile = SetSectionKey(profile, "dns", "fake-ip-filter", null, Quoted(tunnel));
-            }
+            List<string> names = DirectRuleNames(profile);
             List<string> servers = SectionKeyItems(profile, "dns", "direct-nameserver");
-            if (servers != null && direct.Count > 0) profile = AppendDirectNameserverPolicy(profile, direct, servers);
-            return profile;
+            return servers == null || names.Count == 0 ? profile : AppendDirectNameserverPolicy(profile, names, servers);
         }
 
-        // Split tunnel (route-only TUN without a program bound to the tunnel): names as
-        // ApplyDirectDnsBypass has them in route-only mode, and the adapter takes routes only for
-        // the fake range, the address ranges the rules send to the tunnel, and the network's DNS
-        // servers (between the route-server markers) so the system resolver still reaches the
-        // core. Everything else stays on the machine's own path.
+        // Split tunnel (route-only TUN without a program bound to the tunnel): the adapter takes
+        // routes only for the fake range (every name the core answers), the address ranges the
+        // rules send to the tunnel, and the network's DNS servers (between the route-server
+        // markers) so the system resolver still reaches the core; direct names resolve as
+        // ApplyDirectDnsBypass has them. Everything else stays on the machine's own path.
         internal static string ApplySplitTunnel(string profile)
         {
             int header, body, end;
@@ -496,35 +487,25 @@ namespace BraroLin
             return SetSectionKey(profile, "tun", "route-address", null, items);
         }
 
-        // Every name the rules decide on, as fake-ip-filter and nameserver-policy write it ("x" for
-        // DOMAIN, "+.x" for DOMAIN-SUFFIX, "geosite:x"), by the first rule that names it: DIRECT
-        // ones to direct, the rest (REJECT aside) to tunnel, with the names inside AND/OR rules.
-        private static void CollectRuleDomains(string profile, List<string> tunnel, List<string> direct)
+        // The names the rules send DIRECT, as nameserver-policy writes them ("x" for DOMAIN, "+.x"
+        // for DOMAIN-SUFFIX, "geosite:x"); a name an earlier rule sends elsewhere is not one.
+        private static List<string> DirectRuleNames(string profile)
         {
+            var direct = new List<string>();
             int header, body, end;
-            if (!FindSection(profile, "rules", out header, out body, out end)) return;
+            if (!FindSection(profile, "rules", out header, out body, out end)) return direct;
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             for (int pos = body; pos < end; pos = NextLine(profile, pos))
             {
                 string line = LineAt(profile, pos);
                 string type, condition, tail;
                 if (RuleText(line) == null || !SplitRule(line, out type, out condition, out tail)) continue;
-                string target = RuleTarget(line);
-                if (target.Length == 0 || target.StartsWith("REJECT", StringComparison.OrdinalIgnoreCase)) continue;
-                bool isDirect = IsDirectTarget(target);
-                var names = new List<string>();
-                if (type == "DOMAIN" || type == "DOMAIN-SUFFIX" || type == "GEOSITE") names.Add(DomainEntry(type, condition));
-                else if (!isDirect && (type == "AND" || type == "OR"))
-                    foreach (Match m in Regex.Matches(condition, "\\(\\s*(DOMAIN|DOMAIN-SUFFIX|GEOSITE)\\s*,\\s*([^,()]+?)\\s*\\)", RegexOptions.IgnoreCase))
-                        names.Add(DomainEntry(m.Groups[1].Value.ToUpperInvariant(), m.Groups[2].Value));
-                foreach (string name in names) if (seen.Add(name)) (isDirect ? direct : tunnel).Add(name);
+                if (type != "DOMAIN" && type != "DOMAIN-SUFFIX" && type != "GEOSITE") continue;
+                string value = Unquote(condition);
+                string name = type == "DOMAIN" ? value : type == "DOMAIN-SUFFIX" ? "+." + value : "geosite:" + value;
+                if (seen.Add(name) && IsDirectTarget(RuleTarget(line))) direct.Add(name);
             }
-        }
-
-        private static string DomainEntry(string type, string value)
-        {
-            string v = Unquote(value);
-            return type == "DOMAIN" ? v : type == "DOMAIN-SUFFIX" ? "+." + v : "geosite:" + v;
+            return direct;
         }
 
         // ----- rules -----

@@ -128,14 +128,12 @@ namespace BraroLin.Tests
         public void SplitTunnelNarrowsRoutesToTheFakeRangeAndWhatTheRulesSendToTheTunnel()
         {
             string text = NewForm().PatchMihomoProfile(Profile, true, true);
-            string tun = Section(text, "tun");
-            Assert.Matches("(?m)^  route-address:\n  - '28\\.0\\.0\\.0/16'\n", tun);
-            Assert.Contains("  - '203.0.113.0/24'\n", tun);
-            string dns = Section(text, "dns");
-            Assert.Contains("  fake-ip-filter-mode: whitelist\n", dns);
-            string filter = Regex.Match(dns, "(?m)^  fake-ip-filter:\n(?:  - .*\n)*").Value;
-            Assert.Contains("- '+.openai.com'", filter);
-            Assert.DoesNotContain("'+.ru'", filter);
+            string routes = Regex.Match(Section(text, "tun"), "(?m)^  route-address:\n(?:(?:  - |#).*\n)*").Value;
+            Assert.StartsWith("  route-address:\n  - '28.0.0.0/16'\n", routes);
+            Assert.Contains("  - '203.0.113.0/24'\n", routes);
+            // DIRECT ranges (the local network) stay off the adapter.
+            Assert.DoesNotContain("10.0.0.0/8", routes);
+            Assert.DoesNotContain("192.168.0.0/16", routes);
         }
 
         [Theory]
