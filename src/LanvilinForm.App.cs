@@ -554,7 +554,7 @@ namespace BraroLin {
                                                         ShowStartupStatus("Загружаю компонент Microsoft Edge WebView2… " + args.ProgressPercentage + "%");
                                                       }
 
-                                                    private void ReleaseStartupGuards() {
+                                                    internal void ReleaseStartupGuards() {
                                                       try {
                                                         bool holdAdopted = false;
                                                         try {

@@ -29,6 +29,9 @@ namespace BraroLin.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(DataRoot, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(DataRoot, "data"));
             Form = new LanvilinForm();
+            // The window's load releases the startup guards on its own thread, and a connect waits
+            // for that; the window is not shown here (its WebView2 failure path would take over).
+            Form.ReleaseStartupGuards();
         }
 
         /// <summary>
@@ -55,6 +58,7 @@ namespace BraroLin.Tests
         {
             try { Send("stop_mihomo"); } catch { }
             Form.Dispose();
+            try { Directory.Delete(DataRoot, true); } catch { }
         }
     }
 }
