@@ -154,5 +154,15 @@ namespace BraroLin {
                 LanvilinForm.HostLog("[webview2] focus not moved into the browser: " + error.Message);
             }
         }
+
+        // Where the Windows painting calls the control makes on WM_PAINT do not exist (not
+        // Windows), the default window procedure handles the message instead.
+        protected override void WndProc(ref Message m) {
+            try {
+                base.WndProc(ref m);
+            } catch (EntryPointNotFoundException) {
+                DefWndProc(ref m);
+            }
+        }
     }
 }
