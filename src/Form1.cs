@@ -70,6 +70,12 @@ namespace BraroLin {
 
         // проверка подписи и разбор тела
         internal static HostsFile FromSigned(Dictionary<string, object> outer, int minSeq, long nowUnix) {
+            return FromSigned(outer, minSeq, nowUnix, Convert.FromBase64String(PublicKeyB64));
+        }
+
+        // The key is a parameter only so that tests can sign with their own: the private half of
+        // PublicKeyB64 is held by the maker alone.
+        internal static HostsFile FromSigned(Dictionary<string, object> outer, int minSeq, long nowUnix, byte[] publicKey) {
             try {
                 object payloadObj, sigObj;
                 if (outer == null || !outer.TryGetValue("payload", out payloadObj)
@@ -77,7 +83,7 @@ namespace BraroLin {
                 byte[] payload = Convert.FromBase64String(Convert.ToString(payloadObj));
                 byte[] sig = Convert.FromBase64String(Convert.ToString(sigObj));
                 // The payload is verified as raw bytes before anything in it is parsed.
-                if (!Ed25519Verify.Verify(Convert.FromBase64String(PublicKeyB64), payload, sig)) return null;
+                if (!Ed25519Verify.Verify(publicKey, payload, sig)) return null;
                 var serializer = new JavaScriptSerializer();
                 var body = serializer.DeserializeObject(Encoding.UTF8.GetString(payload)) as Dictionary<string, object>;
                 // Only format version 1 is accepted. A missing or non-numeric field reads as 0.
