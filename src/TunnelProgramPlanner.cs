@@ -60,8 +60,7 @@ namespace BraroLin
                 }
 
                 String[] fields = line.Substring(2).Split(',');
-                // The target is taken from the last field, unlike the bypass planner, which reads
-                // the third.
+                // The target is the third field; options such as no-resolve may follow it.
                 if (fields.Length < 3)
                 {
                     continue;
@@ -69,7 +68,7 @@ namespace BraroLin
 
                 String type = fields[0].Trim().ToUpperInvariant();
                 String value = fields[1].Trim();
-                String target = Target(fields[fields.Length - 1]);
+                String target = Target(fields[2]);
                 if (value.Length == 0) continue;
 
                 Boolean direct = IsDirect(target);
