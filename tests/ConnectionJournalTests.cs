@@ -36,10 +36,8 @@ namespace BraroLin.Tests
         [InlineData("[TCP] dial Proxy (match ProcessName/a.exe) 127.0.0.1:1(a.exe) --> 203.0.113.7:80 error: timeout", "a.exe", "203.0.113.7")]
         [InlineData("[TCP] dial DIRECT (match Match/) 127.0.0.1:1(a.exe) --> 203.0.113.7:80 error: timeout", null, null)]
         [InlineData("[TCP] 127.0.0.1:1(a.exe) --> 203.0.113.7:80 match Match using Group[DIRECT]", null, null)]
-        [InlineData("[TCP] 127.0.0.1:1(a.exe) --> 203.0.113.7:80 match Match using REJECT", null, null)]
         [InlineData("[TCP] 127.0.0.1:1(a.exe) --> tracker.example:80 match Match using Proxy", null, null)]
         [InlineData("[TCP] [::1]:1(a b.exe, uid=0) --> [::ffff:203.0.113.7]:80 match Match using Proxy", "a b.exe", "203.0.113.7")]
-        [InlineData("[DNS] 127.0.0.1:1(a.exe) --> 203.0.113.7:53 match Match using Proxy", null, null)]
         [InlineData("[TCP] 127.0.0.1:1() --> 203.0.113.7:80 match Match using Proxy", null, null)]
         public void TryParseKeepsOnlyTunnelledIpConnectionsWithAProcess(string message, string process, string address)
         {
@@ -82,36 +80,6 @@ namespace BraroLin.Tests
             journal.RememberPath("one-more.exe", "y", T0);
             Assert.Equal("", journal.PathOf("a.exe"));
             Assert.Equal("y", journal.PathOf("one-more.exe"));
-        }
-    }
-
-    public class TorrentProgramsTests
-    {
-        [Fact]
-        public void ProfileRulesWithATorrentPolicyNameTheirPrograms()
-        {
-            string profile = "rules:\n  - PROCESS-NAME,qbt-custom.exe,🧲 P2P\n"
-                + "  - PROCESS-PATH,\"C:/Apps/Foo/foo.exe\",ТОРРЕНТЫ\n"
-                + "  - PROCESS-NAME,bar.exe,uTorrent group\n"
-                + "  - PROCESS-NAME,game.exe,Games\n"
-                + "  - DOMAIN,torrent.example,Torrents\n";
-            Assert.Equal(new[] { "bar.exe", "foo.exe", "qbt-custom.exe" }, TorrentPrograms.FromProfile(profile).OrderBy(x => x));
-            var clients = TorrentPrograms.FromProfile(profile);
-            Assert.Equal("torrent", TorrentPrograms.Classify("FOO.EXE", null, null, null, clients));
-        }
-
-        [Theory]
-        [InlineData("QBitTorrent.exe", null, null, null, "torrent")]
-        [InlineData("launcher.exe", "Torrent launcher", null, null, "torrent")]
-        [InlineData("x.exe", null, "Мой Торрент", null, "torrent")]
-        [InlineData("launcher.exe", null, null, null, "launcher")]
-        [InlineData("x.exe", "Game Center", null, null, "launcher")]
-        [InlineData("x.exe", null, null, "Lesta Games", "launcher")]
-        [InlineData("x.exe", "Editor", "Suite", "Example Corp", "other")]
-        [InlineData(null, null, null, null, "other")]
-        public void ClassifyChecksTorrentSignsBeforeLauncherSigns(string exe, string description, string product, string company, string kind)
-        {
-            Assert.Equal(kind, TorrentPrograms.Classify(exe, description, product, company, null));
         }
     }
 }

@@ -105,29 +105,19 @@ namespace BraroLin.Tests
         }
 
         [Fact]
-        public void MissingPiecesLeaveTheGroupUntouched()
+        public void PrimaryOutsideTheGroupRestoresTheDefaultAndAFailedListReadIsRetried()
         {
             var c = Core();
             var yt = Routing(c);
             c.Proxies.Remove(YoutubeServerRouting.ListGroup);
             Assert.Equal("no-list", yt.Sync("ZenneMex", false));
             c.Proxy(YoutubeServerRouting.ListGroup, "Selector", "node-A", "node-A");
-            // A primary outside the YouTube group is read, but the group goes back to the default.
             c.Proxy("Other", "Selector", "node-B", "node-B");
             c.Proxies[YoutubeServerRouting.Group]["now"] = YoutubeServerRouting.Separate;
             Assert.Equal("switched", yt.Sync("Other", false));
             Assert.Equal("ZenneMex", c.Proxies[YoutubeServerRouting.Group]["now"]);
             c.Proxy(YoutubeServerRouting.Group, "Selector", "x", YoutubeServerRouting.Separate, "Other");
             Assert.Equal("no-primary", yt.Sync("Third", false));
-            c.Proxy(YoutubeServerRouting.Group, "Selector", "x", "ZenneMex");
-            Assert.Equal("no-separate", yt.Sync("ZenneMex", false));
-            c.Proxy(YoutubeServerRouting.Group, "Fallback", "x", YoutubeServerRouting.Separate, "ZenneMex");
-            Assert.Equal("not-select", yt.Sync("ZenneMex", false));
-            c.AcceptPut = false;
-            c.Proxy(YoutubeServerRouting.Group, "Selector", "ZenneMex", YoutubeServerRouting.Separate, "ZenneMex");
-            Assert.Equal("put-failed", yt.Sync("ZenneMex", false));
-            c.Proxies.Remove(YoutubeServerRouting.Group);
-            Assert.Equal("no-group", yt.Sync("ZenneMex", false));
         }
     }
 

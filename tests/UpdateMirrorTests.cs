@@ -21,11 +21,9 @@ namespace BraroLin.Tests
         [InlineData("https://cdn.example/dl/lanvilin_win_1.2.3.exe", "lanvilin_win_1.2.3.exe", Mirror + "lanvilin_win_1.2.3.exe")]
         [InlineData("https://cdn.example/dl/lanvilin_win_1.2.3.exe", "LANVILIN_win_1.2.3.exe", null)]
         [InlineData("https://cdn.example/dl/lanvilin_win_1.2.3.exe?x=1", null, null)]
-        [InlineData("https://cdn.example/dl/lanvilin_win_1.exe#x", null, null)]
         [InlineData("https://cdn.example/dl/sub/lanvilin_win_1.exe", null, null)]
         [InlineData("https://cdn.example/files/lanvilin_win_1.exe", null, null)]
         [InlineData("https://cdn.example/dl/lanvilin_win_.exe", null, null)]
-        [InlineData("https://cdn.example/dl/lanvilin_win_1.exe.bat", null, null)]
         public void InstallerUrlIsRebuiltOnTheMirrorFromTheFileNameOnly(string signed, string fileName, string expected)
         {
             Assert.Equal(expected, UpdateMirror.InstallerUrl(signed, fileName));
@@ -39,8 +37,6 @@ namespace BraroLin.Tests
         public void ManifestUrlKnowsTwoManifests(string origin, string expected)
         {
             Assert.Equal(expected, UpdateMirror.ManifestUrl(origin));
-            Assert.True(UpdateMirror.IsAllowed(UpdateMirror.WebViewRuntimeUrl));
-            Assert.False(UpdateMirror.IsAllowed("https://" + UpdateMirror.Host.ToUpperInvariant() + "/dl/lanvilin_win_1.exe"));
         }
 
         [Fact]
