@@ -17,6 +17,10 @@ namespace BraroLin {
         private const uint LabelSecurityInformation = 0x00000010;
         private const int SeKernelObject = 6;  // SE_KERNEL_OBJECT
         internal static bool StartInTray;
+        /// <summary>Set when this copy was restarted into the tray (the restart-in-tray marker).</summary>
+        internal static bool IsBackgroundRestart;
+        /// <summary>When set, the first backend start asks for elevation; the form clears it.</summary>
+        internal static bool PromptAdminOnLaunch;
         private const string QuitEventName = @"Local\ZenneMex.Quit";
         private static Mutex singleInstanceMutex;
         private static EventWaitHandle showWindowEvent;
@@ -177,7 +181,7 @@ namespace BraroLin {
             // A pending restart-in-tray marker is consumed only on normal launches. Release-mode
             // runs leave it in place for the real restart.
             if (!releaseGuards && !releaseOrphanedGuards && !releaseOrphanedProxy && ConsumeRestartInTray())
-                StartInTray = true;
+                StartInTray = IsBackgroundRestart = true;
 
             // The release modes return before the single-instance claim. They run alongside a live
             // copy, and the orphaned variants receive the mutex name to check whether an owner
@@ -214,8 +218,9 @@ namespace BraroLin {
             // them.
             ConfigureNetwork();
             // The explicit AppUserModelID groups this process's taskbar button and notifications
-            // under one ID, separate from the executable path.
-            SetCurrentProcessExplicitAppUserModelID("ZenneMex");
+            // under one ID, separate from the executable path. Without shell32 (not Windows) the
+            // process keeps the default grouping.
+            try { SetCurrentProcessExplicitAppUserModelID("ZenneMex"); } catch (DllNotFoundException) { }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             LanvilinForm form = new LanvilinForm();
