@@ -41,15 +41,22 @@ namespace BraroLin.Launcher
             }
         }
 
-        /// <summary>Waits up to 60 s for the old copy, then starts the program; it waits for the pid too if it is still there.</summary>
+        /// <summary>
+        /// Waits up to 60 s for the old copy to go (polled: the process is not this one's child),
+        /// then starts the program; it waits for the pid too if it is still there.
+        /// </summary>
         private static int Restart(int pid)
         {
-            try
+            for (Stopwatch clock = Stopwatch.StartNew(); ; Thread.Sleep(250))
             {
-                using (Process previous = Process.GetProcessById(pid))
-                    if (!previous.WaitForExit(60000)) Log("restart: " + pid + " still running after 60 s");
+                try { using (Process.GetProcessById(pid)) { } }
+                catch (ArgumentException) { break; }
+                if (clock.ElapsedMilliseconds > 60000)
+                {
+                    Log("restart: " + pid + " still running after 60 s");
+                    break;
+                }
             }
-            catch (ArgumentException) { }
             Log("restart: " + pid + " ended, starting ZenneMex");
             using (Process.Start(new ProcessStartInfo(Path.Combine(Root, "ZenneMex.exe"), "--after-pid " + pid) { UseShellExecute = false, WorkingDirectory = Root })) { }
             return 0;
