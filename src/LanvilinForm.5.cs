@@ -62,7 +62,9 @@ namespace BraroLin
             sb.Append(DescribeNetworkState(coreAlive));
             sb.AppendLine("  Адаптер VPN, код проблемы устройства при неудаче: " + (tunDeviceProblemNote == "" ? "не было" : tunDeviceProblemNote));
             sb.AppendLine("  " + TunDiagnostics.DescribeNetSetupService());
-            sb.AppendLine("  События Windows по адаптеру (400 поставлен, 410 запущен): " + TunDiagnostics.DescribeWintunPnpEvents(8));
+            // Where System.Core has no event log reader the type fails to load before the method's own
+            // catch runs, so the line is read as a value that may fail.
+            sb.AppendLine("  События Windows по адаптеру (400 поставлен, 410 запущен): " + SafeReportValue(() => TunDiagnostics.DescribeWintunPnpEvents(8)));
             sb.AppendLine("  Файл hosts: " + TunDiagnostics.DescribeHostsFile());
             sb.AppendLine("  Порты ядра (mixed/socks/наружу): " + ProxyPort + "/" + SocksPort + "/" + DirectProxyPort + (ProxyPort == DefaultProxyPort ? "" : " — запасные, обычные запрещены Windows"));
             sb.AppendLine("  Порты, зарезервированные Windows (TCP):");

@@ -657,9 +657,9 @@ namespace BraroLin
             // GetFullPath resolves ".." segments before the prefix check, so a path that climbs
             // out of the folder is rejected.
             string full = Path.GetFullPath(path);
-            // The trailing backslash on the root keeps a sibling folder whose name merely starts
+            // The trailing separator on the root keeps a sibling folder whose name merely starts
             // with the same text from matching.
-            string root = appData.TrimEnd('\\') + "\\";
+            string root = appData.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!full.Equals(appData, StringComparison.OrdinalIgnoreCase) && !full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException("Only Lanvilin app folder can be opened");
