@@ -182,8 +182,8 @@ namespace BraroLin.Tests
             }
         }
 
-        // Mono here finds no program to open a link or folder with, so an allowed one ends in the shell's own
-        // error rather than the refusal.
+        // Mono here finds no program to open a link or folder with, so an allowed one ends in the
+        // shell's own error rather than the refusal.
         [Theory]
         [InlineData("https://127.0.0.1/t.me/", true)]
         [InlineData("javascript:alert(1)", true)]
