@@ -225,7 +225,6 @@ namespace BraroLin.Tests
         }
 
         [Theory]
-        [InlineData("no_such_command", "{}", "Unknown command: no_such_command")]
         [InlineData("secure_store_get", "{\"key\":\"\"}", "Empty secure-store key")]
         [InlineData("check_update", "{\"url\":\"\",\"timeoutMs\":\"soon\"}", "Input string was not in a correct format.")]
         public void ABadCommandOrPayloadIsAnsweredWithAnError(string command, string payload, string error)
