@@ -1,6 +1,6 @@
 // Part of the core STAND-IN (see Program.cs): reads the subset of the core's YAML profile that
-// the stand-in serves — top-level scalars, the tun block, proxies, proxy-groups and rules, in
-// block or flow style.
+// the stand-in serves — top-level scalars, the tun block, proxies, proxy-groups, listeners and
+// rules, in block or flow style.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,6 +27,7 @@ namespace CoreStandIn
         internal Dictionary<string, object> Tun = new Dictionary<string, object>(StringComparer.Ordinal);
         internal List<Entry> Proxies = new List<Entry>();
         internal List<Entry> Groups = new List<Entry>();
+        internal List<Entry> Listeners = new List<Entry>();
         internal List<string> Rules = new List<string>();
 
         internal string Get(string key, string fallback)
@@ -56,6 +57,7 @@ namespace CoreStandIn
                 else if (key == "tun") profile.Tun = Block(body);
                 else if (key == "proxies") profile.Proxies = Items(body).Select(ToEntry).ToList();
                 else if (key == "proxy-groups") profile.Groups = Items(body).Select(ToEntry).ToList();
+                else if (key == "listeners") profile.Listeners = Items(body).Select(ToEntry).ToList();
                 else if (key == "rules") profile.Rules = Items(body).Select(item => item as string).Where(r => !string.IsNullOrEmpty(r)).ToList();
             }
             var names = new HashSet<string>(profile.Proxies.Select(p => p.Name).Concat(profile.Groups.Select(g => g.Name)).Concat(new[] { "DIRECT", "REJECT", "GLOBAL" }));
