@@ -145,6 +145,7 @@ namespace BraroLin {
           MinimumSize = pinned;
           MaximumSize = pinned;
           webView.Dock = DockStyle.Fill;
+          ClearSnapshotOverlay(true);
           SyncWebViewRasterization();
         });
         return new Dictionary<string, object> { { "ok", true }, { "duration", 240 } };
