@@ -363,7 +363,7 @@ namespace BraroLin
                 patched = EnsureAutoProbe(patched);
             // Requires a top-level "rules:" with a line break right after it; "rules: []" leaves
             // all rules untouched.
-            if (patched.Contains("rules:" + "\n"))
+            if (Regex.IsMatch(patched, "(?m)^rules:\n"))
             {
                 // Removed outside route-only and reinserted later above GEOIP, so it is never
                 // duplicated.
@@ -444,7 +444,7 @@ namespace BraroLin
                     // they win over everything but the guards.
                     combined.AddRange(CollectUserOverrides(patched, directBlock));
                     combined.AddRange(directBlock);
-                    patched = patched.Replace("rules:" + "\n", "rules:" + "\n" + BuiltinRulesStart + "\n" + string.Join("\n", combined.ToArray()) + "\n" + BuiltinRulesEnd + "\n");
+                    patched = new Regex("(?m)^rules:\n").Replace(patched, m => "rules:" + "\n" + BuiltinRulesStart + "\n" + string.Join("\n", combined.ToArray()) + "\n" + BuiltinRulesEnd + "\n", 1);
                 }
                 if (!routeOnly) patched = InsertRuleAboveGeoip(patched, "- IP-CIDR,28.0.0.0/16,ZenneMex,no-resolve");
             }

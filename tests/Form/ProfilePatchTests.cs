@@ -97,6 +97,16 @@ namespace BraroLin.Tests
         }
 
         [Fact]
+        public void BuiltInRulesGoOnlyUnderTheTopLevelRules()
+        {
+            string profile = Profile.Replace("rules:\n- DOMAIN-SUFFIX,ru,", "sub-rules:\n  inner:\n  - MATCH,DIRECT\nrules:\n- DOMAIN-SUFFIX,ru,");
+            string text = NewForm().PatchMihomoProfile(profile, false, false);
+            Assert.Contains("sub-rules:\n  inner:\n  - MATCH,DIRECT\nrules:\n", text);
+            Assert.Single(Regex.Matches(text, "# LANVILIN-BUILTIN-RULES-START"));
+            Assert.Equal("- DOMAIN,localhost,DIRECT", Rules(text)[1]);
+        }
+
+        [Fact]
         public void TunModeTurnsTheAdapterOnWithOurFakeRangeAndWideRoutes()
         {
             string text = NewForm().PatchMihomoProfile(Profile, true, false);
