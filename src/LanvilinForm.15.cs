@@ -370,7 +370,7 @@ namespace BraroLin {
             string autoGroup = FindWatchdogAutoGroup(proxies, primary);
             if (string.IsNullOrWhiteSpace(autoGroup)) return changed;
             string before = FindWatchdogLeaf(proxies, primary);
-            string url = "http://127.0.0.1:19090/group/" + System.Uri.EscapeDataString(autoGroup) + "/delay?url=" + System.Uri.EscapeDataString("https://www.gstatic.com/generate_204") + "&timeout=5000";
+            string url = "http://127.0.0.1:" + ControllerPort + "/group/" + System.Uri.EscapeDataString(autoGroup) + "/delay?url=" + System.Uri.EscapeDataString("https://www.gstatic.com/generate_204") + "&timeout=5000";
             string delayResponse = ReadControllerJson(url, 6500);
             HostLog("[watchdog] auto group remeasure " + (!string.IsNullOrEmpty(delayResponse) ? "complete" : "failed"));
             if (string.IsNullOrEmpty(delayResponse) || string.IsNullOrEmpty(before)) return changed;
