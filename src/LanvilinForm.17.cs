@@ -34,7 +34,7 @@ namespace BraroLin
                     List<string> routed;
                     // The key list is copied under the lock so the slow route deletions run
                     // without holding it.
-                    lock (outsideTunnelNativeLock) { routed = new List<string>(programBypass.Keys); }
+                    lock (outsideTunnelNativeLock) { routed = new List<string>(programBypass.Keys); programBypass.Clear(); }
                     if (routed.Count > 0) RemoveProgramBypassRoutes(routed, "anonymous mode");
                     programBypassActive = false;
                     // reset once per anon session, not on every sweep while in it
