@@ -195,6 +195,8 @@ namespace BraroLin
                 CoreWebView2Environment environment =
                     await CoreWebView2Environment.CreateAsync(null, userData, options)
                                                  .ConfigureAwait(true);
+                if (!ReferenceEquals(initializingView, webView))
+                    return;
                 webViewEnvironment = environment;
                 WebViewBrowserRecovery.Session recovery = browserRecovery.Track(environment);
                 await webView.EnsureCoreWebView2Async(environment).ConfigureAwait(true);
