@@ -141,6 +141,7 @@ namespace BraroLin {
 
         // Network changes, DNS recovery and power state.
         string networkSnapshot = "";
+        bool networkSnapshotTaken;
         string networkSnapshotDiff = "";
         DateTime lastDnsRecoveryFlushUtc = DateTime.MinValue;
         static bool resolverCacheDirty;

@@ -192,8 +192,9 @@ namespace BraroLin {
             if (!forced) {
                 // The first tick after start only records a baseline. With nothing to compare
                 // against, a non-forced tick cannot tell a real change.
-                if (networkSnapshot.Length == 0) {
+                if (!networkSnapshotTaken) {
                     networkSnapshot = current;
+                    networkSnapshotTaken = true;
                     return;
                 }
                 if (current != networkSnapshot) {
@@ -207,6 +208,7 @@ namespace BraroLin {
                 if (!dnsRecoveryPending) return;
             } else {
                 networkSnapshot = current;
+                networkSnapshotTaken = true;
             }
             // Flushes are at most one per 10 seconds. A tick that comes too early keeps its
             // pending state and restarts the 3 s timer, so the flush is put off rather than
