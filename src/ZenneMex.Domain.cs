@@ -38,6 +38,9 @@ namespace BraroLin {
             Func<AutoProbe> noVerdict = () => answered != null
                 ? new AutoProbe { Answered = true, AllFast = true, Rtt = answered.Rtt }
                 : new AutoProbe();
+            if (list.Count == 0) {
+                return noVerdict();
+            }
             launchNext();
             while (true) {
                 var seenNow = started;

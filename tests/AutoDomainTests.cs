@@ -25,6 +25,7 @@ namespace BraroLin.Tests
             AutoProbe none = AutoConfirm.Run(probe, new[] { "a" }, 50, 3000);
             Assert.Equal(new object[] { false, true, true, 120 }, new object[] { none.Ok, none.Answered, none.AllFast, none.Rtt });
             Assert.False(AutoConfirm.Run((u, t) => { throw new IOException(); }, new[] { "a" }, 50, 3000).Answered);
+            Assert.False(AutoConfirm.Run(probe, new string[0], 50, 3000).Answered);
         }
 
         [Fact]
