@@ -505,7 +505,7 @@ namespace BraroLin
                     ApplyStartSelections(payload);
                     AutoOnCoreStarted();
                     // In TUN the node-delay query gets what remains of the verification budget.
-                    bool usable = WaitForTunnelReady(tun ? RemainingBudget(verifyClock, CabinetPlainTimeoutMs, CoreDetailMaxLines) : CabinetTunnelTimeoutMs);
+                    bool usable = WaitForTunnelReady(tun ? RemainingBudget(verifyClock, CabinetPlainTimeoutMs, CoreCheckTimeoutMs) : CabinetTunnelTimeoutMs);
                     // This fallback reloads the unpatched raw profile through the controller so
                     // the running core switches to wide capture without a restart.
                     if (tunnelSweep && !SplitTunnelDnsWorks())
@@ -587,7 +587,7 @@ namespace BraroLin
                             && (!dataVerified || dataIssueBefore || nicProblemBefore);
                         if (tun && string.Equals(tunStackThisStart, "mixed", StringComparison.OrdinalIgnoreCase) && !selfTest)
                             HostLog("[tun] data path confirmed — system stack self-test skipped");
-                        if (selfTest && !ProbeTunTcp(CoreDetailMaxLines))
+                        if (selfTest && !ProbeTunTcp(CoreCheckTimeoutMs))
                         {
                             HostLog("[tun] TCP self-test failed — system-stack through the adapter is dead");
                             mihomoShouldRun = false;

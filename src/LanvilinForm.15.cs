@@ -206,8 +206,8 @@ namespace BraroLin {
                 req.Proxy = null;
                 req.KeepAlive = false;
                 req.Headers[System.Net.HttpRequestHeader.Authorization] = "Bearer " + MihomoControllerSecret;
-                req.Timeout = CoreDetailMaxLines;
-                req.ReadWriteTimeout = CoreDetailMaxLines;
+                req.Timeout = CoreCheckTimeoutMs;
+                req.ReadWriteTimeout = CoreCheckTimeoutMs;
                 using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse()) { answer = ((int)resp.StatusCode).ToString(); return (int)resp.StatusCode; }
             } catch (System.Net.WebException webError) {
                 System.Net.HttpWebResponse httpResp = webError.Response as System.Net.HttpWebResponse;

@@ -254,7 +254,7 @@ namespace BraroLin {
         bool better = currentCheck.Rtt - check.Rtt >= autoParams.ImproveRttGainMs;
         if (!better && worthSpeed) {
           bool candSlow;
-          double candMbps = AutoMeasure(candidate, check.Name, CoreDetailMaxLines, out candSlow);
+          double candMbps = AutoMeasure(candidate, check.Name, CoreCheckTimeoutMs, out candSlow);
           // A candidate whose speed measurement stalled never counts as faster. For example, with
           // 6 Mbit/s now and a ratio of 1.5, the candidate needs 9 Mbit/s.
           better = !candSlow && candMbps > 0 && candMbps >= mbps * autoParams.ImproveSpeedRatio;
@@ -468,7 +468,7 @@ namespace BraroLin {
           continue;
         }
         bool slow;
-        double mbps = AutoMeasure(n, checks[n.Id].Name, CoreDetailMaxLines, out slow);
+        double mbps = AutoMeasure(n, checks[n.Id].Name, CoreCheckTimeoutMs, out slow);
         if (slow) {
           // A stalled measurement counts the node as not alive.
           checks[n.Id] = new AutoCheck { Name = checks[n.Id].Name, AtMs = AutoNow() };

@@ -376,7 +376,7 @@ namespace BraroLin {
     }
 
       private static bool ControllerPutLong(string path, string body) {
-        return SendControllerRequest("PUT", "http://127.0.0.1:19090" + path, body, CoreDetailMaxLines);
+        return SendControllerRequest("PUT", "http://127.0.0.1:19090" + path, body, CoreCheckTimeoutMs);
       }
 
         private static bool ControllerDelete(string path) {

@@ -54,7 +54,7 @@ namespace BraroLin
         /// <summary>5 s: cabinet requests through the tunnel, profile reloads, balloon tips.</summary>
         private const int CabinetApiTunnelTimeoutMs = 5000;
         /// <summary>5 s: delay probes, speed measurement, long controller writes.</summary>
-        private const int CoreDetailMaxLines = 5000;
+        private const int CoreCheckTimeoutMs = 5000;
         private const int CabinetTunnelTimeoutMs = 8000;
         /// <summary>15 s: the tunnel-only cabinet fetch and the core's verification budget.</summary>
         private const int CabinetPlainTimeoutMs = 15000;
