@@ -550,7 +550,7 @@ namespace BraroLin {
           MaximumSize = Size.Empty;
         }
         StopSnapshotClearTimer();
-        snapshotClearTimer = new Timer { Interval = CabinetPageMirrorDelayMs };
+        snapshotClearTimer = new Timer { Interval = 1000 };
         snapshotClearTimer.Tick += delegate {
           StopSnapshotClearTimer();
           ClearSnapshotOverlay(true);

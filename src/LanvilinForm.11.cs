@@ -833,7 +833,7 @@ namespace BraroLin
             if (traySpeedTimer == null)
             {
                 traySpeedTimer = new Timer();
-                traySpeedTimer.Interval = CabinetPageMirrorDelayMs;
+                traySpeedTimer.Interval = 1000;
                 traySpeedTimer.Tick += delegate { SampleTraySpeed(); };
             }
             traySpeedTimer.Stop();

@@ -78,9 +78,9 @@ namespace BraroLin
         private object StartMihomo(Dictionary<string, object> payload)
         {
             // The startup recovery must finish before any connect; the wait loops forever in
-            // slices of CabinetPlainTimeoutMs, logging each slice so a stuck recovery stays
+            // 15 s slices, logging each slice so a stuck recovery stays
             // visible.
-            while (!startupGuardsReleased.WaitOne(CabinetPlainTimeoutMs))
+            while (!startupGuardsReleased.WaitOne(15000))
             {
                 HostLog("[killswitch] still waiting for the startup recovery before connecting");
             }
@@ -448,11 +448,11 @@ namespace BraroLin
             {
                 if (tick >= 72)
                 {
-                    if (Volatile.Read(ref mihomoProducedOutput) || stallClock.ElapsedMilliseconds > 60000) break;
+                    if (Volatile.Read(ref mihomoProducedOutput) || stallClock.ElapsedMilliseconds > CoreHeldByScanMaxMs) break;
                     if (!stallNoted)
                     {
                         stallNoted = true;
-                        HostLog("[core] no output after " + stallClock.ElapsedMilliseconds + "ms — likely held by an antivirus check, waiting up to " + CdnDirectOkSeconds + " s");
+                        HostLog("[core] no output after " + stallClock.ElapsedMilliseconds + "ms — likely held by an antivirus check, waiting up to " + CoreHeldByScanMaxMs / 1000 + " s");
                     }
                 }
                 if (intent != Volatile.Read(ref coreUserIntent)) return CancelCoreStart();
@@ -485,7 +485,7 @@ namespace BraroLin
                     Stopwatch verifyClock = Stopwatch.StartNew();
                     // Route waiting is capped at 8 s and by what remains of the verification
                     // budget.
-                    bool routesOk = !tun || WaitForTunRoutes(!tunnelSweep, Math.Min(8000, RemainingBudget(verifyClock, CabinetPlainTimeoutMs, 8000)));
+                    bool routesOk = !tun || WaitForTunRoutes(!tunnelSweep, Math.Min(8000, RemainingBudget(verifyClock, 15000, 8000)));
                     ApplyDnsGuard(tun, routeOnly, "core started");
                     if (modeSwitchBlockHeld)
                     {
@@ -505,7 +505,7 @@ namespace BraroLin
                     ApplyStartSelections(payload);
                     AutoOnCoreStarted();
                     // In TUN the node-delay query gets what remains of the verification budget.
-                    bool usable = WaitForTunnelReady(tun ? RemainingBudget(verifyClock, CabinetPlainTimeoutMs, CoreCheckTimeoutMs) : CabinetTunnelTimeoutMs);
+                    bool usable = WaitForTunnelReady(tun ? RemainingBudget(verifyClock, 15000, CoreCheckTimeoutMs) : 8000);
                     // This fallback reloads the unpatched raw profile through the controller so
                     // the running core switches to wide capture without a restart.
                     if (tunnelSweep && !SplitTunnelDnsWorks())
@@ -522,7 +522,7 @@ namespace BraroLin
                                 { "path", profilePath },
                                 { "payload", "" }
                             });
-                            if (SendControllerRequest("PUT", ControllerConfigUrl, wreq, CabinetApiTunnelTimeoutMs))
+                            if (SendControllerRequest("PUT", ControllerConfigUrl, wreq, 5000))
                             {
                                 profile = wide;
                                 FlushDnsCache();
@@ -543,7 +543,7 @@ namespace BraroLin
                     }
                     bool dataIssueBefore = false;
                     bool nicProblemBefore = false;
-                    bool dataVerified = !tun || WaitForDataPath(routeOnly, RemainingBudget(verifyClock, CabinetPlainTimeoutMs, 6000), out dataIssueBefore, out nicProblemBefore);
+                    bool dataVerified = !tun || WaitForDataPath(routeOnly, RemainingBudget(verifyClock, 15000, 6000), out dataIssueBefore, out nicProblemBefore);
                     // In TUN the connection counts as usable when routes are confirmed together with either the node delay
                     // or the data path, or when the data path works without an adapter problem.
                     bool usableNow = tun

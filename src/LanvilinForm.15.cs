@@ -111,7 +111,7 @@ namespace BraroLin {
             // The walk follows at most four "now" links, so a cycle between groups cannot loop
             // forever.
             for (int hops = 0; hops < 4 && !string.IsNullOrEmpty(next); hops++) {
-                string raw = ReadControllerJson("http://127.0.0.1:" + ControllerPort + "/proxies/" + System.Uri.EscapeDataString(next), CabinetPageMirrorDelayMs);
+                string raw = ReadControllerJson("http://127.0.0.1:" + ControllerPort + "/proxies/" + System.Uri.EscapeDataString(next), 1000);
                 if (raw == null) break;
                 // The "now" value is pulled out with a regex that allows escaped quotes, and
                 // Unescape then turns JSON escapes back into the real name.
@@ -162,7 +162,7 @@ namespace BraroLin {
                     RetestGroupsOnPath(group);
                     continue;
                 }
-                System.Threading.Thread.Sleep(WatchdogRestartStreakResetSeconds);
+                System.Threading.Thread.Sleep(300);
             }
             HostLog("tunnel delay not confirmed within " + timeoutMs + "ms (attempts=" + attempts + ") via " + DescribeGroupPath(group) + ", last answer: " + lastAnswer);
             return false;

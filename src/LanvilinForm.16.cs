@@ -233,7 +233,7 @@ namespace BraroLin
                         foreach (string group in groups)
                         {
                             string groupUrl = "http://127.0.0.1:" + ControllerPort + "/proxies/" + Uri.EscapeDataString(group);
-                            if (SendControllerRequest("DELETE", groupUrl, null, CabinetMainCheckMs))
+                            if (SendControllerRequest("DELETE", groupUrl, null, 2000))
                             {
                                 unpinned++;
                             }
@@ -345,7 +345,7 @@ namespace BraroLin
                         continue;
                     }
                     string url = "http://127.0.0.1:" + ControllerPort + "/proxies/" + Uri.EscapeDataString(group);
-                    if (SendControllerRequest("DELETE", url, null, CabinetMainCheckMs))
+                    if (SendControllerRequest("DELETE", url, null, 2000))
                     {
                         HostLog("[watchdog] auto group \"" + group + "\" unpinned from \"" + now + "\"");
                     }
@@ -363,7 +363,7 @@ namespace BraroLin
         /// </summary>
         private static Dictionary<string, object> ReadControllerProxies()
         {
-            string raw = ReadControllerJson(ControllerProxiesUrl, CabinetPageMirrorDelayMs);
+            string raw = ReadControllerJson(ControllerProxiesUrl, 1000);
             if (string.IsNullOrEmpty(raw))
             {
                 return null;
@@ -576,7 +576,7 @@ namespace BraroLin
             foreach (string id in ids)
             {
                 string url = ControllerConnectionsUrl + "/" + Uri.EscapeDataString(id);
-                if (SendControllerRequest("DELETE", url, null, CabinetPageMirrorDelayMs))
+                if (SendControllerRequest("DELETE", url, null, 1000))
                 {
                     closed++;
                 }
@@ -701,8 +701,8 @@ namespace BraroLin
                 req.Proxy = null;
                 req.KeepAlive = false;
                 req.Headers[HttpRequestHeader.Authorization] = "Bearer " + MihomoControllerSecret;
-                req.Timeout = CabinetPageMirrorDelayMs;
-                req.ReadWriteTimeout = CabinetPageMirrorDelayMs;
+                req.Timeout = 1000;
+                req.ReadWriteTimeout = 1000;
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 using (Stream stream = resp.GetResponseStream())
                 {
@@ -747,7 +747,7 @@ namespace BraroLin
                     int ci = chunk.IndexOf("\"connections\":", StringComparison.Ordinal);
                     if (ci >= 0)
                     {
-                        string tail = chunk.Substring(ci + HtTopRight).TrimStart();
+                        string tail = chunk.Substring(ci + "\"connections\":".Length).TrimStart();
                         // There are open connections only when the array begins with an object.
                         // "[]" counts as none.
                         hasConnections = tail.StartsWith("[", StringComparison.Ordinal)
@@ -805,7 +805,7 @@ namespace BraroLin
                 if (mihomoWatchdogTimer == null)
                 {
                     mihomoWatchdogTimer = new System.Windows.Forms.Timer();
-                    mihomoWatchdogTimer.Interval = CoreHeldByScanMaxMs;
+                    mihomoWatchdogTimer.Interval = 60000;
                     mihomoWatchdogTimer.Tick += MihomoWatchdogTick;
                 }
                 mihomoWatchdogTimer.Stop();

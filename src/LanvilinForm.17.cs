@@ -55,7 +55,7 @@ namespace BraroLin
                 if (countries == null) return;
                 // An empty or failed read of the connection list skips this pass; the next sweep
                 // tries again.
-                string json = ReadControllerJson(ControllerConnectionsUrl, CabinetMainCheckMs);
+                string json = ReadControllerJson(ControllerConnectionsUrl, 2000);
                 if (string.IsNullOrEmpty(json)) return;
                 // MaxJsonLength is raised because the default limit is far smaller than a busy
                 // connection list can be.
@@ -170,9 +170,9 @@ namespace BraroLin
                         closedByRule[rule] = count + 1;
                     }
                 }
-                // The counter only grows, so at most FloodFailThreshold such lines are ever logged
+                // The counter only grows, so at most 200 such lines are ever logged
                 // per process.
-                if (closed > 0 && Interlocked.Increment(ref programBypassHungLogged) <= FloodFailThreshold)
+                if (closed > 0 && Interlocked.Increment(ref programBypassHungLogged) <= 200)
                 {
                     List<string> parts = new List<string>();
                     foreach (KeyValuePair<string, int> part in closedByRule)
@@ -193,7 +193,7 @@ namespace BraroLin
             // A connection without an id cannot be addressed, so it counts as not closed.
             return connection.TryGetValue("id", out hostId) && hostId != null &&
                 SendControllerRequest("DELETE", ControllerConnectionsUrl + "/" +
-                    Uri.EscapeDataString(Convert.ToString(hostId)), null, CabinetPageMirrorDelayMs);
+                    Uri.EscapeDataString(Convert.ToString(hostId)), null, 1000);
         }
 
         // both profiles are read each pass, and the planner is rebuilt only when either

@@ -43,7 +43,7 @@ namespace BraroLin
 
         private object TrafficTotals()
         {
-            var json = ReadControllerJsonPrefix(ControllerConnectionsUrl, CabinetMainCheckMs, 4096);
+            var json = ReadControllerJsonPrefix(ControllerConnectionsUrl, 2000, 4096);
             if (string.IsNullOrEmpty(json))
             {
                 return new Dictionary<string, object> { { "ok", false } };
@@ -68,7 +68,7 @@ namespace BraroLin
                 catch { includeItems = true; }
             }
 
-            string body = ReadControllerJson(ControllerConnectionsUrl, CabinetMainCheckMs);
+            string body = ReadControllerJson(ControllerConnectionsUrl, 2000);
             if (string.IsNullOrEmpty(body))
             {
                 return new Dictionary<string, object> { { "ok", false } };
@@ -675,17 +675,17 @@ namespace BraroLin
         }
 
         /// <summary>
-        /// Rebuilds the per-connection flags on restore: keeps only the HtTop bits of the current
-        /// flags, adds back the HtTop bits saved as cleared in the snapshot, and always sets bit 1.
+        /// Rebuilds the per-connection flags on restore: keeps only the AutoProxyFlags bits of the current
+        /// flags, adds back the AutoProxyFlags bits saved as cleared in the snapshot, and always sets bit 1.
         /// Bit 2 is set only when the restored proxy was enabled and points somewhere other than
         /// this client's own local proxy, so a snapshot of our own proxy never turns it back on.
         /// </summary>
         private static int RestoredConnectionFlags(Dictionary<string, object> snapshot, int currentFlags, int enable, string server)
         {
-            int flags = currentFlags & HtTop;
+            int flags = currentFlags & AutoProxyFlags;
             if (snapshot.ContainsKey("ConnectionFlagsCleared"))
             {
-                flags |= Convert.ToInt32(snapshot["ConnectionFlagsCleared"]) & HtTop;
+                flags |= Convert.ToInt32(snapshot["ConnectionFlagsCleared"]) & AutoProxyFlags;
             }
             bool restoredProxy = enable == 1 && !string.IsNullOrEmpty(server) && !ProxyServerPointsToLocalProxy(server);
             return 1 | flags | (restoredProxy ? 2 : 0);
@@ -770,11 +770,11 @@ namespace BraroLin
                     }
                     if (hadPerConnection)
                     {
-                        // Only bits inside HtTop are tracked as cleared. They are OR-ed into the
+                        // Only bits inside AutoProxyFlags are tracked as cleared. They are OR-ed into the
                         // saved value, so bits cleared in an earlier session are never lost, and
                         // the file is rewritten only when a new bit appears. For example, saved
                         // 0x4 and now 0x8 gives 0xC.
-                        int clearedFlags = savedConnectionFlags & HtTop;
+                        int clearedFlags = savedConnectionFlags & AutoProxyFlags;
                         int previousClearedFlags = snapshot.ContainsKey("ConnectionFlagsCleared") ? Convert.ToInt32(snapshot["ConnectionFlagsCleared"]) : 0;
                         if (!snapshot.ContainsKey("ConnectionFlagsCleared") || (previousClearedFlags | clearedFlags) != previousClearedFlags)
                         {

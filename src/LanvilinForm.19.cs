@@ -187,8 +187,8 @@ namespace BraroLin
                 // Lines are collected only from the first line that counts as fatal onward, and at
                 // most 8 are kept in all.
                 if (coreFatalLines.Count == 0 ? !WatchdogPolicy.IsCoreFatalLine(line) : coreFatalLines.Count >= 8) return;
-                // Each kept line is cut to FloodFailThreshold characters.
-                coreFatalLines.Add(line.Length > FloodFailThreshold ? line.Substring(0, FloodFailThreshold) : line);
+                // Each kept line is cut to 200 characters.
+                coreFatalLines.Add(line.Length > 200 ? line.Substring(0, 200) : line);
             }
         }
 
@@ -285,7 +285,7 @@ namespace BraroLin
         {
             EnsureGeoFile(appData, "country.mmdb", ValidateMmdb);
             EnsureGeoFile(appData, "GeoSite.dat", path => ValidateGeoDat(path, null, 500));
-            EnsureGeoFile(appData, "GeoIP.dat", path => ValidateGeoDat(path, "RU", FloodFailThreshold));
+            EnsureGeoFile(appData, "GeoIP.dat", path => ValidateGeoDat(path, "RU", 200));
         }
 
         /// <summary>Keeps a healthy copy as it is; otherwise restores the bundled one, or deletes a broken copy so the core downloads it again.</summary>
@@ -350,7 +350,7 @@ namespace BraroLin
                         HostLog("[geo] " + name + " rejected: only " + length + " bytes");
                         return false;
                     }
-                    int tailLength = (int)Math.Min(length, WatchdogLiveCoreBytes);
+                    int tailLength = (int)Math.Min(length, 128 * 1024);
                     var tail = new byte[tailLength];
                     stream.Position = length - tailLength;
                     int total = 0;

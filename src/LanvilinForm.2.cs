@@ -313,7 +313,7 @@ namespace BraroLin {
         }
 
         private void ConfigureTrayMenu() {
-            trayMenu.BackColor = Color.FromArgb(10, HtTopRight, 28);
+            trayMenu.BackColor = Color.FromArgb(10, 14, 28);
             trayMenu.ForeColor = Color.FromArgb(234, 240, 255);
             trayMenu.Font = new Font("Segoe UI", 9.5f, FontStyle.Regular, GraphicsUnit.Point);
             trayMenuRenderer = new LanvilinTrayMenuRenderer();

@@ -331,7 +331,7 @@ namespace BraroLin
             Stopwatch call = Stopwatch.StartNew();
             // The HTTP wait is the probe timeout plus a margin so the controller can answer with
             // its own timeout before the client gives up.
-            string answer = ReadControllerWithStatus(path + "/delay?url=" + Uri.EscapeDataString(url) + "&expected=204&timeout=" + timeoutMs, timeoutMs + CabinetPageMirrorDelayMs, out status);
+            string answer = ReadControllerWithStatus(path + "/delay?url=" + Uri.EscapeDataString(url) + "&expected=204&timeout=" + timeoutMs, timeoutMs + 1000, out status);
             int round = (int)call.ElapsedMilliseconds;
             int rtt = DelayOf(answer, status);
             if (rtt <= 0)
@@ -363,9 +363,9 @@ namespace BraroLin
         // The delay of the answer, or 0 when the call failed or carried no delay.
         private static int DelayOf(string answer, int status)
         {
-            // Only the success status constant counts; any other status or an empty body means no
+            // Only status 200 counts; any other status or an empty body means no
             // delay.
-            if (status != FloodFailThreshold || string.IsNullOrEmpty(answer)) return 0;
+            if (status != 200 || string.IsNullOrEmpty(answer)) return 0;
             try
             {
                 Dictionary<string, object> got = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(answer);
@@ -416,7 +416,7 @@ namespace BraroLin
                         AutoHead.Read(stream, out connectHead, out connectStatus, out connectBytes, out connectSeen, guardWait);
                         // The tunnel must be opened with the success status before anything is
                         // sent through it.
-                        if (!connectHead || connectStatus != FloodFailThreshold) return AutoProbe.Failed(false, 0);
+                        if (!connectHead || connectStatus != 200) return AutoProbe.Failed(false, 0);
                         Stream channel = stream;
                         if (uri.Scheme == "https")
                         {
@@ -461,7 +461,7 @@ namespace BraroLin
         {
             int status;
             string answer = ReadControllerWithStatus("http://127.0.0.1:" + ControllerPort + "/proxies/DIRECT/delay?url=" + Uri.EscapeDataString(url)
-                + (string.IsNullOrEmpty(expected) ? "" : "&expected=" + expected) + "&timeout=" + timeoutMs, timeoutMs + CabinetPageMirrorDelayMs, out status);
+                + (string.IsNullOrEmpty(expected) ? "" : "&expected=" + expected) + "&timeout=" + timeoutMs, timeoutMs + 1000, out status);
             int rtt = DelayOf(answer, status);
             // A pass is dropped only when the core explicitly says not alive; an unknown flag
             // keeps it.
@@ -472,7 +472,7 @@ namespace BraroLin
         /// The core's own alive flag for the url through the named proxy, or null when unknown.
         private static bool? AutoAliveFor(string name, string url)
         {
-            string answer = ReadControllerJson("http://127.0.0.1:" + ControllerPort + "/proxies/" + Uri.EscapeDataString(name), CabinetPageMirrorDelayMs);
+            string answer = ReadControllerJson("http://127.0.0.1:" + ControllerPort + "/proxies/" + Uri.EscapeDataString(name), 1000);
             if (string.IsNullOrEmpty(answer)) return null;
             try
             {
@@ -599,7 +599,7 @@ namespace BraroLin
             // The deadline adds the confirm stagger to the usual budget so the second, staggered
             // probe still has its full time.
             long deadline = AutoNow() + Math.Max(threshold * 2, 10000) + autoParams.ConfirmStaggerMs;
-            bool inline = AutoConfirm.Both((u, t) => AutoDelayUntil(name, u, t, deadline), autoParams.ProbeUrls, autoParams.ConfirmStaggerMs, threshold, WatchdogRestartStreakResetSeconds);
+            bool inline = AutoConfirm.Both((u, t) => AutoDelayUntil(name, u, t, deadline), autoParams.ProbeUrls, autoParams.ConfirmStaggerMs, threshold, 300);
             HostLog("[auto] quiet check of \"" + name + "\" before leaving the bridge: " + (inline ? "both probes passed" : "a probe failed - staying on the bridge"));
             return inline;
         }

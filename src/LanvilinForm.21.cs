@@ -24,7 +24,7 @@ namespace BraroLin {
             string body = ReadControllerWithStatus(
                 "http://127.0.0.1:" + ControllerPort + "/proxies/" + Uri.EscapeDataString(name) +
                 "/delay?url=" + Uri.EscapeDataString(url) + "&expected=204&timeout=" + timeoutMs,
-                timeoutMs + CabinetPageMirrorDelayMs, out status);
+                timeoutMs + 1000, out status);
             int ms = DelayOf(body, status);
             // DelayOf yields zero or less for any failure, so only a positive delay counts as an
             // answer.
@@ -44,7 +44,7 @@ namespace BraroLin {
                 return Task.Factory.StartNew<bool>(delegate {
                     int status;
                     string body = ReadControllerWithStatus(nodeUrl + Uri.EscapeDataString(u) +
-                        "&timeout=" + timeout, timeout + CabinetPageMirrorDelayMs, out status);
+                        "&timeout=" + timeout, timeout + 1000, out status);
                     return DelayOf(body, status) > 0;
                 }, TaskCreationOptions.LongRunning);
             }).ToArray();
@@ -126,7 +126,7 @@ namespace BraroLin {
                 using (HttpResponseMessage response = http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult()) {
                     if (!response.IsSuccessStatusCode) { return -1.0; }
                     using (Stream stream = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult()) {
-                        byte[] buffer = new byte[WsMaximizeBox];
+                        byte[] buffer = new byte[SpeedProbeBufferBytes];
                         long total = 0;
                         var clock = Stopwatch.StartNew();
                         while (clock.ElapsedMilliseconds < maxMs) {
@@ -180,7 +180,7 @@ namespace BraroLin {
                     AutoSpeed verdict = AutoSpeed.Head((int)response.StatusCode, sane, p.SpeedFromNode);
                     if (verdict != null) { return verdict; }
                     using (Stream stream = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult()) {
-                        byte[] buffer = new byte[WsMaximizeBox];
+                        byte[] buffer = new byte[SpeedProbeBufferBytes];
                         var meter = new AutoSpeedMeter(p.SpeedMinKbSkip);
                         var clock = Stopwatch.StartNew();
                         int stallMs = p.SpeedBodyStallS * 1000;

@@ -243,7 +243,7 @@ namespace BraroLin
                     req.Timeout = 5000;
                     // The read timeout bounds how long a silent log stream is kept open before the
                     // request fails and is reopened after the one-second pause.
-                    req.ReadWriteTimeout = CoreHeldByScanMaxMs;
+                    req.ReadWriteTimeout = 60000;
                     using (var resp = req.GetResponse())
                     using (var reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                     {
@@ -681,7 +681,7 @@ namespace BraroLin
             bool ok = probe != null ? (probe.Ok || probe.Answered)
                 : DelayOf(ReadControllerWithStatus("http://127.0.0.1:" + ControllerPort + "/proxies/"
                     + Uri.EscapeDataString(autoCurrentName) + "/delay?url=" + Uri.EscapeDataString(url)
-                    + "&timeout=" + timeout, timeout + CabinetPageMirrorDelayMs, out int status), status) > 0;
+                    + "&timeout=" + timeout, timeout + 1000, out int status), status) > 0;
             bool cut;
             lock (autoGate)
             {

@@ -430,7 +430,7 @@ namespace BraroLin
                                 long due = (long)spanMs * i / Math.Max(1, count);
                                 long wait = due - clock.ElapsedMilliseconds;
                                 if (wait > 0) Thread.Sleep((int)wait);
-                                byte[] buf = AutoUdpDatagram(host, port, i, (long)(clock.Elapsed.TotalMilliseconds * 1000), CdnDirectOkSeconds + rnd.Next(41));
+                                byte[] buf = AutoUdpDatagram(host, port, i, (long)(clock.Elapsed.TotalMilliseconds * 1000), 60 + rnd.Next(41));
                                 // The send time is taken again after the datagram is built so the
                                 // round trip excludes building it.
                                 sentAt[i] = (long)(clock.Elapsed.TotalMilliseconds * 1000);

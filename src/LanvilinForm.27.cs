@@ -32,7 +32,7 @@ namespace BraroLin {
                         + " old process(es), retry " + attempt + "/" + 3);
                     // The pause gives the closed processes time to release the profile folder
                     // before the new instance tries to open it.
-                    await System.Threading.Tasks.Task.Delay(CabinetPageMirrorDelayMs);
+                    await System.Threading.Tasks.Task.Delay(1000);
                     RestartSelf("webview2 profile busy");
                     return;
                 }

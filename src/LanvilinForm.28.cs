@@ -162,7 +162,7 @@ namespace BraroLin
             // The old browser process must exit before a new environment reuses the same user data
             // folder.
             await session.WaitForExitAsync(
-                CabinetPlainTimeoutMs,
+                15000,
                 HostLog).ConfigureAwait(true);
             // The form may close during the wait; no new browser is built then.
             if (shutdownStarted || IsDisposed)

@@ -53,7 +53,7 @@ internal sealed partial class LanvilinForm : Form {
         // Russian plural forms: for example, 1 gives "день", 3 gives "дня" and 5 gives "дней". The
         // mod-100 range check handles the teen numbers before the mod-10 switch.
         int mod100 = days % 100;
-        if (mod100 >= HtRight && mod100 <= HtTopRight) return days + " дней";
+        if (mod100 >= 11 && mod100 <= 14) return days + " дней";
         switch (days % 10) {
             case 1: return days + " день";
             case 2: case 3: case 4: return days + " дня";
@@ -142,7 +142,7 @@ internal sealed partial class LanvilinForm : Form {
                 break;
             case "busy":
                 ring = Color.FromArgb(107, 116, 255);
-                core = Color.FromArgb(167, 139, WatchdogCoreBusyCpuMs);
+                core = Color.FromArgb(167, 139, 250);
                 dot = Color.FromArgb(91, 224, 255);
                 break;
             case "warn":
@@ -162,7 +162,7 @@ internal sealed partial class LanvilinForm : Form {
     /// Each channel is clamped at 255, and the result is fully opaque.
     /// </summary>
     private static Color Lighten(Color value) {
-        return Color.FromArgb(Math.Min(255, value.R + CdnDirectOkSeconds), Math.Min(255, value.G + CdnDirectOkSeconds), Math.Min(255, value.B + CdnDirectOkSeconds));
+        return Color.FromArgb(Math.Min(255, value.R + 60), Math.Min(255, value.G + 60), Math.Min(255, value.B + 60));
     }
 
     private static string TrimTrayText(string value) {

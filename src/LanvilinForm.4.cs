@@ -767,7 +767,7 @@ namespace BraroLin
                 // notice repeat on every start.
                 File.Delete(marker);
                 HostLog("[killswitch] previous block was released by the guard while the app was closed");
-                trayIcon.ShowBalloonTip(CabinetApiTunnelTimeoutMs, PrimaryGroupName, "Kill Switch был снят, потому что программа была закрыта.", ToolTipIcon.Info);
+                trayIcon.ShowBalloonTip(5000, PrimaryGroupName, "Kill Switch был снят, потому что программа была закрыта.", ToolTipIcon.Info);
             }
             catch (Exception ex)
             {

@@ -228,14 +228,14 @@ namespace BraroLin
                 sb.AppendLine("  Проверка пути: ядро не запущено — пробы не выполнялись");
                 return sb.ToString();
             }
-            // The four probes run in parallel and share one wait of CabinetTunnelTimeoutMs. The
+            // The four probes run in parallel and share one wait of 8 s. The
             // wait's return value and any aggregated exceptions are ignored. Probes still running
             // afterwards are reported as "did not finish" rather than being waited for.
             var direct = Task.Run(() => ProbeDirectUrl("http://www.gstatic.com/generate_204"));
             var viaCore = Task.Run(() => ProbeLocalProxyUrl("http://www.gstatic.com/generate_204"));
             var node = Task.Run(() => ProbeProxyDelay(PrimaryGroupName));
             var dns = Task.Run(() => DescribeDnsProbe("www.gstatic.com"));
-            try { Task.WaitAll(new Task[] { direct, viaCore, node, dns }, CabinetTunnelTimeoutMs); } catch { }
+            try { Task.WaitAll(new Task[] { direct, viaCore, node, dns }, 8000); } catch { }
             sb.AppendLine("  Проверка пути:");
             sb.AppendLine("    напрямую через маршруты (так ходят приложения): " + DescribeProbe(direct));
             sb.AppendLine("    через локальный прокси ядра: " + DescribeProbe(viaCore));

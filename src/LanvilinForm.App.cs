@@ -151,7 +151,7 @@ namespace BraroLin {
             if (status == 429) throw new CdnFailure("transport 429", false);
             // Only this status carries a sealed inner answer; any other status is treated as a
             // transport result.
-            if (status == FloodFailThreshold) {
+            if (status == 200) {
               byte[] innerBody;
               Dictionary<string, object> inner = CdnEnvelope.Open(keys, response, out innerBody);
               // Hints ride inside a successful answer and are applied before the gateway check, so
@@ -202,7 +202,7 @@ namespace BraroLin {
         Interlocked.Exchange(ref cdnDirectBadUntilTicks, 0);
         // A success clears the bad mark and opens a sixty-second window in which mutating requests
         // skip the pre-connect probe.
-        Interlocked.Exchange(ref cdnDirectOkUntilTicks, DateTime.UtcNow.AddSeconds(60).Ticks);
+        Interlocked.Exchange(ref cdnDirectOkUntilTicks, DateTime.UtcNow.AddSeconds(CdnDirectOkSeconds).Ticks);
       }
       private static void CdnForgetNetwork() {
         // Both marks are cleared so the next request judges the new network from scratch.
@@ -256,10 +256,10 @@ namespace BraroLin {
         // rejects go only the direct way, with no channel fallback.
         if (AnonActive || publicRequest || IsControllerUrl(url) || !CdnRequestAllowed(method, url, cdnBody != null ? cdnBody.Length : 0))
           return HttpRequestPaths(payload);
-        // The timeout is clamped to at least 1000 ms and at most CoreHeldByScanMaxMs; when absent,
+        // The timeout is clamped to at least 1000 ms and at most 60000 ms; when absent,
         // 20000 ms is used.
         int timeoutMs = payload.ContainsKey("timeoutMs")
-          ? Math.Max(1000, Math.Min(CoreHeldByScanMaxMs, Convert.ToInt32(payload["timeoutMs"]))) : 20000;
+          ? Math.Max(1000, Math.Min(60000, Convert.ToInt32(payload["timeoutMs"]))) : 20000;
         List<KeyValuePair<string, string>> headers = new List<KeyValuePair<string, string>>();
         Dictionary<string, object> raw = payload.ContainsKey("headers") ? payload["headers"] as Dictionary<string, object> : null;
         if (raw != null)
@@ -367,12 +367,12 @@ namespace BraroLin {
         int status = (int)got["status"];
         // Any status other than this one is an error for the manifest, even when the channel
         // itself worked.
-        if (status != FloodFailThreshold) throw new IOException("channel answered " + status);
+        if (status != 200) throw new IOException("channel answered " + status);
         return (string)got["body"];
       }
 
     private static string ControllerGetJson(string path) {
-      return ReadControllerJson("http://127.0.0.1:19090" + path, CabinetMainCheckMs);
+      return ReadControllerJson("http://127.0.0.1:19090" + path, 2000);
     }
 
       private static bool ControllerPutLong(string path, string body) {
@@ -380,11 +380,11 @@ namespace BraroLin {
       }
 
         private static bool ControllerDelete(string path) {
-          return SendControllerRequest("DELETE", "http://127.0.0.1:19090" + path, null, CabinetMainCheckMs);
+          return SendControllerRequest("DELETE", "http://127.0.0.1:19090" + path, null, 2000);
         }
 
           private static string ControllerReadJson(string path) {
-            return ReadControllerJson("http://127.0.0.1:19090" + path, CabinetMainCheckMs);
+            return ReadControllerJson("http://127.0.0.1:19090" + path, 2000);
           }
 
             private static bool ControllerPut(string path, string body) {
@@ -392,7 +392,7 @@ namespace BraroLin {
             }
 
               private static bool ControllerDeleteEntry(string path) {
-                return SendControllerRequest("DELETE", "http://127.0.0.1:19090" + path, null, CabinetMainCheckMs);
+                return SendControllerRequest("DELETE", "http://127.0.0.1:19090" + path, null, 2000);
               }
 
       private void OnWindowChromeRefresh(object sender, EventArgs e) {
@@ -571,8 +571,8 @@ namespace BraroLin {
                                                             HostLog("[killswitch] startup recovery failed: " + ex.Message);
                                                           }
                                                           // The rule sweep waits until pending allow-rule work
-                                                          // is done, or CoreHeldByScanMaxMs passes.
-                                                          WaitForAllowRulesWork(CoreHeldByScanMaxMs);
+                                                          // is done, or 60 s pass.
+                                                          WaitForAllowRulesWork(60000);
                                                           try {
                                                             DisarmKillSwitchRules("startup recovery", true);
                                                           } catch (Exception ex) {

@@ -141,7 +141,7 @@ namespace BraroLin
             string url = payload != null && payload.ContainsKey("url") ? Convert.ToString(payload["url"]) : "";
             string body = payload != null && payload.ContainsKey("body") ? Convert.ToString(payload["body"]) : null;
             int timeoutMs = payload != null && payload.ContainsKey("timeoutMs")
-                ? Math.Max(1000, Math.Min(CoreHeldByScanMaxMs, Convert.ToInt32(payload["timeoutMs"]))) : 20000;
+                ? Math.Max(1000, Math.Min(60000, Convert.ToInt32(payload["timeoutMs"]))) : 20000;
             EnsureLanvilinUrl(url);
             var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, object> raw = payload.ContainsKey("headers") ? payload["headers"] as Dictionary<string, object> : null;

@@ -608,7 +608,7 @@ namespace BraroLin {
         }
 
         /* A failure is remembered and checked again only after
-           CoreHeldByScanMaxMs. */
+           60 s. */
         private static bool WfpUsable() {
             // State 0 means unchecked, 1 usable, 2 failed. Once usable, the check is never
             // repeated.
@@ -618,7 +618,7 @@ namespace BraroLin {
             }
             // The int subtraction of TickCount values stays correct across the roughly 49.7-day
             // wrap of TickCount.
-            if (state == 2 && Environment.TickCount - (int)Interlocked.Read(ref wfpLastFailureTicks) < CoreHeldByScanMaxMs) {
+            if (state == 2 && Environment.TickCount - (int)Interlocked.Read(ref wfpLastFailureTicks) < 60000) {
                 return false;
             }
             string why = null;

@@ -29,14 +29,10 @@ namespace BraroLin
         private const int WmNcLButtonDown = 0x00A1;
         private const int WmHotkey = 0x0312;
         private const int WmDpiChanged = 0x02E0;
-        /// <summary>WS_MAXIMIZEBOX; the same value (64 KiB) sizes the speed probe's read buffer.</summary>
-        private const int WsMaximizeBox = 0x00010000;
-        /// <summary>HTRIGHT; also the first of the 11..14 day counts that take "дней".</summary>
-        private const int HtRight = 11;
-        /// <summary>HTTOP; as a mask it is the auto-proxy bits (4 and 8) of the per-connection flags.</summary>
-        private const int HtTop = 12;
-        /// <summary>HTTOPRIGHT; also the length of "\"connections\":".</summary>
-        private const int HtTopRight = 14;
+        /// <summary>The speed probe's read buffer.</summary>
+        private const int SpeedProbeBufferBytes = 64 * 1024;
+        /// <summary>The auto-proxy bits (4 and 8) of the per-connection flags.</summary>
+        private const int AutoProxyFlags = 12;
         private const int DwmwaUseImmersiveDarkMode = 20;
         private const int DwmwaWindowCornerPreference = 33;
         private const int DwmwaBorderColor = 34;
@@ -48,26 +44,24 @@ namespace BraroLin
 
         // ---- Timings (ms unless the name says otherwise) ----
 
-        /// <summary>1 s: tray speed and snapshot timers, the lead of full mirrors over page-only ones.</summary>
+        /// <summary>1 s: the lead of full mirrors over page-only ones.</summary>
         private const int CabinetPageMirrorDelayMs = 1000;
         private const int CabinetMainCheckMs = 2000;
-        /// <summary>5 s: cabinet requests through the tunnel, profile reloads, balloon tips.</summary>
+        /// <summary>5 s: cabinet requests through the tunnel.</summary>
         private const int CabinetApiTunnelTimeoutMs = 5000;
         /// <summary>5 s: delay probes, speed measurement, long controller writes.</summary>
         private const int CoreCheckTimeoutMs = 5000;
         private const int CabinetTunnelTimeoutMs = 8000;
-        /// <summary>15 s: the tunnel-only cabinet fetch and the core's verification budget.</summary>
+        /// <summary>15 s: the tunnel-only cabinet fetch.</summary>
         private const int CabinetPlainTimeoutMs = 15000;
-        /// <summary>60 s: how long an antivirus scan may hold the core; also the watchdog period.</summary>
+        /// <summary>60 s: how long an antivirus scan may hold the core.</summary>
         private const int CoreHeldByScanMaxMs = 60000;
-        /// <summary>60: seconds a working direct path is trusted; also the antivirus wait in seconds.</summary>
+        /// <summary>60: seconds a working direct path is trusted.</summary>
         private const int CdnDirectOkSeconds = 60;
-        /// <summary>300: also the tunnel-ready poll pause and the confirm grace in ms.</summary>
         private const int WatchdogRestartStreakResetSeconds = 300;
         private const int WatchdogCoreBusyCpuMs = 250;
-        /// <summary>128 KiB: the MaxMind metadata section lies within the last 128 KiB of the file.</summary>
         private const int WatchdogLiveCoreBytes = 128 * 1024;
-        /// <summary>200: failed dials per process in 30 s, also the HTTP OK status and a log line cap.</summary>
+        /// <summary>200: failed dials per process in 30 s.</summary>
         private const int FloodFailThreshold = 200;
         private const int WebViewLowMemoryDelayMs = 30000;
         private const int UpdateHoldResumeSeconds = 120;
