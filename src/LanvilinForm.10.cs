@@ -463,11 +463,11 @@ namespace BraroLin {
     private void AnimateCompactTransition(Size targetSize, bool layoutSwitch, bool shrinking, int durationMs) {
       Rectangle current = Bounds;
       Rectangle wa = Screen.FromControl(this).WorkingArea;
-      int centerX = current.Left + (current.Width - targetSize.Width) / 2;
-      int centerY = current.Top;
-      centerX = Math.Max(wa.Left + Dpi(8), Math.Min(wa.Right - targetSize.Width - Dpi(8), centerX));
-      centerY = Math.Max(wa.Top + Dpi(8), Math.Min(wa.Bottom - targetSize.Height - Dpi(8), centerY));
-      Rectangle endBounds = new Rectangle(centerX, centerY, targetSize.Width, targetSize.Height);
+      int left = current.Left + (current.Width - targetSize.Width) / 2;
+      int top = current.Top;
+      left = Math.Max(wa.Left + Dpi(8), Math.Min(wa.Right - targetSize.Width - Dpi(8), left));
+      top = Math.Max(wa.Top + Dpi(8), Math.Min(wa.Bottom - targetSize.Height - Dpi(8), top));
+      Rectangle endBounds = new Rectangle(left, top, targetSize.Width, targetSize.Height);
       Size startExposedSize = current.Size;
       Rectangle hostBounds;
       Size hostClientSize;

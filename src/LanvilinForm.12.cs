@@ -21,7 +21,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using System.Text.RegularExpressions;
 
 namespace BraroLin {
     internal sealed partial class LanvilinForm : Form {

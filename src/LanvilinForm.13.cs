@@ -389,7 +389,7 @@ namespace BraroLin
             // Exit events are ignored unless this process is still the current core and the
             // watchdog generation has not moved on, so a stop or a newer start never triggers a
             // restart for an old process.
-            mihomoProcess.Exited += (param0, param1) =>
+            mihomoProcess.Exited += (sender, args) =>
             {
                 if (!object.ReferenceEquals(startedProcess, mihomoProcess))
                 {

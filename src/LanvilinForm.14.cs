@@ -145,8 +145,8 @@ namespace BraroLin
             {
                 // The route-server block is dropped wherever it sits, so regenerating it does not
                 // look like a change outside the subscription sections.
-                if (line == "# LANVILIN-ROUTE-SERVERS-START") { skippingRouteServers = true; continue; }
-                if (skippingRouteServers) { if (line == "# LANVILIN-ROUTE-SERVERS-END") skippingRouteServers = false; continue; }
+                if (line == RouteServersStart) { skippingRouteServers = true; continue; }
+                if (skippingRouteServers) { if (line == RouteServersEnd) skippingRouteServers = false; continue; }
                 if (skipping)
                 {
                     // A section body runs until the first line that is non-empty and starts with
@@ -367,7 +367,7 @@ namespace BraroLin
             {
                 // Removed outside route-only and reinserted later above GEOIP, so it is never
                 // duplicated.
-                if (!routeOnly) patched = RemoveRuleLine(patched, "IP-CIDR,28.0.0.0/16,ZenneMex,no-resolve");
+                if (!routeOnly) patched = RemoveRuleLine(patched, FakeRangeRule);
                 patched = ReorderManagedRules(patched, routeOnly);
                 // The local-network rules are removed from the profile's own list and re-added in
                 // the built-in block, so each appears once and at the top.
@@ -446,7 +446,7 @@ namespace BraroLin
                     combined.AddRange(directBlock);
                     patched = new Regex("(?m)^rules:\n").Replace(patched, m => "rules:" + "\n" + BuiltinRulesStart + "\n" + string.Join("\n", combined.ToArray()) + "\n" + BuiltinRulesEnd + "\n", 1);
                 }
-                if (!routeOnly) patched = InsertRuleAboveGeoip(patched, "- IP-CIDR,28.0.0.0/16,ZenneMex,no-resolve");
+                if (!routeOnly) patched = InsertRuleAboveGeoip(patched, "- " + FakeRangeRule);
             }
             {
                 bool anonApplied = false;
@@ -574,17 +574,17 @@ namespace BraroLin
         private static string ApplyRouteOnlySafety(string profile)
         {
             // In route-only mode strict-route is turned off wherever it appears.
-            string d = Regex.Replace(profile, "(?m)^(\\s+strict-route\\s*:).*$", "$1 false");
-            if (!Regex.IsMatch(d, "(?m)^\\s*-\\s+system\\s*$"))
-                d = Regex.Replace(d, "(?m)^(  nameserver:\\s*\\n)", "$1  - system\n");
+            string patched = Regex.Replace(profile, "(?m)^(\\s+strict-route\\s*:).*$", "$1 false");
+            if (!Regex.IsMatch(patched, "(?m)^\\s*-\\s+system\\s*$"))
+                patched = Regex.Replace(patched, "(?m)^(  nameserver:\\s*\\n)", "$1  - system\n");
             if (!SplitTunnelEnabled())
             {
                 // Without split tunnel, fake-ip is replaced by redir-host and DNS hijacking is
                 // dropped.
-                d = Regex.Replace(d, "(?m)^(\\s*enhanced-mode\\s*:).*$", "$1 redir-host");
-                d = Regex.Replace(d, "(?m)^\\s+dns-hijack:\\s*\\n(?:\\s+-\\s+[^\\n]*\\n)*", "");
+                patched = Regex.Replace(patched, "(?m)^(\\s*enhanced-mode\\s*:).*$", "$1 redir-host");
+                patched = Regex.Replace(patched, "(?m)^\\s+dns-hijack:\\s*\\n(?:\\s+-\\s+[^\\n]*\\n)*", "");
             }
-            return d;
+            return patched;
         }
 
         private static List<string> CollectOutsideTunnelAddresses(string profile)

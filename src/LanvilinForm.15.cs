@@ -89,15 +89,15 @@ namespace BraroLin {
             Dictionary<string, object> selections = payload != null && payload.ContainsKey("selections") ? payload["selections"] as Dictionary<string, object> : null;
             // A missing or empty "selections" map changes nothing and logs nothing.
             if (selections == null || selections.Count == 0) return;
-            System.Web.Script.Serialization.JavaScriptSerializer j = new System.Web.Script.Serialization.JavaScriptSerializer();
+            System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
             List<string> refused = new List<string>(); int applied = 0;
             foreach (System.Collections.Generic.KeyValuePair<string, object> kv in selections) {
                 string member = System.Convert.ToString(kv.Value);
                 if (string.IsNullOrEmpty(kv.Key) || string.IsNullOrEmpty(member)) continue;
                 // This group is never pinned here, whatever the payload asks for.
-                if (kv.Key == "📺 YouTube") continue;
+                if (kv.Key == YoutubeServerRouting.Group) continue;
                 string url = "http://127.0.0.1:" + ControllerPort + "/proxies/" + System.Uri.EscapeDataString(kv.Key);
-                string body = j.Serialize(new Dictionary<string, object>{ { "name", member } });
+                string body = serializer.Serialize(new Dictionary<string, object>{ { "name", member } });
                 // A refused PUT does not stop the loop. The remaining groups are still pinned, and
                 // refusals are listed together in one log line.
                 if (SendControllerRequest("PUT", url, body, 3000)) applied++; else refused.Add(kv.Key + "=" + member);
@@ -279,11 +279,11 @@ namespace BraroLin {
         }
 
         bool RecordWatchdogResult(int generation, bool healthy, bool controllerReady) {
-            bool oldSpeed = watchdogPolicy.Fast;
+            bool wasFast = watchdogPolicy.Fast;
             // A result from an outdated generation is rejected by the policy, and then no state is
             // posted.
             if (!watchdogPolicy.Record(generation, healthy, controllerReady)) return false;
-            if (oldSpeed != watchdogPolicy.Fast) HostLog("[watchdog] fast mode " + (watchdogPolicy.Fast ? "on" : "off"));
+            if (wasFast != watchdogPolicy.Fast) HostLog("[watchdog] fast mode " + (watchdogPolicy.Fast ? "on" : "off"));
             PostProbeEvent("watchdog_state", WatchdogSnapshot());
             // A result that was accepted still only counts while the core should run and this
             // generation is still current.
@@ -467,7 +467,7 @@ namespace BraroLin {
             string nodeUrl = "http://127.0.0.1:" + ControllerPort + "/proxies/" + System.Uri.EscapeDataString(node);
             // The probe counts 200 or 405 as a success, because the API probe URL may reject a
             // GET.
-            string delayUrl = nodeUrl + "/delay?url=" + System.Uri.EscapeDataString(probeUrl) + "&expected=200/405&timeout=" + 5000;
+            string delayUrl = nodeUrl + "/delay?url=" + System.Uri.EscapeDataString(probeUrl) + "&expected=200/405&timeout=" + CoreCheckTimeoutMs;
             System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
             string delayBody = ReadControllerJson(delayUrl, 6500);
             if (string.IsNullOrEmpty(delayBody)) return 0;

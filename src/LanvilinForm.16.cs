@@ -339,15 +339,15 @@ namespace BraroLin
                         continue;
                     }
                     // Only groups that currently have a non-empty "fixed" value get a DELETE.
-                    string now = entry.ContainsKey("fixed") ? Convert.ToString(entry["fixed"]) : "";
-                    if (string.IsNullOrEmpty(now))
+                    string fixedChoice = entry.ContainsKey("fixed") ? Convert.ToString(entry["fixed"]) : "";
+                    if (string.IsNullOrEmpty(fixedChoice))
                     {
                         continue;
                     }
                     string url = "http://127.0.0.1:" + ControllerPort + "/proxies/" + Uri.EscapeDataString(group);
                     if (SendControllerRequest("DELETE", url, null, 2000))
                     {
-                        HostLog("[watchdog] auto group \"" + group + "\" unpinned from \"" + now + "\"");
+                        HostLog("[watchdog] auto group \"" + group + "\" unpinned from \"" + fixedChoice + "\"");
                     }
                 }
             }

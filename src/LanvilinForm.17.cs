@@ -135,11 +135,11 @@ namespace BraroLin
                 if (!moved.Contains(Convert.ToString(metadata["destinationIP"]) ?? "")) continue;
                 // only programs the sweep owns: another program sharing the address keeps
                 // its connection through the tunnel
-                metadata.TryGetValue("process", out object nm);
-                metadata.TryGetValue("processPath", out object pp);
+                metadata.TryGetValue("process", out object processName);
+                metadata.TryGetValue("processPath", out object processPath);
                 // Both the process name and its path are checked, since the planner may know a
                 // program by either.
-                if (!(planner.Owns(Convert.ToString(nm)) || planner.Owns(Convert.ToString(pp)))) continue;
+                if (!(planner.Owns(Convert.ToString(processName)) || planner.Owns(Convert.ToString(processPath)))) continue;
                 if (CloseCoreConnection(connection)) closed++;
             }
             if (closed > 0)
@@ -189,11 +189,11 @@ namespace BraroLin
         // asks the core to drop one connection by its id
         private static bool CloseCoreConnection(Dictionary<string, object> connection)
         {
-            object hostId;
+            object connectionId;
             // A connection without an id cannot be addressed, so it counts as not closed.
-            return connection.TryGetValue("id", out hostId) && hostId != null &&
+            return connection.TryGetValue("id", out connectionId) && connectionId != null &&
                 SendControllerRequest("DELETE", ControllerConnectionsUrl + "/" +
-                    Uri.EscapeDataString(Convert.ToString(hostId)), null, 1000);
+                    Uri.EscapeDataString(Convert.ToString(connectionId)), null, 1000);
         }
 
         // both profiles are read each pass, and the planner is rebuilt only when either
@@ -285,12 +285,12 @@ namespace BraroLin
                     // The address may have left programBypass between planning and this call, when
                     // a planner rebuild removed its program.
                     if (!programBypass.TryGetValue(address, out program)) continue; // truth changed under us
-                    string cidr = address + " MASK 255.255.255.255 " + physical.Gateway + " METRIC 1 IF " + physical.IfIndex;
+                    string routeArgs = address + " MASK 255.255.255.255 " + physical.Gateway + " METRIC 1 IF " + physical.IfIndex;
                     string output;
                     // ADD fails when a route to the same destination already exists; CHANGE then
                     // repoints it at the physical gateway.
-                    if (RunHiddenTool("route.exe", "ADD " + cidr, out output) != 0)
-                        RunHiddenTool("route.exe", "CHANGE " + cidr, out output);
+                    if (RunHiddenTool("route.exe", "ADD " + routeArgs, out output) != 0)
+                        RunHiddenTool("route.exe", "CHANGE " + routeArgs, out output);
                     // Destinations are recorded and saved so the routes can be found and removed
                     // after a restart.
                     if (!outsideTunnelOsDestinations.Contains(address)) outsideTunnelOsDestinations.Add(address);
@@ -595,10 +595,10 @@ namespace BraroLin
                     string program = "";
                     foreach (TunnelProgramPlanner.Pick pick in picks)
                         if (pick.Address == address) { program = pick.Program; break; }
-                    string cidr = address + " MASK 255.255.255.255 0.0.0.0 METRIC 1 IF " + ifIndex;
+                    string routeArgs = address + " MASK 255.255.255.255 0.0.0.0 METRIC 1 IF " + ifIndex;
                     string output;
-                    int rc = RunHiddenTool("route.exe", "ADD " + cidr, out output);
-                    if (rc != 0) rc = RunHiddenTool("route.exe", "CHANGE " + cidr, out output);
+                    int rc = RunHiddenTool("route.exe", "ADD " + routeArgs, out output);
+                    if (rc != 0) rc = RunHiddenTool("route.exe", "CHANGE " + routeArgs, out output);
                     if (rc != 0)
                     {
                         // the adapter's index may have moved: look it up again next time
