@@ -22,11 +22,9 @@ namespace BraroLin {
         return new Dictionary<string, object> { { "ok", true }, { "duration", 0 } };
       }
       if (mainWindowMaximized) {
-        Rectangle bounds = restoredMainBounds;
-        int duration = 360;
         AnimateWindowBounds(
-          bounds,
-          duration,
+          restoredMainBounds,
+          360,
           delegate {
             mainWindowMaximized = false;
           }
@@ -36,10 +34,9 @@ namespace BraroLin {
         // normal size.
         restoredMainBounds = Bounds;
         Rectangle workArea = Screen.FromControl(this).WorkingArea;
-        int duration = 360;
         AnimateWindowBounds(
           workArea,
-          duration,
+          360,
           delegate {
             mainWindowMaximized = true;
           }

@@ -430,9 +430,8 @@ namespace BraroLin {
                 dialog.Filter = "Приложения Windows (*.exe)|*.exe|Все файлы (*.*)|*.*";
                 dialog.CheckFileExists = true;
                 dialog.Multiselect = false;
-                DialogResult result = dialog.ShowDialog(this);
                 // Cancel or an empty choice returns null, which the renderer gets as no selection.
-                if (result != DialogResult.OK || String.IsNullOrWhiteSpace(dialog.FileName))
+                if (dialog.ShowDialog(this) != DialogResult.OK || String.IsNullOrWhiteSpace(dialog.FileName))
                     return null;
                 string path = dialog.FileName;
                 string processName = Path.GetFileName(path);
@@ -795,8 +794,7 @@ namespace BraroLin {
         private static bool IsAdministrator() {
             try {
                 using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) {
-                    WindowsPrincipal principal = new WindowsPrincipal(identity);
-                    return principal.IsInRole(WindowsBuiltInRole.Administrator);
+                    return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
                 }
             } catch {
                 return false;

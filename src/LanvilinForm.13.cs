@@ -459,8 +459,7 @@ namespace BraroLin
                 Thread.Sleep(tick < 4 ? 80 : 140);
                 if (mihomoProcess.HasExited)
                 {
-                    int exitCode = mihomoProcess.ExitCode;
-                    string message = "Ядро остановилось с кодом " + exitCode + ". " + TailText(logPath);
+                    string message = "Ядро остановилось с кодом " + mihomoProcess.ExitCode + ". " + TailText(logPath);
                     StopMihomoProcess();
                     return new Dictionary<string, object>
                     {
@@ -691,8 +690,7 @@ namespace BraroLin
             // wait runs until 75 s after this start's launch, honoring cancels every 500 ms.
             if (!controllerUp && !controllerOccupied && !coreHeldRetry)
             {
-                long stalledFor = stallClock.ElapsedMilliseconds;
-                HostLog("[core] controller silent after " + stalledFor + "ms (output=" + Volatile.Read(ref mihomoProducedOutput) + ") — likely held by an antivirus check; restarting the core once");
+                HostLog("[core] controller silent after " + stallClock.ElapsedMilliseconds + "ms (output=" + Volatile.Read(ref mihomoProducedOutput) + ") — likely held by an antivirus check; restarting the core once");
                 while (stallClock.ElapsedMilliseconds < 75000)
                 {
                     if (intent != Volatile.Read(ref coreUserIntent)) return CancelCoreStart();

@@ -562,8 +562,7 @@ namespace BraroLin
                     if (string.IsNullOrWhiteSpace(raw) || !mihomoShouldRun) return;
                     // Rebuilt from the raw subscription with the last mode flags, so only the
                     // flood rules differ and hot apply can take it.
-                    object result = ApplyMihomoRules(new Dictionary<string, object> { { "profile", raw }, { "systemProxy", lastMihomoSystemProxy }, { "tun", lastMihomoTun }, { "routeOnly", lastMihomoRouteOnly } });
-                    var resultDict = result as Dictionary<string, object>;
+                    var resultDict = ApplyMihomoRules(new Dictionary<string, object> { { "profile", raw }, { "systemProxy", lastMihomoSystemProxy }, { "tun", lastMihomoTun }, { "routeOnly", lastMihomoRouteOnly } }) as Dictionary<string, object>;
                     bool hot = resultDict != null && resultDict.ContainsKey("hot") && Convert.ToBoolean(resultDict["hot"]);
                     HostLog("[flood] rules " + (hot ? "applied" : "not applied now (" + (resultDict != null && resultDict.ContainsKey("message") ? Convert.ToString(resultDict["message"]) : "?") + "), next core restart takes them"));
                 }

@@ -13,10 +13,9 @@ namespace BraroLin {
                 // probed. Any other answer means the DNS did not go through the tunnel, so the
                 // probe reports false without connecting.
                 if (v4 == null || !IsOurFakeIp(v4.GetAddressBytes())) return false;
-                string ip = v4.ToString();
                 // The request goes to the resolved IP, and the Host header carries the name, so
                 // the probe uses the tunnelled address rather than resolving the name again.
-                System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://" + ip + "/");
+                System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://" + v4 + "/");
                 req.Host = host;
                 req.Method = "HEAD";
                 req.Proxy = null;
