@@ -567,8 +567,7 @@ internal sealed partial class LanvilinForm : Form {
 
     private static void RegisterGuardRecoveryTask() {
         try {
-            string xml = BuildGuardRecoveryTaskXml(Application.ExecutablePath);
-            int exit = CreateTaskFromXml(GuardRecoveryTaskName, xml, "[killswitch] recovery task");
+            int exit = CreateTaskFromXml(GuardRecoveryTaskName, BuildGuardRecoveryTaskXml(Application.ExecutablePath), "[killswitch] recovery task");
             HostLog("[killswitch] recovery task registered exit=" + exit);
         } catch (Exception ex) {
             HostLog("[killswitch] recovery task not registered: " + ex.Message);
@@ -579,9 +578,9 @@ internal sealed partial class LanvilinForm : Form {
         try {
             // The delete runs only when the query finds the task, so an absent task leaves no
             // error in the log.
-            int q = RunSchtasks("/Query /TN \"ZenneMex KillSwitch Recovery\"");
-            if (q != 0) return;
-            int exit = RunSchtasks("/Delete /F /TN \"ZenneMex KillSwitch Recovery\"");
+            int queryExit = RunSchtasks("/Query /TN \"" + GuardRecoveryTaskName + "\"");
+            if (queryExit != 0) return;
+            int exit = RunSchtasks("/Delete /F /TN \"" + GuardRecoveryTaskName + "\"");
             HostLog("[killswitch] recovery task removed exit=" + exit);
         } catch (Exception ex) {
             HostLog("[killswitch] recovery task not removed: " + ex.Message);
@@ -643,16 +642,16 @@ internal sealed partial class LanvilinForm : Form {
         // unconfirmed task run, falls through to a direct spawn.
         if (IsAdministrator()) {
             try {
-                string q;
-                bool registered = RunSchtasks("/Query /TN \"ZenneMex Guard\" /XML ONE", out q) == 0
-                    && q.IndexOf(launcher, StringComparison.OrdinalIgnoreCase) >= 0;
+                string taskXml;
+                bool registered = RunSchtasks("/Query /TN \"" + GuardWatcherTaskName + "\" /XML ONE", out taskXml) == 0
+                    && taskXml.IndexOf(launcher, StringComparison.OrdinalIgnoreCase) >= 0;
                 if (!registered) {
                     int exit = CreateTaskFromXml(GuardWatcherTaskName, BuildGuardWatcherTaskXml(launcher), "[guard] task");
                     HostLog("[guard] task registered exit=" + exit);
                 }
                 // A zero exit from /Run does not prove the watcher is up. The named mutex is
                 // polled to confirm it.
-                if (RunSchtasks("/Run /TN \"ZenneMex Guard\"") == 0 && GuardWatcherAppeared()) {
+                if (RunSchtasks("/Run /TN \"" + GuardWatcherTaskName + "\"") == 0 && GuardWatcherAppeared()) {
                     HostLog("[guard] watcher started by the task");
                     return;
                 }

@@ -185,14 +185,14 @@ namespace BraroLin
 
         private static void RemoveKillSwitchRules()
         {
-            RunNetsh("advfirewall firewall delete rule name=\"ZenneMex Kill Switch (app)\"");
-            RunNetsh("advfirewall firewall delete rule name=\"ZenneMex Kill Switch (core)\"");
-            RunNetsh("advfirewall firewall delete rule name=\"ZenneMex Kill Switch (LAN)\"");
-            RunNetsh("advfirewall firewall delete rule name=\"ZenneMex Kill Switch (DHCP)\"");
-            RunNetsh("advfirewall firewall delete rule name=\"ZenneMex Kill Switch (loopback)\"");
-            RunNetsh("advfirewall firewall delete rule name=\"ZenneMex Kill Switch (DNS)\"");
+            RunNetsh("advfirewall firewall delete rule name=\"" + KillSwitchRuleApp + "\"");
+            RunNetsh("advfirewall firewall delete rule name=\"" + KillSwitchRuleCore + "\"");
+            RunNetsh("advfirewall firewall delete rule name=\"" + KillSwitchRuleLan + "\"");
+            RunNetsh("advfirewall firewall delete rule name=\"" + KillSwitchRuleDhcp + "\"");
+            RunNetsh("advfirewall firewall delete rule name=\"" + KillSwitchRuleLoopback + "\"");
+            RunNetsh("advfirewall firewall delete rule name=\"" + KillSwitchRuleDns + "\"");
             RunNetsh("advfirewall firewall delete rule name=\"ZenneMex Kill Switch (DoH)\"");
-            RunNetsh("advfirewall firewall delete rule name=\"ZenneMex Kill Switch (outside tunnel)\"");
+            RunNetsh("advfirewall firewall delete rule name=\"" + KillSwitchRuleOutside + "\"");
             RunNetsh("advfirewall firewall delete rule name=\"ZenneMex Kill Switch (anonymous: no LAN DNS)\"");
             RunNetsh("advfirewall firewall delete rule name=\"ZenneMex Kill Switch (no DNS while blocked)\"");
         }
@@ -524,8 +524,7 @@ namespace BraroLin
                 // queue sees the change and skips adding DNS rules or suspending allow rules after
                 // this release.
                 Interlocked.Increment(ref killSwitchEpoch);
-                string allowRecoveryState = "allow-rule recovery";
-                EnqueueAllowRulesWork(allowRecoveryState, delegate
+                EnqueueAllowRulesWork("allow-rule recovery", delegate
                 {
                     Stopwatch restoreClock = Stopwatch.StartNew();
                     bool rulesExist = File.Exists(KillSwitchAllowRulesPath());

@@ -39,7 +39,7 @@ namespace BraroLin
             var sb = new StringBuilder();
             sb.AppendLine("ZenneMex — отчёт для поддержки");
             sb.AppendLine("Создан: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            sb.AppendLine("Версия приложения: 0.4.105 (UI сообщает " + field("appVersion") + ")");
+            sb.AppendLine("Версия приложения: " + CurrentAppVersion + " (UI сообщает " + field("appVersion") + ")");
             sb.AppendLine("Windows: " + DescribeWindows() + " (64-bit OS: " + Environment.Is64BitOperatingSystem + ")");
             sb.AppendLine("Права администратора: " + IsAdministrator());
             sb.AppendLine("Режим: " + field("mode"));

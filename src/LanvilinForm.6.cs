@@ -237,7 +237,7 @@ namespace BraroLin
                     // go in 512 KiB chunks over the direct channel, and anything bigger is refused
                     // without any network call. Example: a 1.3 MiB archive is sent as chunks 0, 1
                     // and 2 of 512, 512 and 307.2 KiB.
-                    string summary = null;
+                    string referenceCode = null;
                     Exception sendError = null;
                     var archiveBytes = File.ReadAllBytes(archivePath);
                     const int maxDirectArchiveBytes = 512 * 1024;
@@ -265,7 +265,7 @@ namespace BraroLin
                                     parsed.ContainsKey("referenceCode") &&
                                     parsed["referenceCode"] != null)
                                 {
-                                    summary =
+                                    referenceCode =
                                         parsed["referenceCode"] as string;
                                 }
                             }
@@ -281,12 +281,11 @@ namespace BraroLin
                                 { "sizeBytes", archiveBytes.Length },
                                 { "chunkSize", maxDirectArchiveBytes }
                             };
-                            string sessionBody = serializer.Serialize(session);
                             var started = await directChannel.SendRequest(
                                 "POST",
                                 "/api/support/diagnostics/chunked/start?lang=ru",
                                 "application/json; charset=utf-8",
-                                Encoding.UTF8.GetBytes(sessionBody),
+                                Encoding.UTF8.GetBytes(serializer.Serialize(session)),
                                 null);
                             if (started == null || started.Status != 200)
                             {
@@ -352,7 +351,7 @@ namespace BraroLin
                                         var parsed =
                                             serializer.Deserialize<Dictionary<string, object>>(
                                                 finished.BodyText);
-                                        summary = parsed != null && parsed.ContainsKey("referenceCode") ?
+                                        referenceCode = parsed != null && parsed.ContainsKey("referenceCode") ?
                                             parsed["referenceCode"] as string : null;
                                     }
                                     else
@@ -384,10 +383,10 @@ namespace BraroLin
                         throw sendError;
                     }
 
-                    HostLog("[support] diagnostics submitted; reference available=" + (summary != null));
-                    report.Text = summary == null ?
+                    HostLog("[support] diagnostics submitted; reference available=" + (referenceCode != null));
+                    report.Text = referenceCode == null ?
                         "Отчёт отправлен" :
-                        "Отчёт отправлен: " + summary;
+                        "Отчёт отправлен: " + referenceCode;
                 }
                 catch (Exception error)
                 {
@@ -991,7 +990,7 @@ namespace BraroLin
             return "<!doctype html><html><head><meta charset=\"utf-8\">" +
                 "</head><body style=\"background:#080b12\"><script>" +
                 "parent.postMessage({type:'lanvilin:desktop-mirror-move'," +
-                "target:" + literal + "},'https://app.lanvilin.local');</script></body></html>";
+                "target:" + literal + "},'https://" + AppHost + "');</script></body></html>";
         }
 
         /// <summary>
@@ -1008,7 +1007,7 @@ namespace BraroLin
             return "(function(){var go=false;try{" +
                 "if(window===window.top||location.origin==='https://" + CabinetRemoteHost +
                 "')return;var a=location.ancestorOrigins;" +
-                "if(!a||!a.length||a[a.length-1]!=='https://app.lanvilin.local')return;" +
+                "if(!a||!a.length||a[a.length-1]!=='https://" + AppHost + "')return;" +
                 "var k='sm_desktop_session=',h=location.hash||'',i=h.indexOf(k),flag='lanvilin.desktop.mirror.v1';" +
                 "if(i>=0){history.replaceState(history.state,'',location.pathname+location.search);" +
                 "var p=JSON.parse(atob(decodeURIComponent(h.substring(i+k.length))));if(!p||!p.a||!p.r)return;" +

@@ -360,7 +360,7 @@ namespace BraroLin
             // and thumb height max(36, round(788*0.25)) = 197. With range 2400, scrollTop 1200
             // places the thumb at round(0.5*591) = 296.
             return "(function(){"
-                + "var parentOrigin='https://app.lanvilin.local';"
+                + "var parentOrigin='https://" + AppHost + "';"
                 + "var modulePath=" + new JavaScriptSerializer().Serialize(modulePath) + ";"
                 + "var started=false;"
                 + "var desktopAction='\\u041f\\u043e\\u0434\\u043a\\u043b\\u044e\\u0447\\u0438\\u0442\\u044c VPN';"

@@ -241,11 +241,11 @@ namespace BraroLin
             {
                 // The retry never exceeds the caller's timeout or the time left in the budget.
                 // Passing null as the route list keeps this attempt out of usedRoutes.
-                int lastMs = Math.Min(timeoutMs, remainingMs);
+                int retryTimeoutMs = Math.Min(timeoutMs, remainingMs);
                 body = UpdateMirror.FirstVerified(
                     new[]
                     {
-                        new UpdateCheckAttempt { Route = "direct", Fetch = () => DownloadText(url, lastMs, false) }
+                        new UpdateCheckAttempt { Route = "direct", Fetch = () => DownloadText(url, retryTimeoutMs, false) }
                     },
                     VerifyUpdateManifestBody, m => HostLog(m), ref lastFetchError, ref lastVerifyError, null);
             }
@@ -493,8 +493,7 @@ namespace BraroLin
         private static string ReadQueryParameter(string query, string name)
         {
             if (String.IsNullOrEmpty(query)) return null;
-            string trimmed = query.TrimStart('?');
-            string[] parts = trimmed.Split('&');
+            string[] parts = query.TrimStart('?').Split('&');
             for (int i = 0; i < parts.Length; i++)
             {
                 if (parts[i].Length == 0) continue;

@@ -64,8 +64,7 @@ namespace BraroLin
             {
                 // Only reached when the manifest gives no name; the URL was already checked by
                 // EnsureUpdateUrl, so new Uri does not throw here.
-                Uri uri = new Uri(url);
-                fileName = Path.GetFileName(uri.LocalPath);
+                fileName = Path.GetFileName(new Uri(url).LocalPath);
             }
             // Strips any directory part and requires .exe, so the installer cannot be written
             // outside the updates folder.
@@ -77,7 +76,7 @@ namespace BraroLin
             string tempPath = installerPath + ".download";
             // Spaces are removed for the file comparisons; the signature payload uses the trimmed,
             // lowercased original, so both forms must come from the same manifest string.
-            string actualSha256 = sha256.Replace(" ", "");
+            string expectedSha256 = sha256.Replace(" ", "");
             string installerSha256 = null;
 
             // Reuse an installer that was downloaded in advance and still matches
@@ -92,7 +91,7 @@ namespace BraroLin
                     if (File.Exists(installerPath))
                     {
                         string existing = ComputeFileSha256(installerPath);
-                        if (existing.Equals(actualSha256, StringComparison.OrdinalIgnoreCase))
+                        if (existing.Equals(expectedSha256, StringComparison.OrdinalIgnoreCase))
                         {
                             installerSha256 = existing;
                             reuseExisting = true;
@@ -119,13 +118,10 @@ namespace BraroLin
                 // The first route is always a direct connection; the tunnel and the
                 // server mirror follow when they are available.
                 List<UpdateRoute> routes = UpdateInstallerRoutes(url, fileName);
-                string downloadTempPath = tempPath;
-                long expectedSize = size;
-                string expectedSha256 = actualSha256;
                 installerSha256 = UpdateInstallerDownload.RunRoutes(
                     routes,
-                    downloadTempPath,
-                    expectedSize,
+                    tempPath,
+                    size,
                     expectedSha256,
                     delegate (long received, long total, int attempt)
                     {
@@ -664,8 +660,7 @@ namespace BraroLin
                 throw new InvalidOperationException("Подпись обновления повреждена");
             }
 
-            string payload = BuildUpdateSignaturePayload(version, url, sha256);
-            byte[] message = Encoding.UTF8.GetBytes(payload);
+            byte[] message = Encoding.UTF8.GetBytes(BuildUpdateSignaturePayload(version, url, sha256));
             bool valid;
             try
             {
