@@ -105,8 +105,8 @@ namespace BraroLin
 
             Dictionary<string, Dictionary<string, object>> aggregate = limit > 0 ? new Dictionary<string, Dictionary<string, object>>() : null;
             var currentConnectionIds = new HashSet<string>();
-            long vpnBytes = 0;
-            long directBytes = 0;
+            long vpnUpBytes = 0;
+            long vpnDownBytes = 0;
             int total = 0;
             int vpn = 0;
             int direct = 0;
@@ -160,7 +160,7 @@ namespace BraroLin
                     bool directRow = route != "vpn";
                     // Marked only when the connection goes through this group and not through the
                     // primary or watchdog group.
-                    bool youtubeRow = !directRow && (chainList.Contains("📺 YouTube отдельно") &&
+                    bool youtubeRow = !directRow && (chainList.Contains(YoutubeServerRouting.Separate) &&
                         !chainList.Contains(PrimaryGroupName) &&
                         (string.IsNullOrEmpty(watchdogPrimaryGroup) || !chainList.Contains(watchdogPrimaryGroup)));
                     if (route == "vpn")
@@ -183,8 +183,7 @@ namespace BraroLin
                     long up = ReadLong(connection, "upload");
                     long down = ReadLong(connection, "download");
                     // Per-id bytes are tracked only for vpn connections. Direct, rejected and
-                    // unknown traffic never enters the vpn totals. Here "directBytes" is actually
-                    // the vpn download sum.
+                    // unknown traffic never enters the vpn totals.
                     if (!directRow)
                     {
                         string connectionId = ReadString(connection, "id");
@@ -195,8 +194,8 @@ namespace BraroLin
                             // latest value replaces the stored one instead of adding to it.
                             VpnConnectionTraffic[connectionId] = new long[] { up, down };
                         }
-                        vpnBytes += up;
-                        directBytes += down;
+                        vpnUpBytes += up;
+                        vpnDownBytes += down;
                     }
 
                     // Empty hosts and loopback or private IPv4 addresses are counted but never
@@ -316,7 +315,7 @@ namespace BraroLin
             long closedDownloadSnapshot = vpnClosedDownload;
             // The history records closed plus live vpn bytes, the same figures as vpnUp and
             // vpnDown.
-            RememberVpnTraffic(closedUploadSnapshot + vpnBytes, closedDownloadSnapshot + directBytes);
+            RememberVpnTraffic(closedUploadSnapshot + vpnUpBytes, closedDownloadSnapshot + vpnDownBytes);
 
             return new Dictionary<string, object>
             {
@@ -329,8 +328,8 @@ namespace BraroLin
                 { "matchedRows", matchedRows },
                 { "up", ReadLong(raw, "uploadTotal") },
                 { "down", ReadLong(raw, "downloadTotal") },
-                { "vpnUp", closedUploadSnapshot + vpnBytes },
-                { "vpnDown", closedDownloadSnapshot + directBytes },
+                { "vpnUp", closedUploadSnapshot + vpnUpBytes },
+                { "vpnDown", closedDownloadSnapshot + vpnDownBytes },
                 { "items", outputRows }
             };
         }
@@ -588,7 +587,7 @@ namespace BraroLin
                 var flagsResult = (InternetPerConnOption)Marshal.PtrToStructure(arrayPtr, typeof(InternetPerConnOption));
                 var urlOption = (InternetPerConnOption)Marshal.PtrToStructure(arrayPtr + optionSize, typeof(InternetPerConnOption));
                 // Only the low 32 bits of the pointer-sized value field are kept as the flags.
-                flags = (int)(((IntPtr)flagsResult.value).ToInt64() & 0xFFFFFFFFL);
+                flags = (int)(flagsResult.value.ToInt64() & 0xFFFFFFFFL);
                 if (urlOption.value != IntPtr.Zero)
                 {
                     autoConfigUrl = Marshal.PtrToStringUni(urlOption.value) ?? "";
@@ -643,8 +642,7 @@ namespace BraroLin
                 Marshal.StructureToPtr(new InternetPerConnOption { dwOption = flagsOption, value = new IntPtr(flags) }, arrayPtr, false);
                 for (int i = 0; i < stringOptions.Count; i++)
                 {
-                    var text = stringOptions[i];
-                    IntPtr stringPtr = Marshal.StringToHGlobalUni(text.Value);
+                    IntPtr stringPtr = Marshal.StringToHGlobalUni(stringOptions[i].Value);
                     allocated.Add(stringPtr);
                     Marshal.StructureToPtr(new InternetPerConnOption { dwOption = stringOptions[i].Key, value = stringPtr },
                         arrayPtr + optionSize * (i + 1), false);

@@ -338,18 +338,15 @@ namespace BraroLin
             {
                 // A 503 is judged by a HEAD through the node; anything else is a dead node.
                 if (status != 503) return AutoProbe.Failed(false, 0);
-                int synBudget = AutoHeadBudgetMs(name);
-                return AutoHeadCheck(name, url, synBudget, round, deadlineMs) ?? AutoProbe.Failed(false, 0);
+                return AutoHeadCheck(name, url, AutoHeadBudgetMs(name), round, deadlineMs) ?? AutoProbe.Failed(false, 0);
             }
-            AutoProbe verdict;
-            bool? bootVerdict = AutoAliveFor(name, url);
+            bool? coreAlive = AutoAliveFor(name, url);
             // A positive delay is still rejected when the core flags the url as not alive for this
             // node; the rtt is kept in the failed result.
-            if (bootVerdict == false) return AutoProbe.Failed(true, rtt);
+            if (coreAlive == false) return AutoProbe.Failed(true, rtt);
             if (!autoParams.HeadCheck) return AutoProbe.Pass(rtt, "");
-            verdict = AutoHeadCheck(name, url, AutoHeadBudgetMs(name), rtt, deadlineMs);
             // A HEAD check that could not be made leaves the delay answer's pass standing.
-            return verdict ?? AutoProbe.Pass(rtt, "");
+            return AutoHeadCheck(name, url, AutoHeadBudgetMs(name), rtt, deadlineMs) ?? AutoProbe.Pass(rtt, "");
         }
 
         /// The head budget for a probe: far countries get their own timeout.
@@ -568,7 +565,7 @@ namespace BraroLin
             long deadline = startMs + budget;
             // Only the first two names are probed, each on its own long-running task so the waits
             // run in parallel.
-            string[] checkedNames = node.Names.Take(2).ToList().ToArray();
+            string[] checkedNames = node.Names.Take(2).ToArray();
             AutoProbe[] results = new AutoProbe[checkedNames.Length];
             Task[] probes = new Task[checkedNames.Length];
             for (int slot = 0; slot < checkedNames.Length; slot++)
@@ -599,9 +596,9 @@ namespace BraroLin
             // The deadline adds the confirm stagger to the usual budget so the second, staggered
             // probe still has its full time.
             long deadline = AutoNow() + Math.Max(threshold * 2, 10000) + autoParams.ConfirmStaggerMs;
-            bool inline = AutoConfirm.Both((u, t) => AutoDelayUntil(name, u, t, deadline), autoParams.ProbeUrls, autoParams.ConfirmStaggerMs, threshold, 300);
-            HostLog("[auto] quiet check of \"" + name + "\" before leaving the bridge: " + (inline ? "both probes passed" : "a probe failed - staying on the bridge"));
-            return inline;
+            bool bothPassed = AutoConfirm.Both((u, t) => AutoDelayUntil(name, u, t, deadline), autoParams.ProbeUrls, autoParams.ConfirmStaggerMs, threshold, 300);
+            HostLog("[auto] quiet check of \"" + name + "\" before leaving the bridge: " + (bothPassed ? "both probes passed" : "a probe failed - staying on the bridge"));
+            return bothPassed;
         }
     }
 }

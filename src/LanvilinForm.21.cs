@@ -213,10 +213,10 @@ namespace BraroLin {
             }
             if (s.Kind == "stall") {
                 HostLog("[auto] speed through \"" + name + "\": " + s.Why + " - not slow, checking p204");
-                AutoCheck re = AutoCheckNode(node);
-                AutoRecord(node, re);
+                AutoCheck recheck = AutoCheckNode(node);
+                AutoRecord(node, recheck);
                 // A stall followed by a failed light check means the node is gone, not slow.
-                if (!re.Ok) { dead = true; return 0; }
+                if (!recheck.Ok) { dead = true; return 0; }
                 // -1 means alive but not measured, and callers must not read it as a speed.
                 return -1; // alive, unmeasurable — a probe that did not measure is not judged
             }
@@ -264,7 +264,7 @@ namespace BraroLin {
         // otherwise the profile is left untouched.
         private string EnsureAutoSvcProbe(string profile) {
             if (!autoServices.Any(delegate(AutoService s) { return s.Id == "dc"; })
-                || profile.IndexOf("- name: __probe_svc\n", StringComparison.Ordinal) >= 0) {
+                || profile.IndexOf("- name: " + AutoSvcProbeGroup + "\n", StringComparison.Ordinal) >= 0) {
                 return profile;
             }
             Match head = System.Text.RegularExpressions.Regex.Match(profile, @"(?m)^proxy-groups:[ \t]*\n");
@@ -273,7 +273,7 @@ namespace BraroLin {
             if (!head.Success || !inlet.Success) { return profile; }
             string second = "- name: lanvilin-svc-" + AutoSvcProbePort + "\n" +
                 "  type: mixed\n  port: " + AutoSvcProbePort + "\n  listen: 127.0.0.1\n  udp: true\n  proxy: " +
-                "__probe_svc" + "\n";
+                AutoSvcProbeGroup + "\n";
             // The inlet is inserted first, and the header match is taken from the original text.
             // That is only right because the inlet sits after the header, so the header's index
             // does not move.
@@ -282,7 +282,7 @@ namespace BraroLin {
             int bodyStart = head.Index + head.Length;
             Match next = System.Text.RegularExpressions.Regex.Match(result.Substring(bodyStart), @"(?m)^[A-Za-z][\w-]*:");
             int insertAt = next.Success ? bodyStart + next.Index : result.Length;
-            string block = "- name: __probe_svc\n  type: select\n  hidden: true\n  include-all: true\n  proxies: []\n";
+            string block = "- name: " + AutoSvcProbeGroup + "\n  type: select\n  hidden: true\n  include-all: true\n  proxies: []\n";
             return result.Substring(0, insertAt)
                 + (insertAt == result.Length && !result.EndsWith("\n") ? "\n" : "")
                 + block + result.Substring(insertAt);
@@ -335,8 +335,7 @@ namespace BraroLin {
             }
             var usable = new List<AutoNode>();
             foreach (AutoNode n in autoServerPool) {
-                List<string> names = n.Names;
-                List<string> alive = names.Where(delegate(string name) { return proxies.ContainsKey(name); }).ToList();
+                List<string> alive = n.Names.Where(delegate(string name) { return proxies.ContainsKey(name); }).ToList();
                 if (alive.Count == 0) { continue; }
                 // The stored pool is not changed: each usable node is a copy that keeps only the
                 // names the core has.
@@ -492,8 +491,7 @@ namespace BraroLin {
             return true;
         }
         private void AutoSwitchFail(string fromId, AutoNode to, string why, string reason) {
-            List<AutoNode> ps = AutoPool();
-            AutoNode from = ps.FirstOrDefault(delegate(AutoNode x) { return x.Id == fromId; });
+            AutoNode from = AutoPool().FirstOrDefault(delegate(AutoNode x) { return x.Id == fromId; });
             autoTelemetry.SwitchFail(AutoNow() / 1000L, fromId, to.Id, reason, why,
                 from != null ? from.Ep : to.Ep);
         }

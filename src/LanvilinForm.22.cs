@@ -158,14 +158,14 @@ namespace BraroLin
                     continue;
                 }
                 // the first entry of chains is the leaf node
-                System.Collections.IEnumerable cl = conn.ContainsKey("chains") ? conn["chains"] as System.Collections.IEnumerable : null;
-                string leaf = cl != null ? Convert.ToString(cl.Cast<object>().FirstOrDefault()) : "";
+                System.Collections.IEnumerable chains = conn.ContainsKey("chains") ? conn["chains"] as System.Collections.IEnumerable : null;
+                string leaf = chains != null ? Convert.ToString(chains.Cast<object>().FirstOrDefault()) : "";
                 var meta = conn.ContainsKey("metadata") ? conn["metadata"] as Dictionary<string, object> : null;
                 conns.Add(new AutoConn
                 {
                     Id = Get(conn, "id"),
                     Leaf = leaf ?? "",
-                    Chains = cl != null ? cl.Cast<object>().Select(x => Convert.ToString(x)).ToList() : new List<string>(),
+                    Chains = chains != null ? chains.Cast<object>().Select(x => Convert.ToString(x)).ToList() : new List<string>(),
                     Process = meta != null ? Get(meta, "process") : "",
                     Tcp = meta == null || !string.Equals(Get(meta, "network"), "udp", StringComparison.OrdinalIgnoreCase),
                     Down = AutoLong(conn, "download"),
@@ -385,8 +385,8 @@ namespace BraroLin
             string netKey = AutoNetworkKey();
             long bytesDown;
             long bytesUp;
-            bool coreOff;
-            if (ReadCoreTrafficSample(out bytesDown, out bytesUp, out coreOff))
+            bool hasConnections;
+            if (ReadCoreTrafficSample(out bytesDown, out bytesUp, out hasConnections))
             {
                 autoIdleNow = autoIdle.Sample(bytesDown, false, now, autoParams);
             }
@@ -470,18 +470,18 @@ namespace BraroLin
                 var pick = proxies[AutoPickGroup] as Dictionary<string, object>;
                 string fbNow = pick != null && pick.ContainsKey("now")
                     ? FindWatchdogLeaf(proxies, AutoPickGroup) : "";
-                var sp = proxies[autoGroupName] as Dictionary<string, object>;
-                string spNow = sp != null && sp.ContainsKey("now")
-                    ? Convert.ToString(sp["now"]) : "";
+                var liveGroup = proxies[autoGroupName] as Dictionary<string, object>;
+                string liveGroupNow = liveGroup != null && liveGroup.ContainsKey("now")
+                    ? Convert.ToString(liveGroup["now"]) : "";
                 // When the pick group drifted to another leaf while our node is still reachable
                 // through it, our node is pinned back instead of treating this as a failure.
                 if (fbNow.Length > 0 && fbNow != autoCurrentName && AutoPathTo(proxies, AutoPickGroup, autoCurrentName, 0) != null)
                 {
-                    HostLog("[auto] \"⚡ Выбор\" was reset to \"" + fbNow + "\" - putting \"" + autoCurrentName + "\" back");
+                    HostLog("[auto] \"" + AutoPickGroup + "\" was reset to \"" + fbNow + "\" - putting \"" + autoCurrentName + "\" back");
                     AutoPin(autoCurrentName, proxies);
                     return;
                 }
-                else if (spNow.Length > 0 && spNow != AutoPickGroup && (now - autoLastPinMs) >= 10000L)
+                else if (liveGroupNow.Length > 0 && liveGroupNow != AutoPickGroup && (now - autoLastPinMs) >= 10000L)
                 {
                     pickedFb = "fb";
                 }

@@ -14,7 +14,7 @@ using Microsoft.Web.WebView2.Core;
 namespace BraroLin {
   sealed partial class LanvilinForm : Form {
     static int AutoSvcProbePort {
-      // Two ports below the local proxy.
+      // Two ports below the direct inlet.
       get { return DirectProxyPort - 2; }
     }
     AutoSvcState AutoSvcStateOf(string id) {
@@ -253,11 +253,11 @@ namespace BraroLin {
         // ms gain, which must reach ImproveRttGainMs.
         bool better = currentCheck.Rtt - check.Rtt >= autoParams.ImproveRttGainMs;
         if (!better && worthSpeed) {
-          bool candSlow;
-          double candMbps = AutoMeasure(candidate, check.Name, CoreCheckTimeoutMs, out candSlow);
+          bool candDead;
+          double candMbps = AutoMeasure(candidate, check.Name, CoreCheckTimeoutMs, out candDead);
           // A candidate whose speed measurement stalled never counts as faster. For example, with
           // 6 Mbit/s now and a ratio of 1.5, the candidate needs 9 Mbit/s.
-          better = !candSlow && candMbps > 0 && candMbps >= mbps * autoParams.ImproveSpeedRatio;
+          better = !candDead && candMbps > 0 && candMbps >= mbps * autoParams.ImproveSpeedRatio;
         }
         if (!better) continue;
         if (AutoSwitch(candidate, "better", false, proxies, check.Name)) {
@@ -306,7 +306,7 @@ namespace BraroLin {
       return true;
     }
 
-    // The body of the return check, run only under the exclusivity (AutoCycle or
+    // The body of the return check, run only under the exclusivity (AutoTick or
     // AutoPrepareReturn) - through autoBusy, not while holding autoGate (it is taken briefly
     // only for the shared net memory and the current node).
     void AutoPrepareReturnCore() {
@@ -320,8 +320,8 @@ namespace BraroLin {
       if (net.WlUntilMs > now) return;
       Func<AutoNode, bool> usable = n => AutoSelectorCore.Usable(n, net, autoHints, AutoCountryFilter(), now);
       List<AutoNode> ladder = AutoSelectorCore.Ladder(pool, autoRank);
-      bool skippedBad;
-      AutoNode candidate = AutoSelectorCore.StartNode(ladder, net, usable, out skippedBad);
+      bool fromMemory;
+      AutoNode candidate = AutoSelectorCore.StartNode(ladder, net, usable, out fromMemory);
       if (candidate == null) return;
       AutoCheck check = AutoCheckNode(candidate);
       if (!check.Passed) {
@@ -455,8 +455,7 @@ namespace BraroLin {
       // spent. Only plausible numbers go into the comparison.
       Dictionary<string, double> speed = new Dictionary<string, double>();
       var speedBatch = new List<AutoNode>();
-      AutoNode[] speedCandidates = new[] { current, switched ?? target, aliveBest };
-      foreach (AutoNode n in speedCandidates) {
+      foreach (AutoNode n in new[] { current, switched ?? target, aliveBest }) {
         if (n != null && !speedBatch.Contains(n)) speedBatch.Add(n);
       }
       foreach (AutoNode n in speedBatch) {
@@ -467,9 +466,9 @@ namespace BraroLin {
           speed[n.Id] = 0;
           continue;
         }
-        bool slow;
-        double mbps = AutoMeasure(n, checks[n.Id].Name, CoreCheckTimeoutMs, out slow);
-        if (slow) {
+        bool dead;
+        double mbps = AutoMeasure(n, checks[n.Id].Name, CoreCheckTimeoutMs, out dead);
+        if (dead) {
           // A stalled measurement counts the node as not alive.
           checks[n.Id] = new AutoCheck { Name = checks[n.Id].Name, AtMs = AutoNow() };
           speed[n.Id] = 0;
