@@ -516,12 +516,12 @@ namespace BraroLin
                         {
                             string wide = PatchMihomoProfile(rawProfile, tun, routeOnly);
                             File.WriteAllText(profilePath, wide, new UTF8Encoding(false));
-                            string wreq = serializer.Serialize(new Dictionary<string, object>
+                            string reloadBody = serializer.Serialize(new Dictionary<string, object>
                             {
                                 { "path", profilePath },
                                 { "payload", "" }
                             });
-                            if (SendControllerRequest("PUT", ControllerConfigUrl, wreq, 5000))
+                            if (SendControllerRequest("PUT", ControllerConfigUrl, reloadBody, 5000))
                             {
                                 profile = wide;
                                 FlushDnsCache();

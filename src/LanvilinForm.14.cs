@@ -404,13 +404,13 @@ namespace BraroLin
                 AddRuleIfMissing(rules, patched, "- DOMAIN-SUFFIX,claude.ai,ZenneMex");
                 AddRuleIfMissing(rules, patched, "- DOMAIN-SUFFIX,claude.com,ZenneMex");
                 AddRuleIfMissing(rules, patched, "- DOMAIN-SUFFIX,claudeusercontent.com,ZenneMex");
-                foreach (string statsigHost in new string[] { "statsigapi.net", "datadoghq.com", "sentry.io", "launchdarkly.com", "segment.io" })
+                foreach (string telemetryHost in new string[] { "statsigapi.net", "datadoghq.com", "sentry.io", "launchdarkly.com", "segment.io" })
                 {
                     // In route-only mode these telemetry hosts go through the tunnel only for the
                     // listed AI apps or local sources, not for every program.
                     AddRuleIfMissing(rules, patched, routeOnly
-                        ? "- AND,((DOMAIN-SUFFIX," + statsigHost + "),(OR,((PROCESS-NAME,claude.exe),(PROCESS-NAME,ChatGPT.exe),(SRC-IP-CIDR,127.0.0.0/8)))),ZenneMex"
-                        : "- DOMAIN-SUFFIX," + statsigHost + ",ZenneMex");
+                        ? "- AND,((DOMAIN-SUFFIX," + telemetryHost + "),(OR,((PROCESS-NAME,claude.exe),(PROCESS-NAME,ChatGPT.exe),(SRC-IP-CIDR,127.0.0.0/8)))),ZenneMex"
+                        : "- DOMAIN-SUFFIX," + telemetryHost + ",ZenneMex");
                 }
                 if (routeOnly)
                 {

@@ -24,8 +24,8 @@ namespace BraroLin
             // same moment even though the checks take time.
             Func<AutoNode, bool> usable = n => AutoSelectorCore.Usable(n, net, autoHints, AutoCountryFilter(), now);
             List<AutoNode> ladder = AutoSelectorCore.Ladder(pool, autoRank);
-            bool purged;
-            AutoNode start = AutoSelectorCore.StartNode(ladder, net, usable, out purged);
+            bool fromMemory;
+            AutoNode start = AutoSelectorCore.StartNode(ladder, net, usable, out fromMemory);
             if (start == null) return;
             AutoNode current = pool.FirstOrDefault(n => n.Id == autoCurrentId);
             Dictionary<string, AutoCheck> checks = null;
@@ -46,24 +46,24 @@ namespace BraroLin
                 else
                 {
                     checks = new Dictionary<string, AutoCheck>(StringComparer.Ordinal);
-                    AutoCheck sc = AutoCheckNode(start);
-                    checks[start.Id] = sc;
+                    AutoCheck startCheck = AutoCheckNode(start);
+                    checks[start.Id] = startCheck;
                     // Moving from a bridge to a direct node also needs the quiet check. A direct
                     // node that passes it is held back here and left to the bridge-return logic
                     // further down.
-                    bool bridgeIn = sc.Passed && current.Tier == "bridge" && start.Tier == "main" && !AutoQuietCheck(start, sc.Name);
-                    bool switched = sc.Passed && !bridgeIn && AutoSwitch(start, why, false, proxies, sc.Name, "connect_check");
+                    bool bridgeIn = startCheck.Passed && current.Tier == "bridge" && start.Tier == "main" && !AutoQuietCheck(start, startCheck.Name);
+                    bool switched = startCheck.Passed && !bridgeIn && AutoSwitch(start, why, false, proxies, startCheck.Name, "connect_check");
                     // Remembering the refused start node keeps it out of the bridge-return
                     // candidates below, so it is not retried in the same pass.
-                    if (sc.Passed && !switched) refusedId = start.Id;
-                    if (!sc.Passed)
+                    if (startCheck.Passed && !switched) refusedId = start.Id;
+                    if (!startCheck.Passed)
                     {
-                        AutoCheck cc = AutoCheckNode(current);
-                        checks[current.Id] = cc;
+                        AutoCheck currentCheck = AutoCheckNode(current);
+                        checks[current.Id] = currentCheck;
                         // Ok is the weaker result and Passed the stricter one. The current node
                         // failing even Ok means it is dead too, so the dead flow runs with connect
                         // set and without the extra recheck.
-                        if (!cc.Ok)
+                        if (!currentCheck.Ok)
                         {
                             // Текущий флаг тоже не открывается - переход не жадничает
                             AutoDeadFlow(pool, proxies, current, null, checks,
@@ -72,7 +72,7 @@ namespace BraroLin
                         }
                         // A failure that overlapped sleep says nothing about the node, so it is
                         // not marked. The same rule applies at every MarkBad call.
-                        if (!sc.Ok && !AutoSleepSpoiled(sc.StartMs))
+                        if (!startCheck.Ok && !AutoSleepSpoiled(startCheck.StartMs))
                         {
                             bool got = false;
                             try
@@ -85,39 +85,39 @@ namespace BraroLin
                             }
                             finally { if (got) Monitor.Exit(autoGate); }
                         }
-                        HostLog("[auto] start kept \"" + autoCurrentName + "\": \"" + sc.Name + "\" did not pass the check");
+                        HostLog("[auto] start kept \"" + autoCurrentName + "\": \"" + startCheck.Name + "\" did not pass the check");
                         if (current.Tier == "bridge" && start.Tier == "main")
                         {
                             // Стартовый прямой не прошёл, но следующие прямые в колодке могут быть живы
-                            List<AutoNode> dmns = AutoSelectorCore.NextMains(
+                            List<AutoNode> nextDirects = AutoSelectorCore.NextMains(
                                 ladder.Where(usable).ToList(), new[] { start.Id }, null, 2);
                             HostLog("[auto] start on the bridge (" + why + "): next directs to check - "
-                                + (dmns.Count == 0 ? "none usable (ladder " + ladder.Count
+                                + (nextDirects.Count == 0 ? "none usable (ladder " + ladder.Count
                                     + ", mains " + ladder.Count(n => n.Tier == "main") + ")" : string.Join(", ",
-                                    dmns.Select(n => "\"" + n.Names[0] + "\"").ToArray())));
-                            foreach (AutoNode dmn in dmns)
+                                    nextDirects.Select(n => "\"" + n.Names[0] + "\"").ToArray())));
+                            foreach (AutoNode nextDirect in nextDirects)
                             {
-                                AutoCheck dc = AutoCheckNode(dmn);
-                                checks[dmn.Id] = dc;
+                                AutoCheck directCheck = AutoCheckNode(nextDirect);
+                                checks[nextDirect.Id] = directCheck;
                                 // The first direct that both passes and is accepted by AutoSwitch
                                 // ends the loop. A refused switch falls through to the next
                                 // candidate.
-                                if (dc.Passed && AutoSwitch(dmn, why, false, proxies, dc.Name, "connect_check"))
+                                if (directCheck.Passed && AutoSwitch(nextDirect, why, false, proxies, directCheck.Name, "connect_check"))
                                 {
                                     switched = true;
-                                    HostLog("[auto] start: next direct \"" + dc.Name + "\" passed - leaving the bridge");
+                                    HostLog("[auto] start: next direct \"" + directCheck.Name + "\" passed - leaving the bridge");
                                     break;
                                 }
-                                HostLog("[auto] start: next direct \"" + dc.Name + "\" " + (dc.Passed ? "passed, but the switch was refused"
-                                    : dc.Ok ? "answered only fast_all" : "did not pass") + " in " + (dc.AtMs - dc.StartMs) + " ms"
-                                    + (dc.Curtain ? " (light probe passed)" : ""));
-                                if (!dc.Ok && !AutoSleepSpoiled(dc.StartMs))
+                                HostLog("[auto] start: next direct \"" + directCheck.Name + "\" " + (directCheck.Passed ? "passed, but the switch was refused"
+                                    : directCheck.Ok ? "answered only fast_all" : "did not pass") + " in " + (directCheck.AtMs - directCheck.StartMs) + " ms"
+                                    + (directCheck.Curtain ? " (light probe passed)" : ""));
+                                if (!directCheck.Ok && !AutoSleepSpoiled(directCheck.StartMs))
                                 {
                                     bool got = false;
                                     try
                                     {
                                         Monitor.Enter(autoGate, ref got);
-                                        AutoSelectorCore.MarkBad(net, dmn, autoParams, now);
+                                        AutoSelectorCore.MarkBad(net, nextDirect, autoParams, now);
                                     }
                                     finally { if (got) Monitor.Exit(autoGate); }
                                 }
@@ -154,15 +154,15 @@ namespace BraroLin
             List<AutoNode> nodes = new List<AutoNode>(mains);
             // Results already gathered above are passed in and merged back, so nodes probed
             // earlier in this call are not probed twice.
-            Dictionary<string, AutoCheck> checks2 = AutoCheckMany(new[] { current }.Concat(nodes), checks, 0);
-            if (checks != null) foreach (KeyValuePair<string, AutoCheck> kv in checks) if (!checks2.ContainsKey(kv.Key)) checks2[kv.Key] = kv.Value;
+            Dictionary<string, AutoCheck> allChecks = AutoCheckMany(new[] { current }.Concat(nodes), checks, 0);
+            if (checks != null) foreach (KeyValuePair<string, AutoCheck> kv in checks) if (!allChecks.ContainsKey(kv.Key)) allChecks[kv.Key] = kv.Value;
             // This lookup relies on AutoCheckMany returning an entry for every node it was given,
             // the current node included.
-            AutoCheck cur2 = checks2[current.Id];
-            if (!cur2.Ok)
+            AutoCheck currentResult = allChecks[current.Id];
+            if (!currentResult.Ok)
             {
                 // Текущий флаг не открывается: второе мнение, настоящая смерть - полный путь
-                AutoDeadFlow(pool, proxies, current, null, checks2, null, false, true);
+                AutoDeadFlow(pool, proxies, current, null, allChecks, null, false, true);
                 return;
             }
             // The start node's earlier result is recorded separately only when the loop below will
@@ -171,8 +171,8 @@ namespace BraroLin
                 AutoRecord(start, checks[start.Id]);
             foreach (AutoNode n in new[] { current }.Concat(nodes))
             {
-                AutoRecord(n, checks2[n.Id]);
-                if (!checks2[n.Id].Ok && !AutoSleepSpoiled(checks2[n.Id].StartMs))
+                AutoRecord(n, allChecks[n.Id]);
+                if (!allChecks[n.Id].Ok && !AutoSleepSpoiled(allChecks[n.Id].StartMs))
                 {
                     bool got = false;
                     try
@@ -185,13 +185,13 @@ namespace BraroLin
             }
             // A check can answer under a different name for the same node. The new name is adopted
             // only if pinning it succeeds.
-            if (!autoShadow && cur2.Name != autoCurrentName && AutoPin(cur2.Name, proxies))
+            if (!autoShadow && currentResult.Name != autoCurrentName && AutoPin(currentResult.Name, proxies))
             {
                 bool got = false;
                 try
                 {
                     Monitor.Enter(autoGate, ref got);
-                    autoCurrentName = cur2.Name;
+                    autoCurrentName = currentResult.Name;
                 }
                 finally { if (got) Monitor.Exit(autoGate); }
             }
@@ -211,8 +211,8 @@ namespace BraroLin
             if (current.Tier != "bridge") { AutoSelectorCore.OffBridge(net); return; }
             // The bridge is left only for a direct node that passes both the check and the quiet
             // check. Otherwise the bridge timer is started or advanced.
-            AutoNode back = mains.FirstOrDefault(n => checks2[n.Id].Passed && AutoQuietCheck(n, checks2[n.Id].Name));
-            if (back != null) AutoBridgeOut(back, checks2[back.Id].Name, net, proxies);
+            AutoNode back = mains.FirstOrDefault(n => allChecks[n.Id].Passed && AutoQuietCheck(n, allChecks[n.Id].Name));
+            if (back != null) AutoBridgeOut(back, allChecks[back.Id].Name, net, proxies);
             else AutoSelectorCore.OnBridge(net, autoParams, now);
         }
 
@@ -233,14 +233,14 @@ namespace BraroLin
         private void AutoConnectRecheck(List<AutoNode> pool, Dictionary<string, object> proxies, AutoNode current)
         {
             HostLog("[auto] connect check again on \"" + autoCurrentName + "\"");
-            AutoCheck ok = AutoCheckNode(current);
-            if (!ok.Ok) { AutoDeadFlow(pool, proxies, current, null, new Dictionary<string, AutoCheck> { { current.Id, ok } }, null, false, true); return; }
+            AutoCheck recheck = AutoCheckNode(current);
+            if (!recheck.Ok) { AutoDeadFlow(pool, proxies, current, null, new Dictionary<string, AutoCheck> { { current.Id, recheck } }, null, false, true); return; }
             // второй проход может вернуть иное имя: колодка и страна - по найденному, не по первому
-            AutoRecord(current, ok);
-            if (!autoShadow && ok.Name != autoCurrentName && AutoPin(ok.Name, proxies))
+            AutoRecord(current, recheck);
+            if (!autoShadow && recheck.Name != autoCurrentName && AutoPin(recheck.Name, proxies))
             {
                 bool got = false;
-                try { Monitor.Enter(autoGate, ref got); autoCurrentName = ok.Name; }
+                try { Monitor.Enter(autoGate, ref got); autoCurrentName = recheck.Name; }
                 finally { if (got) Monitor.Exit(autoGate); }
             }
         }
@@ -292,8 +292,8 @@ namespace BraroLin
             // the optional recheck, and only then is the node marked and replaced.
             long now = AutoNow();
             autoMainSignalMs = now;
-            if (checks != null && checks.TryGetValue(current.Id, out AutoCheck fresh0)
-                && fresh0 != null && !fresh0.Ok && AutoSleepSpoiled(fresh0.StartMs))
+            if (checks != null && checks.TryGetValue(current.Id, out AutoCheck earlierCheck)
+                && earlierCheck != null && !earlierCheck.Ok && AutoSleepSpoiled(earlierCheck.StartMs))
             {
                 // Проба пересеклась со сном или первыми 10 с после него: провал не считается
                 HostLog("[auto] \"" + autoCurrentName + "\" failed a probe that overlapped sleep or the first "

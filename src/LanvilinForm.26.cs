@@ -230,7 +230,7 @@ namespace BraroLin
             {
                 // Each close is tried independently, with a short 1.5 s timeout; failures are only
                 // counted in the log line.
-                if (SendControllerRequest("DELETE", "http://127.0.0.1:19090/connections/" + Uri.EscapeDataString(id), null, 1500))
+                if (SendControllerRequest("DELETE", ControllerConnectionsUrl + "/" + Uri.EscapeDataString(id), null, 1500))
                 {
                     closed++;
                 }
@@ -468,8 +468,8 @@ namespace BraroLin
                 { "api", current != null
                     ? current.Api.Select<HostsEntry, object>(e => new Dictionary<string, object> { { "base", e.Base }, { "ip", e.Ip } }).ToList()
                     : new List<object>() },
-                { "site", current != null ? ((IEnumerable)current.Site).Cast<object>().ToList() : new List<object>() },
-                { "builtin", ((IEnumerable)HostsList.BuiltinApi).Cast<object>().ToList() },
+                { "site", current != null ? current.Site.Cast<object>().ToList() : new List<object>() },
+                { "builtin", HostsList.BuiltinApi.Cast<object>().ToList() },
             };
         }
 
@@ -511,7 +511,7 @@ namespace BraroLin
                 }
                 bases.AddRange(HostsList.BuiltinApi);
                 List<string> urls = bases.Distinct().Select(b => b + "/app/hosts").ToList();
-                urls.Add("https://raw.githubusercontent.com/example-org/vpn-config/main/hosts.json");
+                urls.Add(HostsList.GithubUrl);
                 bool viaTunnel = false;
                 for (int pass = 0; pass < 2; pass++)
                 {

@@ -138,10 +138,10 @@ namespace BraroLin {
                 if (!verified) error = "контрольная сумма загруженного файла не совпала";
                 HostLog(UpdateMirror.Line("update_download", "direct",
                     verified ? "ok" : "verify_fail", sw.ElapsedMilliseconds));
-            } catch (Exception die) {
-                error = "загрузка не удалась: " + die.Message;
+            } catch (Exception ex) {
+                error = "загрузка не удалась: " + ex.Message;
                 HostLog(UpdateMirror.Line("update_download", "direct",
-                    UpdateMirror.ResultOf(die), sw.ElapsedMilliseconds));
+                    UpdateMirror.ResultOf(ex), sw.ElapsedMilliseconds));
             }
             if (error != null) {
                 // The mirror serves the same file, checked against the same digest.
@@ -166,8 +166,8 @@ namespace BraroLin {
                 });
                 ShowStartupStatus("Загружаю компонент Microsoft Edge WebView2…");
                 try { await System.Threading.Tasks.Task.Run(runMirror); }
-                catch (Exception die) {
-                    HostLog("[webview2] mirror failed: " + die.Message);
+                catch (Exception ex) {
+                    HostLog("[webview2] mirror failed: " + ex.Message);
                     try { File.Delete(target); } catch {}
                     // The first download error is returned, not the mirror's, so the user sees why
                     // the direct download failed.

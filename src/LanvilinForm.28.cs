@@ -178,7 +178,6 @@ namespace BraroLin
 
         private async Task InitializeWebViewAsync()
         {
-            EventHandler<CoreWebView2NavigationCompletedEventArgs> onNavigationCompleted = null;
             // Captured so a rebuild that swaps webView during the awaits can be detected and this
             // stale run dropped.
             WebView2 initializingView = webView;
@@ -206,8 +205,7 @@ namespace BraroLin
                     return;
                 browserRecovery.Bind(recovery, webView.CoreWebView2);
                 SyncWebViewRasterization();
-                webView.CoreWebView2.NavigationCompleted += onNavigationCompleted
-                    = OnNavigationCompletedSyncRasterization;
+                webView.CoreWebView2.NavigationCompleted += OnNavigationCompletedSyncRasterization;
             }
             catch (Exception ex) { failure = ex; }
             // The wrapped exception reaches the caller; the retry count and reset marker are only
@@ -217,10 +215,9 @@ namespace BraroLin
             ClearWebViewResetMarker();
             ClearWebViewRetryCount();
 
-            string appDir = ResolveAppDir();
             webView.CoreWebView2.SetVirtualHostNameToFolderMapping(
                 AppHost,
-                appDir,
+                ResolveAppDir(),
                 CoreWebView2HostResourceAccessKind.DenyCors);
             webView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             webView.CoreWebView2.Settings.IsStatusBarEnabled = false;
@@ -246,7 +243,7 @@ namespace BraroLin
                 // unchanged.
                 if (ua.IndexOf("ZenneMex-Windows/", StringComparison.Ordinal) < 0)
                     webView.CoreWebView2.Settings.UserAgent =
-                        (ua + " ZenneMex-Windows/0.4.105").Trim();
+                        (ua + " ZenneMex-Windows/" + CurrentAppVersion).Trim();
             }
             catch { }
             // Logout is caught in every context; other cabinet requests only as documents, XHR and

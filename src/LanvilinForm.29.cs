@@ -20,7 +20,7 @@ namespace BraroLin
         async Task<bool> BootstrapConnectivityGood()
         {
             Func<HttpRequestMessage> build =
-                () => new HttpRequestMessage(HttpMethod.Get, "https://cabinet.vpnservice.example/health/unified");
+                () => new HttpRequestMessage(HttpMethod.Get, CabinetApiProbeUrl);
             var tasks = new List<Task<CabinetFetch>> { FetchCabinetOnce(false, build,
                 CabinetMainCheckMs) };
             if (CabinetDirectListenerUp())
@@ -46,10 +46,9 @@ namespace BraroLin
             string pageOrigin = null;
             // The builder runs inside FetchCabinetOnce, so pageOrigin is only set once the request
             // has actually been built.
-            Task<CabinetFetch> fetch = FetchCabinetOnce(CabinetDirectListenerUp(), () =>
+            CabinetFetch r = await FetchCabinetOnce(CabinetDirectListenerUp(), () =>
             { var m = build(); m.RequestUri = new UriBuilder(m.RequestUri) { Host = target.Host, Port = target.Port }.Uri;
                 pageOrigin = MoveCabinetOrigin(m, target); return m; }, 20000);
-            CabinetFetch r = await fetch;
             // Headers are rewritten with the origin the request was moved to. For example, this
             // can bring cookie or redirect values back in line with the main host.
             r.Headers = CabinetMirrorHeaders(r.Headers, pageOrigin);

@@ -82,8 +82,7 @@ namespace BraroLin
                         continue;
                     }
                     // Every settled attempt is taken out of the list before the next wait, so the list drains and the loop ends.
-                    KeyValuePair<Task<CabinetFetch>, string> winner = attempts.First(item => ReferenceEquals(item.Key, done));
-                    string winningMirror = winner.Value;
+                    string winningMirror = attempts.First(item => ReferenceEquals(item.Key, done)).Value;
                     attempts.RemoveAll(item => ReferenceEquals(item.Key, done));
                     try
                     {
@@ -118,8 +117,7 @@ namespace BraroLin
             }
             // Reached only when every mirror has settled without a usable answer and the core has
             // completed; a faulted core rethrows its exception here.
-            var settled = await main;
-            return settled;
+            return await main;
         }
 
         /// <summary>

@@ -268,7 +268,7 @@ namespace BraroLin {
         // Caller headers win; the defaults below are added only when the name is absent in any
         // letter case.
         if (!headers.Any(h => h.Key.Equals("User-Agent", StringComparison.OrdinalIgnoreCase)))
-          headers.Add(new KeyValuePair<string, string>("user-agent", "ZenneMex-Windows/0.4.105"));
+          headers.Add(new KeyValuePair<string, string>("user-agent", "ZenneMex-Windows/" + CurrentAppVersion));
         string hwid = CachedStableHwid();
         if (!string.IsNullOrEmpty(hwid) && !headers.Any(h => h.Key.Equals("X-SM-Device", StringComparison.OrdinalIgnoreCase)))
           headers.Add(new KeyValuePair<string, string>("x-sm-device", hwid));
@@ -362,7 +362,7 @@ namespace BraroLin {
 
       private static string CdnFetchManifest(string url, int timeoutMs) {
         List<KeyValuePair<string, string>> h = new List<KeyValuePair<string, string>>() {
-          new KeyValuePair<string, string>("user-agent", "ZenneMex-Windows/0.4.105") };
+          new KeyValuePair<string, string>("user-agent", "ZenneMex-Windows/" + CurrentAppVersion) };
         Dictionary<string, object> got = CdnSend("GET", url, h, null, timeoutMs);
         int status = (int)got["status"];
         // Any status other than this one is an error for the manifest, even when the channel
@@ -372,27 +372,27 @@ namespace BraroLin {
       }
 
     private static string ControllerGetJson(string path) {
-      return ReadControllerJson("http://127.0.0.1:19090" + path, 2000);
+      return ReadControllerJson("http://127.0.0.1:" + ControllerPort + path, 2000);
     }
 
       private static bool ControllerPutLong(string path, string body) {
-        return SendControllerRequest("PUT", "http://127.0.0.1:19090" + path, body, CoreCheckTimeoutMs);
+        return SendControllerRequest("PUT", "http://127.0.0.1:" + ControllerPort + path, body, CoreCheckTimeoutMs);
       }
 
         private static bool ControllerDelete(string path) {
-          return SendControllerRequest("DELETE", "http://127.0.0.1:19090" + path, null, 2000);
+          return SendControllerRequest("DELETE", "http://127.0.0.1:" + ControllerPort + path, null, 2000);
         }
 
           private static string ControllerReadJson(string path) {
-            return ReadControllerJson("http://127.0.0.1:19090" + path, 2000);
+            return ReadControllerJson("http://127.0.0.1:" + ControllerPort + path, 2000);
           }
 
             private static bool ControllerPut(string path, string body) {
-              return SendControllerRequest("PUT", "http://127.0.0.1:19090" + path, body, 6000);
+              return SendControllerRequest("PUT", "http://127.0.0.1:" + ControllerPort + path, body, 6000);
             }
 
               private static bool ControllerDeleteEntry(string path) {
-                return SendControllerRequest("DELETE", "http://127.0.0.1:19090" + path, null, 2000);
+                return SendControllerRequest("DELETE", "http://127.0.0.1:" + ControllerPort + path, null, 2000);
               }
 
       private void OnWindowChromeRefresh(object sender, EventArgs e) {

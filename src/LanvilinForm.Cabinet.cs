@@ -300,7 +300,7 @@ namespace BraroLin
         private static HttpRequestMessage CabinetWebRequest(Uri source)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, source);
-            request.Headers.TryAddWithoutValidation("User-Agent", "ZenneMex-Windows/0.4.105");
+            request.Headers.TryAddWithoutValidation("User-Agent", "ZenneMex-Windows/" + CurrentAppVersion);
             return request;
         }
 

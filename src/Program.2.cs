@@ -81,9 +81,9 @@ namespace BraroLin
         {
             try
             {
-                PropertyInfo property_info = value.GetType().GetProperty(property);
-                if (property_info == null) return "unavailable";
-                return (Convert.ToString(property_info.GetValue(value, null), CultureInfo.InvariantCulture) ?? "").Replace('\r', ' ').Replace('\n', ' ');
+                PropertyInfo propertyInfo = value.GetType().GetProperty(property);
+                if (propertyInfo == null) return "unavailable";
+                return (Convert.ToString(propertyInfo.GetValue(value, null), CultureInfo.InvariantCulture) ?? "").Replace('\r', ' ').Replace('\n', ' ');
             }
             catch { return "unavailable"; }
         }
@@ -97,11 +97,11 @@ namespace BraroLin
 
         internal static string Describe(object args)
         {
-            string exit_code = Read(args, "ExitCode");
+            string exitCode = Read(args, "ExitCode");
             int parsed;
-            if (int.TryParse(exit_code, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)) exit_code = Code(parsed);
+            if (int.TryParse(exitCode, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)) exitCode = Code(parsed);
             return "[webview2] process failure: " + Read(args, "ProcessFailedKind")
-                + "; reason=" + Read(args, "Reason") + "; exitCode=" + exit_code
+                + "; reason=" + Read(args, "Reason") + "; exitCode=" + exitCode
                 + "; description=" + Read(args, "ProcessDescription")
                 + "; module=" + Read(args, "FailureSourceModulePath");
         }
@@ -234,7 +234,7 @@ namespace BraroLin
                 session.Browser = Process.GetProcessById(checked((int)core.BrowserProcessId));
                 // Opening the handle keeps the process object able to report ExitCode after the
                 // browser has gone.
-                IntPtr remember_exit_status = session.Browser.Handle;
+                IntPtr exitStatusHandle = session.Browser.Handle;
             }
             catch (Exception ex) { log("[webview2] cannot retain browser exit status: " + ex.Message); }
             session.FailureHandler = delegate(object sender, CoreWebView2ProcessFailedEventArgs args)
@@ -565,15 +565,15 @@ namespace BraroLin
                     decrypt(File.ReadAllBytes(temp));
                     if (File.Exists(path))
                     {
-                        bool restore_previous = false;
+                        bool keepPreviousAsBackup = false;
                         if (backup && !File.Exists(path + ".deleted"))
                         {
                             // The previous file becomes the backup only if it still decrypts, so a
                             // corrupt file never overwrites a good backup.
-                            try { decrypt(File.ReadAllBytes(path)); restore_previous = true; }
+                            try { decrypt(File.ReadAllBytes(path)); keepPreviousAsBackup = true; }
                             catch { }
                         }
-                        File.Replace(temp, path, restore_previous ? path + ".bak" : null);
+                        File.Replace(temp, path, keepPreviousAsBackup ? path + ".bak" : null);
                     }
                     else File.Move(temp, path);
                     // After an interrupted delete, the stale backup is overwritten with the new

@@ -54,11 +54,11 @@ namespace BraroLin
                 // cheap reads above.
                 if (list == null)
                 {
-                    var quick = Read(ListGroup);
-                    if (quick == null) return "no-list";
+                    var listGroup = Read(ListGroup);
+                    if (listGroup == null) return "no-list";
                     // The list is cached only after a successful read; a failed read leaves it
                     // null so the next sync tries again.
-                    list = new HashSet<string>(Names(quick, "all"), StringComparer.Ordinal);
+                    list = new HashSet<string>(Names(listGroup, "all"), StringComparer.Ordinal);
                 }
                 string via;
                 var effective = CurrentServer(primary, out via);
@@ -215,8 +215,8 @@ namespace BraroLin
                 if (!string.Equals(Text(group, "type"), "Fallback", StringComparison.OrdinalIgnoreCase))
                     return "not-fallback";
                 if (!Names(group, "all").Contains(primary)) return "no-primary";
-                var colibri = Read(primary);
-                var current = colibri == null ? "" : Text(colibri, "now");
+                var primaryGroup = Read(primary);
+                var current = primaryGroup == null ? "" : Text(primaryGroup, "now");
                 if (string.IsNullOrEmpty(current)) return "no-server";
 
                 var fixedNow = Text(group, "fixed");
@@ -271,9 +271,9 @@ namespace BraroLin
                     new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "name", primary } }));
                 // The put's result is not trusted; the group is read back to see whether both
                 // fixed and now are the primary.
-                var now2 = Read(Group);
-                if (now2 == null || !string.Equals(Text(now2, "fixed"), primary, StringComparison.Ordinal)
-                    || !string.Equals(Text(now2, "now"), primary, StringComparison.Ordinal))
+                var readBack = Read(Group);
+                if (readBack == null || !string.Equals(Text(readBack, "fixed"), primary, StringComparison.Ordinal)
+                    || !string.Equals(Text(readBack, "now"), primary, StringComparison.Ordinal))
                 {
                     pinned = false;
                     if (quickLeft > 0)
@@ -452,8 +452,8 @@ namespace BraroLin
         private int Record(int node, int side)
         {
             // Bytes per node: 6, 7 or 8 for 24, 28 or 32-bit records.
-            var start = (recordSize * 2) / 8;
-            var offset = node * start;
+            var nodeBytes = (recordSize * 2) / 8;
+            var offset = node * nodeBytes;
             if (recordSize == 24)
             {
                 offset += side * 3;
