@@ -10,7 +10,7 @@ using System.Windows.Forms;
 
 namespace BraroLin
 {
-    // The helpers PatchMihomoProfile (LanvilinForm.14.cs) rewrites the core's profile with. Like
+    // The helpers PatchMihomoProfile (LanvilinForm.ProfilePatch.cs) rewrites the core's profile with. Like
     // the rest of the file they work on the YAML as text with "\n" line ends: top-level sections
     // start at column 0, rules are "- TYPE,VALUE,TARGET" items of the rules: section.
     internal sealed partial class LanvilinForm : Form
