@@ -129,12 +129,12 @@ namespace BraroLin {
       MaximumSize = Size.Empty;
       MinimumSize = Size.Empty;
       if (sameFamilyResize) {
-        Rectangle wa = Screen.FromControl(this).WorkingArea;
+        Rectangle workArea = Screen.FromControl(this).WorkingArea;
         int newLeft = Left;
         int newTop = Top;
         // Only the top is clamped so a taller panel stays 8 logical pixels inside the work area;
         // the left edge is kept.
-        newTop = Math.Max(wa.Top + Dpi(8), Math.Min(wa.Bottom - target.Height - Dpi(8), newTop));
+        newTop = Math.Max(workArea.Top + Dpi(8), Math.Min(workArea.Bottom - target.Height - Dpi(8), newTop));
         Rectangle endBounds = new Rectangle(newLeft, newTop, target.Width, target.Height);
         Size pinned = target;
         HostLog("set_app_layout height: from=" + Bounds + " to=" + endBounds);
@@ -459,11 +459,11 @@ namespace BraroLin {
 
     private void AnimateCompactTransition(Size targetSize, bool layoutSwitch, bool shrinking, int durationMs) {
       Rectangle current = Bounds;
-      Rectangle wa = Screen.FromControl(this).WorkingArea;
+      Rectangle workArea = Screen.FromControl(this).WorkingArea;
       int left = current.Left + (current.Width - targetSize.Width) / 2;
       int top = current.Top;
-      left = Math.Max(wa.Left + Dpi(8), Math.Min(wa.Right - targetSize.Width - Dpi(8), left));
-      top = Math.Max(wa.Top + Dpi(8), Math.Min(wa.Bottom - targetSize.Height - Dpi(8), top));
+      left = Math.Max(workArea.Left + Dpi(8), Math.Min(workArea.Right - targetSize.Width - Dpi(8), left));
+      top = Math.Max(workArea.Top + Dpi(8), Math.Min(workArea.Bottom - targetSize.Height - Dpi(8), top));
       Rectangle endBounds = new Rectangle(left, top, targetSize.Width, targetSize.Height);
       Size startExposedSize = current.Size;
       Rectangle hostBounds;
