@@ -178,7 +178,6 @@ namespace BraroLin
                         || web.Status == WebExceptionStatus.ConnectFailure
                         || web.Status == WebExceptionStatus.SecureChannelFailure
                         || web.Status == WebExceptionStatus.TrustFailure
-                        || web.Status == WebExceptionStatus.ProtocolError
                         || (web.Status == WebExceptionStatus.SendFailure && CabinetFailedInHeaders(web));
                 }
                 if (e is System.Security.Authentication.AuthenticationException)

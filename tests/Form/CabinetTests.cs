@@ -47,6 +47,15 @@ namespace BraroLin.Tests
             Assert.False(LanvilinForm.IsControllerUrl("https://127.0.0.1:19090/proxies"));
         }
 
+        // A mutating cabinet request is replayed on another path only when it never left: an
+        // error status from the server means it was sent.
+        [Fact]
+        public void ServerErrorStatusCountsAsSent()
+        {
+            Assert.True(LanvilinForm.CabinetFailedBeforeSend(new System.Net.WebException("refused", System.Net.WebExceptionStatus.ConnectFailure)));
+            Assert.False(LanvilinForm.CabinetFailedBeforeSend(new System.Net.WebException("(500) Internal Server Error", System.Net.WebExceptionStatus.ProtocolError)));
+        }
+
         // The bootstrap page's headers: the origin's policy lines, in any letter case, give way to
         // the one the app frame needs, and the raw answer carries the body's own length.
         [Fact]
